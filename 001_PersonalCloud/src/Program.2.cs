@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Options;
+using PersonalCloud.Server;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 using QRCoder;
@@ -11,7 +12,10 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.RateLimiting;
 
-var builder = WebApplication.CreateBuilder(args);
+public partial class Program
+{
+static void ConfigureProgram2(WebApplicationBuilder builder)
+{
 // Read once at startup, so the storage root created here and the multipart upload limit below
 // ignore later configuration changes until restart.
 var initialOptions = builder.Configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
@@ -41,7 +45,6 @@ builder.Services.Configure<FormOptions>(options =>
     options.MultipartBodyLengthLimit = initialOptions.MaxUploadSizeBytes;
 });
 builder.Services.AddHttpContextAccessor();
-builder.Services.AddSingleton<AuditLogService>();
 builder.Services.AddSingleton<ApiAuthFailureTracker>();
 builder.Services.AddSingleton<MobileBridgeService>();
 builder.Services.AddSingleton<NetworkSecurityInfoService>();
@@ -55,18 +58,20 @@ builder.Services.AddSingleton<P2pRouteSessionService>();
 builder.Services.AddSingleton<p2PBrowserFileRequestTransportSecurityService>();
 builder.Services.AddSingleton<PairingStateService>();
 builder.Services.AddSingleton<PairingTokenService>();
+// Pairs phones through POST /api/srtgf (Program.8).
+builder.Services.AddSingleton<PairingService>();
 builder.Services.AddSingleton<SecurityEventLogService>();
 builder.Services.AddSingleton<VirtualFolderMappingService>();
-builder.Services.AddSingleton<TransferSessionService>();
+builder.Services.AddSingleton<TransferCenterService>();
 builder.Services.AddSingleton<TransferReceiptService>();
 builder.Services.AddSingleton<IMediaEditService, MediaEditService>();
 builder.Services.AddSingleton<IStorageService, LocalStorageService>();
 builder.Services.AddSingleton<FileEmbeddingService>();
 builder.Services.AddSingleton<FileTextExtractionService>();
-builder.Services.AddSingleton<ImageOcrService>();
-builder.Services.AddSingleton<LocalFaceDetectionService>();
+builder.Services.AddSingleton<SmartMediaIndexService>();
+builder.Services.AddSingleton<SmartMediaIndexService>();
 builder.Services.AddSingleton<IMediaProcessingService, MediaProcessingService>();
-builder.Services.AddSingleton<OcrSearchIndexService>();
+builder.Services.AddSingleton<SmartMediaIndexService>();
 builder.Services.AddSingleton<p2PBrowserFileRequestCoordinatorService>();
 builder.Services.AddHostedService<FileMetadataBackfillService>();
 builder.Services.AddRateLimiter(options =>
@@ -122,8 +127,10 @@ builder.Services.AddRateLimiter(options =>
     });
 });
 
-var app = builder.Build();
-var audit = app.Services.GetRequiredService<AuditLogService>();
+}
+
+static void MapProgram2(WebApplication app)
+{
 var apiAuthFailures = app.Services.GetRequiredService<ApiAuthFailureTracker>();
 var offlineDownloadLinks = app.Services.GetRequiredService<OfflineDownloadLinkService>();
 var storage = app.Services.GetRequiredService<IStorageService>();
@@ -185,7 +192,6 @@ app.Lifetime.ApplicationStarted.Register(() =>
     Console.WriteLine("API key: " + options.ApiKey);
 });
 
-app.UseRateLimiter();
 app.Use(async (context, next) =>
 {
     context.Response.Headers.TryAdd("X-Content-Type-Options", "nosniff");
@@ -221,7 +227,7 @@ app.Use(async (context, next) =>
 {
     // This route must be handled before the generic write check below, because it returns early
     // and would otherwise be capped at 1 MB. The limit is 32 * 1024 * 1024 = 33,554,432 bytes.
-    if (HttpMethods.IsPut(context.Request.Method) &&
+    if (HttpMethods.IsPost(context.Request.Method) &&
         context.Request.Path.Equals("/api/mobile-bridge/inventory", StringComparison.OrdinalIgnoreCase))
     {
         var bodyFeature = context.Features.Get<IHttpMaxRequestBodySizeFeature>();
@@ -313,6 +319,14 @@ app.Use(async (context, next) =>
     }
 
     if (IsOfflineDownloadPublicRoute(context.Request))
+    {
+        await next();
+        return;
+    }
+
+    // Routes that authenticate their caller another way (pairing ticket or token, relay signature
+    // or agent token) or must be reached before pairing (discovery, the pairing QR and status).
+    if (IsApiKeyExemptRoute(context.Request))
     {
         await next();
         return;
@@ -423,10 +437,6 @@ app.Use(async (context, next) =>
 app.UseCors("local-device");
 // Every controller endpoint shares the api-write limiter, including read endpoints.
 app.MapControllers().RequireRateLimiting("api-write");
-app.UseStaticFiles(new StaticFileOptions
-{
-    ContentTypeProvider = AddDownloadableMimeTypes(new FileExtensionContentTypeProvider())
-});
 
 app.MapGet("/api/health", () => Results.Ok(new
 {
@@ -566,21 +576,7 @@ app.MapPatch("/api/pairing/devices/{deviceId}", (
     return Results.Ok(new { renamed = true, device });
 });
 
-app.MapPost("/api/pairing/devices/{deviceId}/revoke", (
-    string deviceId,
-    PairingStateService pairingState,
-    IConfiguration configuration,
-    SecurityEventLogService securityEvents) =>
-{
-    var currentOptions = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
-    if (!pairingState.Revoke(currentOptions, deviceId, out var device))
-    {
-        return Results.NotFound(new { error = "Device not found" });
-    }
-
-    securityEvents.Append(currentOptions, "warning", "device.revoked", "Cihaz erisimi iptal edildi", $"{device?.DeviceName ?? deviceId} artik local API kullanamaz.", deviceId, null);
-    return Results.Ok(new { revoked = true, deviceId });
-});
+app.MapPost("/api/pairing/devices/{deviceId}/revoke", RevokePairedDevice);
 
 app.MapPost("/api/pairing/devices/revoke-all", (
     HttpContext context,
@@ -681,6 +677,24 @@ app.MapGet("/api/pairing/qr", (string ticket, HttpContext context, IConfiguratio
     return Results.Content(BuildPairingSvg(context, configuration, ticket, expiresAt), "image/svg+xml; charset=utf-8");
 });
 
+}
+
+static IResult RevokePairedDevice(
+    string deviceId,
+    PairingStateService pairingState,
+    IConfiguration configuration,
+    SecurityEventLogService securityEvents)
+{
+    var currentOptions = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
+    if (!pairingState.Revoke(currentOptions, deviceId, out var device))
+    {
+        return Results.NotFound(new { error = "Device not found" });
+    }
+
+    securityEvents.Append(currentOptions, "warning", "device.revoked", "Cihaz erisimi iptal edildi", $"{device?.DeviceName ?? deviceId} artik local API kullanamaz.", deviceId, null);
+    return Results.Ok(new { revoked = true, deviceId });
+}
+
 static bool IsLocalNetworkRequest(HttpRequest request)
 {
     return LocalNetworkPolicy.IsLocalRequest(request);
@@ -718,6 +732,22 @@ static bool IsOfflineDownloadPublicRoute(HttpRequest request)
     // validated here.
     return path.StartsWith("/api/downloads/links/", StringComparison.OrdinalIgnoreCase) &&
            path.EndsWith("/file", StringComparison.OrdinalIgnoreCase);
+}
+
+static bool IsApiKeyExemptRoute(HttpRequest request)
+{
+    var path = request.Path;
+    return path.StartsWithSegments("/api/srtgf") ||
+           path.StartsWithSegments("/api/qnlyj") ||
+           path.StartsWithSegments("/api/qr-cod") ||
+           path.StartsWithSegments("/api/pairing/info") ||
+           path.StartsWithSegments("/api/pairing/claim") ||
+           path.StartsWithSegments("/api/pairing/claim-token") ||
+           path.StartsWithSegments("/api/pairing/qr") ||
+           path.StartsWithSegments("/api/pairing/status") ||
+           path.StartsWithSegments("/api/relay/pairing-request") ||
+           path.StartsWithSegments("/api/relay/batch-offers") ||
+           path.StartsWithSegments("/api/system/relay-gateway-target");
 }
 
 static bool IsPairingRoute(HttpRequest request)
@@ -780,35 +810,35 @@ static bool IsCrossSiteApiWriteRequest(HttpRequest request, out string reason)
 
 static string BuildPairingSvg(HttpContext context, IConfiguration configuration, string ticket, DateTimeOffset expiresAt)
 {
-    var options = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
-    var baseUrl = !string.IsNullOrWhiteSpace(options.PublicBaseUrl)
-        ? options.PublicBaseUrl.TrimEnd('/')
-        : $"{context.Request.Scheme}://{context.Request.Host.Value}".TrimEnd('/');
-    var payload = JsonSerializer.Serialize(new
-    {
-        service = "personalcloud-pairing",
-        protocol = 2,
-        flow = "pin-over-tls",
-        baseUrl,
-        ticket,
-        expiresAt,
-        deviceName = options.DeviceName
-    });
-
-    using var generator = new QRCodeGenerator();
-    // Error correction level Q lets the code survive about a quarter of its modules being damaged.
     // The payload includes the ticket, so the code must be rendered fresh for each ticket.
-    using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
-    var svgQr = new SvgQRCode(data);
-    // 6 pixels per module, dark on white.
-    return svgQr.GetGraphic(6, "#0f172a", "#ffffff");
+    return PairingQrBuilder.CreateQrSvg(PairingQrBuilder.BuildLocalPairingPayload(context, configuration, ticket, expiresAt));
 }
 
-app.Run();
+// The device id the client sends (X-PhoneToPC-Client-Id or clientId), else a new one tagged with
+// the flow that created it.
+static string GetCompanionDeviceId(HttpContext context, string source)
+{
+    var deviceId = PairingStateService.GetClientValue(context.Request, "X-PhoneToPC-Client-Id", "clientId").Trim();
+    return deviceId.Length > 0 ? deviceId : $"{source}-{Guid.NewGuid():N}";
+}
+
+// Logs the failed claim and answers only after a pause, which slows down guessing tickets.
+static IResult RecordPairingClaimFailureWithDelay(string reason, HttpContext context, SecurityEventLogService securityEvents)
+{
+    securityEvents.Record(
+        "pairing_token_claim_failed",
+        outcome: "failure",
+        status: StatusCodes.Status400BadRequest,
+        targetType: "pairing",
+        context: context,
+        metadata: new { reason });
+    Thread.Sleep(TimeSpan.FromSeconds(1));
+    return Results.BadRequest(new { error = reason });
+}
 
 static string HttpRequestClientId(HttpRequest request, params string[] keys)
 {
-    return HttpContextClientId.FromRequest(request, keys);
+    return PairingStateService.GetClientValue(request, keys[0], keys[1]);
 }
 
 // Falls back to the connection id when there is no remote IP, so each such connection gets its own
@@ -834,4 +864,5 @@ static FileExtensionContentTypeProvider AddDownloadableMimeTypes(FileExtensionCo
     provider.Mappings[".apk"] = "application/vnd.android.package-archive";
     provider.Mappings[".msi"] = "application/x-msi";
     return provider;
+}
 }

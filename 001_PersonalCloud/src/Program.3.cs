@@ -9,14 +9,13 @@ using PersonalCloud.Server.Services;
 
 public partial class Program
 {
-    static void Main(string[] args)
+    static void ConfigureProgram3(WebApplicationBuilder builder)
     {
         BootstrapLaunch.TryWriteBrowserLaunchFile();
 
         Console.OutputEncoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
         Console.InputEncoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
 
-        var builder = WebApplication.CreateBuilder(args);
         builder.Services.Configure<FormOptions>(options => options.MultipartBodyLengthLimit = 1024L * 1024 * 1024);
         builder.Services.Configure<KestrelServerOptions>(o => { o.Limits.MaxRequestBodySize = 1024L * 1024 * 1024; });
         builder.Logging.AddSimpleConsole(options =>
@@ -47,7 +46,10 @@ public partial class Program
             sp.GetRequiredService<VaultService>()));
         builder.Services.AddSingleton<LibraryOptionsValidator>();
 
-        var app = builder.Build();
+    }
+
+    static void MapProgram3(WebApplication app)
+    {
 
         app.MapGet("/pair", (HttpContext context, IConfiguration configuration, PairingTokenService pairingTokens) =>
         {
@@ -57,7 +59,7 @@ public partial class Program
             }
 
             var ticket = pairingTokens.Issue();
-            var svg = BuildPairingQrSvg(context, configuration, ticket.Token, ticket.ExpiresAtUtc);
+            var svg = BuildPairingSvg(context, configuration, ticket.Token, ticket.ExpiresAtUtc);
             return Results.Content(svg, "image/svg+xml; charset=utf-8");
         });
 
@@ -754,6 +756,29 @@ public partial class Program
             });
         });
 
+        // The setup wizard's data: /api/pairing/status under the names SetupPageBuilder's script reads.
+        app.MapGet("/setup/status", (HttpContext context, IConfiguration configuration, PairingStateService pairingState, RelayAgentState relayState, IOptionsMonitor<RemoteRelayOptions> relayOptionsMonitor) =>
+        {
+            var personalCloudOptions = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
+            var relayOptions = relayOptionsMonitor.CurrentValue;
+            var device = pairingState.GetCurrent(personalCloudOptions);
+            return Results.Ok(new
+            {
+                deviceName = personalCloudOptions.DeviceName,
+                localBaseUrl = ResolvePublicBaseUrl(context, configuration),
+                relayDeviceId = relayOptions.DeviceId,
+                localPaired = device is not null,
+                pairedDevice = device,
+                pairedDevices = pairingState.List(personalCloudOptions),
+                relayEnabled = relayOptions.Enabled,
+                relayPairingReady = PairingQrBuilder.BuildRelayPairingPayload(relayOptions) is not null,
+                relayState = relayState.Snapshot()
+            });
+        });
+
+        // The setup wizard revokes a device with DELETE and the X-Api-Key header.
+        app.MapDelete("/api/pairing/devices/{deviceId}", RevokePairedDevice);
+
         app.MapGet("/remote/setup", () =>
         {
             var setupHtml = SetupPageBuilder.CreateSetupHtml();
@@ -776,6 +801,14 @@ public partial class Program
             });
         });
 
-        app.Run();
+    }
+
+    // Pairing pages answer the same callers as the pairing QR gate: this machine and the private
+    // LAN, or anyone when AllowPairingFromPublicNetworks is on.
+    static bool IsPrivateAccessAllowed(HttpRequest request)
+    {
+        var options = request.HttpContext.RequestServices.GetRequiredService<IConfiguration>()
+            .GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
+        return options.AllowPairingFromPublicNetworks || IsLocalNetworkRequest(request);
     }
 }

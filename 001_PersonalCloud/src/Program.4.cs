@@ -12,7 +12,10 @@ using PersonalCloud.Server.Models;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 
-var builder = WebApplication.CreateBuilder(args);
+public partial class Program
+{
+static async Task<int?> ConfigureProgram4(WebApplicationBuilder builder, string[] args)
+{
 
 builder.Host.UseWindowsService(options =>
 {
@@ -53,11 +56,11 @@ builder.Services
 // of failing on first use.
 builder.Services
     .AddOptions<RemoteRelayOptions>()
-    .Bind(builder.Configuration.GetSection("PersonalCloud:Remote"))
+    .Bind(builder.Configuration.GetSection(RemoteRelayOptions.SectionName))
     .Validate(static options =>
         !options.Enabled
         || RemoteRelayBindingValidator.IsValid(options),
-        "PersonalCloud:Remote.Enabled aktifse Relay Agent bilgilerindeki HTTPS, host ve gizli anahtar ayarlarini doldur.")
+        RemoteRelayOptions.SectionName + ".Enabled aktifse Relay Agent bilgilerindeki HTTPS, host ve gizli anahtar ayarlarini doldur.")
     .ValidateOnStart();
 
 builder.Services.AddSingleton<IFileHasher, Sha256FileHasher>();
@@ -94,7 +97,7 @@ builder.Services.AddRateLimiter(options =>
     // Each client IP gets its own partition. Up to 4 upload requests run at once and 8 more wait,
     // oldest first. The 13th concurrent request from the same address is rejected with 429.
     options.AddPolicy("uploads", httpContext => RateLimitPartition.GetConcurrencyLimiter(
-        ApiSecurity.GetClientIpAddress(httpContext),
+        ApiAuthFailureTracker.BuildClientKey(httpContext),
         static _ => new ConcurrencyLimiterOptions
         {
             PermitLimit = 4,
@@ -137,9 +140,9 @@ builder.WebHost.ConfigureKestrel(options =>
             {
                 // Relative certificate paths are made absolute against the process working
                 // directory, not against the content root set above.
-                listenOptions.UseHttps(
+                listenOptions.UseHttps(System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(
                     Path.GetFullPath(certPath),
-                    Path.GetFullPath(keyPath));
+                    Path.GetFullPath(keyPath)));
             });
         }
     }
@@ -148,26 +151,30 @@ builder.WebHost.ConfigureKestrel(options =>
 // and does not use these URLs.
 builder.WebHost.UseUrls("http://0.0.0.0:9090", "https://0.0.0.0:9091", "http://0.0.0.0:8444");
 
-var app = builder.Build();
+return null;
+}
+
+static void MapProgram4(WebApplication app)
+{
 
 var optionsMonitor = app.Services.GetRequiredService<IOptionsMonitor<PersonalCloudOptions>>();
+RelayLogger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("PersonalCloud.Relay");
 var startupOptions = optionsMonitor.CurrentValue;
 // The receive root and every library folder are created at startup. Listing and folder creation
 // can then assume the library root exists. Paths that already exist are left unchanged.
-Directory.CreateDirectory(startupOptions.ReceiveRoot);
+Directory.CreateDirectory(startupOptions.StorageRoot);
 foreach (var library in startupOptions.Libraries)
 {
-    Directory.CreateDirectory(Path.Combine(startupOptions.ReceiveRoot, library.RelativePath));
+    Directory.CreateDirectory(Path.Combine(startupOptions.StorageRoot, library.RelativePath));
 }
 
-// Middleware order matters here. Rate limiting and response headers run before the API key check,
-// and static files come after it, so static content is served only past that check.
+// Middleware order matters here. Rate limiting (Program.cs) and the response headers and API key
+// check (Program.2, mapped first) run before static files, so static content is served only past
+// that check.
 app.UseResponseCompression();
-app.UseRateLimiter();
-app.UseResponseHeaders();
-app.UseApiKeyProtection(optionsMonitor);
 app.UseStaticFiles(new StaticFileOptions
 {
+    ContentTypeProvider = AddDownloadableMimeTypes(new FileExtensionContentTypeProvider()),
     OnPrepareResponse = context =>
     {
         // Static files are never cached by the client, so an updated page is picked up on the next
@@ -194,7 +201,7 @@ app.MapGet("/api/ping", (IConfiguration configuration) =>
         Name = optionsValue.ServerName,
         DeviceName = optionsValue.DeviceName,
         UtcNow = DateTimeOffset.UtcNow,
-        ReceiveRoot = optionsValue.ReceiveRoot,
+        ReceiveRoot = optionsValue.StorageRoot,
         MaxUploadFilesPerRequest = optionsValue.MaxUploadFilesPerRequest,
         MaxUploadFileBytes = optionsValue.MaxUploadFileBytes,
         MaxUploadRequestBytes = optionsValue.MaxUploadRequestBytes,
@@ -297,14 +304,14 @@ app.MapGet("/api/settings", (
     // A key counts as weak when it is missing, whitespace-only or shorter than 16 characters. A
     // 15-character key is weak; a 16-character key is not.
     bool weakAuthKey = string.IsNullOrWhiteSpace(optionsValue.ApiKey) || apiKeyLength < 16;
-    var diagnosticWarnings = BuildDiagnosticWarnings(
+    var diagnosticWarnings = PersonalCloud.Server.Program.BuildSupportBundleRecommendations(
         weakAuthKey,
         optionsValue.AllowApiKeyInQuery,
         relay,
         relayState2,
         trashSummary,
         thumbnailUsage);
-    var suggestions = BuildSuggestedActions(
+    var suggestions = PersonalCloud.Server.Program.ClassifySupportBundleStatus(
         weakAuthKey,
         optionsValue.AllowApiKeyInQuery,
         relay,
@@ -315,7 +322,7 @@ app.MapGet("/api/settings", (
         DateTimeOffset.UtcNow,
         suggestions,
         new ServerDiagnostics(
-            SanitizeDiagnosticToken(optionsValue.DeviceName),
+            PersonalCloud.Server.Program.MaskSecret(optionsValue.DeviceName),
             ".NET " + Environment.Version,
             Environment.OSVersion.Platform.ToString(),
             optionsValue.Libraries.Count),
@@ -330,8 +337,8 @@ app.MapGet("/api/settings", (
             pairedDevices.Count(device => device.RevokedAtUtc != null)),
         new RelayDiagnostics(
             relay.Enabled,
-            SanitizeDiagnosticUrl(relay.RelayUrl),
-            SanitizeDiagnosticToken(relay.DeviceId),
+            PersonalCloud.Server.Program.ExtractHost(relay.RelayUrl),
+            PersonalCloud.Server.Program.MaskSecret(relay.DeviceId),
             relay.HeartbeatSeconds,
             relayState2.Status,
             relayState2.Heartbeat.Status,
@@ -349,7 +356,7 @@ app.MapGet("/api/settings", (
             Math.Max(optionsValue.MaxUploadFileBytes, 1L),
             Math.Max(optionsValue.MaxUploadRequestBytes, 1L),
             Math.Max(optionsValue.MinFreeDiskBytes, 0L),
-            BuildBlockedExtensionSummary(optionsValue.BlockedUploadExtensions),
+            NormalizeExtensions(optionsValue.BlockedUploadExtensions),
             true,
             "sha256_same_name_size",
             trashSummary.Bytes,
@@ -750,3 +757,5 @@ app.MapPost("/api/server/{libraryId}/rename", (
         return Results.BadRequest(new { Error = exception.Message });
     }
 });
+}
+}

@@ -363,7 +363,7 @@ public partial class Program
 
                 // Caching headers are set before the thumbnail is generated, so they are only sent
                 // on responses that carry content.
-                ApplyFileResponseCaching(httpContext);
+                ApplyCacheHint(httpContext);
                 httpContext.Response.Headers.LastModified = fileInfo.LastWriteTimeUtc.ToString("R");
                 httpContext.Response.Headers.ETag = etag;
                 var bytes = await thumbnailCacheService.GetOrCreateAsync(options, target, requestedWidth, requestedQuality, cancellationToken);
@@ -570,9 +570,9 @@ public partial class Program
                     return Results.File(chunk.Bytes, "application/octet-stream");
                 }
 
-                // Passing allowInitiated false means the whole-file path is used only for commands
-                // past their initiated state; chunked reads go through ReadPushChunkAsync.
-                var content = await bridge.OpenCommandContentAsync(options, commandId, allowInitiated: false, cancellationToken);
+                // incoming: false opens the pushed file (PC to phone); chunked reads go through
+                // ReadPushChunkAsync.
+                var content = await bridge.OpenCommandContentAsync(options, commandId, incoming: false, cancellationToken);
                 // Range processing lets clients resume or seek within a whole-file download
                 // without using the chunk parameters.
                 return Results.File(content.Path, content.ContentType, content.FileName, enableRangeProcessing: true);
@@ -590,5 +590,54 @@ public partial class Program
                 return Results.BadRequest(new { error = ex.Message });
             }
         });
+    }
+
+    private static string NormalizeArchivePath(string path) => path.Trim().Replace('\\', '/').Trim('/');
+
+    // The total is summed in checked arithmetic, so an overflow reaches the caller's 413 handler.
+    private static void AddArchiveFile(List<ArchiveFileItem> files, string fullPath, string relativePath, ref long totalBytes)
+    {
+        var length = new FileInfo(fullPath).Length;
+        totalBytes = checked(totalBytes + length);
+        files.Add(new ArchiveFileItem(relativePath, fullPath, length));
+    }
+
+    // Rooted, "." and ".." segments are dropped and characters unsafe in a file name become "_",
+    // so no entry can unpack outside the target folder.
+    private static string SafeArchiveEntryName(string relativePath)
+    {
+        var invalid = Path.GetInvalidFileNameChars().Concat("<>:\"|?*").ToHashSet();
+        var segments = relativePath
+            .Split(['/', '\\'], StringSplitOptions.RemoveEmptyEntries)
+            .Where(segment => segment is not "." and not "..")
+            .Select(segment => new string(segment.Select(ch => invalid.Contains(ch) || char.IsControl(ch) ? '_' : ch).ToArray()));
+        var name = string.Join('/', segments);
+        return name.Length == 0 ? "file" : name;
+    }
+
+    private static string UniqueArchiveEntryName(string entryName, HashSet<string> usedEntryNames)
+    {
+        var candidate = entryName;
+        var directory = Path.GetDirectoryName(entryName)?.Replace('\\', '/');
+        var baseName = Path.GetFileNameWithoutExtension(entryName);
+        var extension = Path.GetExtension(entryName);
+        for (var counter = 1; !usedEntryNames.Add(candidate); counter++)
+        {
+            var fileName = $"{baseName} ({counter}){extension}";
+            candidate = string.IsNullOrEmpty(directory) ? fileName : directory + "/" + fileName;
+        }
+
+        return candidate;
+    }
+
+    private static void TryDeleteFile(string path)
+    {
+        try
+        {
+            File.Delete(path);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+        }
     }
 }

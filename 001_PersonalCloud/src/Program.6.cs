@@ -10,7 +10,7 @@ public partial class Program
     /// Serves one item of a public share by token; GET opens it directly, POST submits a form field
     /// named password.
     /// </summary>
-    private static async Task<IResult> OpenSharedItemAsync(
+    internal static async Task<IResult> OpenSharedItemAsync(
         string token,
         string itemId,
         HttpRequest request,
@@ -20,7 +20,7 @@ public partial class Program
     {
         // Only POST carries a form password, so only POST is checked for cross-site origin; a
         // forged cross-site POST is refused with 403 before any form body is read.
-        if (HttpMethods.IsPost(request.Method) && IsCrossSiteUnsafeRequest(request, out _))
+        if (HttpMethods.IsPost(request.Method) && TrustedDeviceWriteGuard.ShouldRejectWrite(request, out _))
         {
             return Results.StatusCode(403);
         }
@@ -30,13 +30,13 @@ public partial class Program
         var options = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
         try
         {
-            // GET requests always validate with an empty password, so a password-protected share
-            // opened by GET relies on OpenPublicContentAsync rejecting it when passwordValid is
-            // false.
+            // GET requests validate with an empty password, so a password-protected share opened by
+            // GET needs the unlock that POST /s/{token} issued, or OpenPublicContentAsync rejects it.
             var password = HttpMethods.IsPost(request.Method)
                 ? (await request.ReadFormAsync(cancellationToken))["password"].ToString()
                 : string.Empty;
-            var passwordValid = await sharing.ValidateSharePasswordAsync(options, token, password, cancellationToken);
+            var passwordValid = await PersonalCloud.Server.Endpoints.PublicShareEndpoints.HasShareAccessAsync(request, options, sharing, token, cancellationToken)
+                || await sharing.ValidateSharePasswordAsync(options, token, password, cancellationToken);
             // The validation result is passed in rather than thrown here, leaving
             // OpenPublicContentAsync to decide whether an unprotected share may open without a
             // password.

@@ -14,6 +14,8 @@ using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using QRCoder;
 
+public partial class Program
+{
 static async Task<IResult> HandleMultipartUpload(
     string libraryId,
     HttpRequest request,
@@ -256,11 +258,11 @@ static async Task<IResult> HandleMultipartUpload(
                 continue;
             }
 
-            // Without overwrite, MakeUniqueFileName picks a free name, so an existing file is
+            // Without overwrite, BuildAvailableFileName picks a free name, so an existing file is
             // never replaced.
             var destinationPath = storagePathService.ResolveChildPath(
                 destinationDirectory,
-                overwrite ? safeFileName : MakeUniqueFileName(destinationDirectory, safeFileName));
+                overwrite ? safeFileName : TransferCenterService.BuildAvailableFileName(destinationDirectory, safeFileName));
             // With overwrite on, the current file is archived as a version before File.Create
             // truncates it. If the archive step is moved after the create, the old contents are
             // lost.
@@ -457,7 +459,7 @@ static IResult HandleMoveFiles(
                 // A name collision with either a file or a folder gets a unique name, so File.Move
                 // never overwrites anything.
                 var finalDestinationPath = File.Exists(destinationPath) || Directory.Exists(destinationPath)
-                    ? storagePathService.ResolveChildPath(targetDirectory, MakeUniqueFileName(targetDirectory, fileName))
+                    ? storagePathService.ResolveChildPath(targetDirectory, TransferCenterService.BuildAvailableFileName(targetDirectory, fileName))
                     : destinationPath;
 
                 File.Move(sourcePath, finalDestinationPath);
@@ -597,4 +599,16 @@ static IResult HandleTrashList(
     }
 
     return Results.Ok(entries);
+}
+
+static bool IsSameFormValue(string value) => value.Trim().ToLowerInvariant() is "1" or "true" or "on";
+
+static bool AreFilesBitwiseEqual(string existingPath, IFormFile file)
+{
+    using var existing = File.OpenRead(existingPath);
+    using var uploaded = file.OpenReadStream();
+    return System.Security.Cryptography.SHA256.HashData(existing)
+        .AsSpan()
+        .SequenceEqual(System.Security.Cryptography.SHA256.HashData(uploaded));
+}
 }

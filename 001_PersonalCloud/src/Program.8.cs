@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Options;
 using PersonalCloud.Server;
 using PersonalCloud.Server.Authentication;
@@ -23,7 +24,10 @@ using QRCoder;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Processing;
 
-var builder = WebApplication.CreateBuilder(args);
+public partial class Program
+{
+static void ConfigureProgram8(WebApplicationBuilder builder)
+{
 PersonalCloudPaths.ConfigureRelativeTo(builder.Configuration, AppContext.BaseDirectory);
 var maxUploadRequestBytes = MaxUploadRequestBytes(builder.Configuration);
 var contentTypeProvider = new FileExtensionContentTypeProvider();
@@ -42,6 +46,7 @@ builder.Services.AddPersonalCloudAuthentication(builder.Configuration);
 builder.Services.AddSingleton<PhotoThumbnailService>();
 builder.Services.AddSingleton<AndroidClientService>();
 builder.Services.AddSingleton<ThumbnailCacheService>();
+builder.Services.AddHostedService<ThumbnailCacheMaintenanceService>();
 builder.Services.AddSingleton<FolderSizeCacheService>();
 builder.Services.AddSingleton<SecurityEventLogService>();
 builder.Services.AddSingleton<DiagnosticsService>();
@@ -74,9 +79,13 @@ builder.Services.AddCors(options => options.AddDefaultPolicy(policy => policy
     .AllowAnyHeader()
     .AllowAnyMethod()));
 
-var app = builder.Build();
+}
 
-var securityConfiguration = builder.Configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
+static void MapProgram8(WebApplication app)
+{
+var contentTypeProvider = new FileExtensionContentTypeProvider();
+
+var securityConfiguration = app.Configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
 var validAccessTokens = AccessTokenResolver.Resolve(securityConfiguration);
 if (securityConfiguration.RequireAccessToken && validAccessTokens.Count == 0)
 {
@@ -88,14 +97,11 @@ if (securityConfiguration.RequireAccessToken && validAccessTokens.Count == 0)
         + "Set Dashboard access token from the Windows dashboard or provide one of those sources before starting the server.");
 }
 
-app.UseCors();
-app.UseRateLimiter();
-
 app.MapGet("/api/srtgf", () =>
 {
     var response = new ProtocolDiscoveryResponse(
         App: "PhoneToPC",
-        Version: ServerInfo.Version,
+        Version: BuildInfo.Version,
         Protocol: PairingService.ExpectedProtocol,
         MinimumProtocol: PairingService.MinimumProtocol,
         Transport: PairingService.Transport,
@@ -335,7 +341,7 @@ app.MapGet("/api/rhsbg/{**path}", (
     PhotoThumbnailService thumbnails) =>
 {
     var options = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
-    if (!FolderPreviewPath.TryParse(path, out var preview))
+    if (!FolderPreviewPath.TryParse(options, path, out var preview))
     {
         return Results.BadRequest(new { error = "Path must point to a specific folder." });
     }
@@ -546,19 +552,21 @@ app.MapGet("/api/eulk", (
             StorageRoot: storagePathService.ResolveStorageRoot(options),
             TotalBytes: libraries.Sum(library => library.Bytes) + trash.Bytes,
             Libraries: libraries,
-            StorageFreeBytes: disk.FreeBytes,
-            StorageTotalBytes: disk.TotalBytes,
+            DiskFreeBytes: disk.FreeBytes,
+            DiskTotalBytes: disk.TotalBytes,
             MaxUploadFilesPerRequest: Math.Max(options.MaxUploadFilesPerRequest, 1),
             MaxUploadFileBytes: Math.Max(options.MaxUploadFileBytes, 1),
             MaxUploadRequestBytes: Math.Max(options.MaxUploadRequestBytes, 1),
             MinFreeDiskBytes: Math.Max(options.MinFreeDiskBytes, 0),
             BlockedUploadExtensions: NormalizeExtensions(options.BlockedUploadExtensions),
-            UploadDuplicatePreventionEnabled: true,
-            UploadDuplicateEnforcement: "sha256_same_name_size",
+            SupportsDuplicateSkip: true,
+            DuplicateSkipMode: "sha256_same_name_size",
             TrashBytes: trash.Bytes,
-            TrashFileCount: trash.Count,
+            TrashCount: trash.Count,
             TrashRetentionDays: Math.Max(options.TrashRetentionDays, 1),
-            GeneratedAt: DateTimeOffset.UtcNow);
+            ThumbnailCacheBytes: 0,
+            ThumbnailCacheFileCount: 0,
+            GeneratedAtUtc: DateTimeOffset.UtcNow);
 
         return Results.Ok(response);
     }
@@ -599,21 +607,21 @@ app.MapGet("/api/azil", (
             StorageRoot: storagePathService.ResolveStorageRoot(options),
             TotalBytes: libraries.Sum(library => library.Bytes) + trash.Bytes + cacheUsage.Bytes,
             Libraries: libraries,
-            StorageFreeBytes: disk.FreeBytes,
-            StorageTotalBytes: disk.TotalBytes,
+            DiskFreeBytes: disk.FreeBytes,
+            DiskTotalBytes: disk.TotalBytes,
             MaxUploadFilesPerRequest: Math.Max(options.MaxUploadFilesPerRequest, 1),
             MaxUploadFileBytes: Math.Max(options.MaxUploadFileBytes, 1),
             MaxUploadRequestBytes: Math.Max(options.MaxUploadRequestBytes, 1),
             MinFreeDiskBytes: Math.Max(options.MinFreeDiskBytes, 0),
             BlockedUploadExtensions: NormalizeExtensions(options.BlockedUploadExtensions),
-            UploadDuplicatePreventionEnabled: true,
-            UploadDuplicateEnforcement: "sha256_same_name_size",
+            SupportsDuplicateSkip: true,
+            DuplicateSkipMode: "sha256_same_name_size",
             TrashBytes: trash.Bytes,
-            TrashFileCount: trash.Count,
+            TrashCount: trash.Count,
             TrashRetentionDays: Math.Max(options.TrashRetentionDays, 1),
             ThumbnailCacheBytes: cacheUsage.Bytes,
             ThumbnailCacheFileCount: cacheUsage.FileCount,
-            GeneratedAt: DateTimeOffset.UtcNow);
+            GeneratedAtUtc: DateTimeOffset.UtcNow);
 
         return Results.Ok(response);
     }
@@ -639,9 +647,9 @@ app.MapGet("/api/oasvc", (IConfiguration configuration) =>
         MaxUploadFileBytes: Math.Max(options.MaxUploadFileBytes, 1),
         MaxUploadRequestBytes: Math.Max(options.MaxUploadRequestBytes, 1),
         BlockedUploadExtensions: NormalizeExtensions(options.BlockedUploadExtensions),
-        DuplicatePreventionEnabled: true,
-        DuplicateEnforcement: "sha256_same_name_size",
-        GeneratedAt: DateTimeOffset.UtcNow);
+        SupportsDuplicateSkip: true,
+        DuplicateSkipMode: "sha256_same_name_size",
+        GeneratedAtUtc: DateTimeOffset.UtcNow);
 
     return Results.Ok(response);
 });
@@ -801,7 +809,7 @@ app.MapPost("/api/asxvc/vault/items", async Task<IResult> (
     {
         return Results.BadRequest(new { error = exception.Message });
     }
-});
+}).DisableAntiforgery();
 
 app.MapGet("/api/asxvc/vault/items/{id}/content", async (
     string id,
@@ -912,8 +920,7 @@ app.MapDelete("/api/bodthumbnails", (
     }
 });
 
-app.Run();
-return;
+}
 
 static (DashboardPhotoAsset? Photo, string FilePath) FindPhotoAssetById(
     PersonalCloudOptions options,
@@ -997,7 +1004,7 @@ static StorageCleanupResult ClearThumbnailCache(string cacheRoot)
 {
     if (!Directory.Exists(cacheRoot))
     {
-        return new StorageCleanupResult(0, 0, DateTimeOffset.UtcNow);
+        return new StorageCleanupResult(0, 0);
     }
 
     var deleted = 0;
@@ -1046,7 +1053,7 @@ static StorageCleanupResult ClearThumbnailCache(string cacheRoot)
         }
     }
 
-    return new StorageCleanupResult(deleted, freedBytes, DateTimeOffset.UtcNow);
+    return new StorageCleanupResult(deleted, freedBytes);
 }
 
 static void ApplyCacheHint(HttpContext context)
@@ -1120,6 +1127,8 @@ static DiskUsage GetDiskUsage(string anchorPath)
 
     var driveInfo = new DriveInfo(rootPath);
     return new DiskUsage(driveInfo.AvailableFreeSpace, driveInfo.TotalSize);
+}
+
 }
 
 public sealed record ArchiveFilesRequest(string[] Paths);

@@ -12,7 +12,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.RateLimiting;
-using FaceAiSharp.Extensions;
 using FaceAiSharp;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.Extensions;
@@ -25,10 +24,18 @@ using SixLabors.ImageSharp.Processing;
 using PersonalCloud.Server.Models;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
+using PersonalCloud.Server.Endpoints;
 using QRCoder;
 using System.Security.Authentication;
 
 var builder = WebApplication.CreateBuilder(args);
+if (await ConfigureProgram4(builder, args) is int configureExitCode)
+{
+    return configureExitCode;
+}
+ConfigureProgram2(builder);
+ConfigureProgram3(builder);
+ConfigureProgram8(builder);
 builder.Configuration.AddJsonFile("user-settings.json", true, true);
 builder.Services.AddOptions<SyncLibraryOptions>()
     .Bind(builder.Configuration.GetSection(SyncLibraryOptions.SectionName))
@@ -68,9 +75,9 @@ builder.Services.AddSingleton<VideoEditingSessionService>();
 builder.Services.AddSingleton<ThumbnailWarmupQueue>();
 builder.Services.AddSingleton<UserSettingsService>();
 builder.Services.AddSingleton<MetadataPatchService>();
-builder.Services.AddSingleton<FaceRecognitionService>();
-builder.Services.AddSingleton<ReverseGeocodeService>();
-builder.Services.AddSingleton<PhotoLocationService>();
+builder.Services.AddSingleton<SmartMediaIndexService>();
+builder.Services.AddSingleton<OfflinePlaceResolver>();
+builder.Services.AddSingleton<SmartMediaIndexService>();
 builder.Services.AddSingleton<PhotoHandoffService>();
 builder.Services.AddSingleton<SmartMediaIndexService>();
 builder.Services.AddSingleton<FavoriteFilesService>();
@@ -79,10 +86,10 @@ builder.Services.AddSingleton<PersonalCloud.Server.Services.RemoteRelayDashboard
 builder.Services.AddSingleton<PersonalCloud.Server.Services.DeviceCompanionService>();
 builder.Services.AddSingleton<ThumbnailCacheService>();
 builder.Services.AddSingleton<SecurityEventLogService>();
-builder.Services.AddSingleton<WebSecurityService>();
+builder.Services.AddSingleton<ApiAuthFailureTracker>();
 builder.Services.AddSingleton<PasskeyService>();
 builder.Services.AddSingleton<RemoteAccessService>();
-builder.Services.AddSingleton<MobileAuthService>();
+builder.Services.AddSingleton<PairingTokenService>();
 builder.Services.AddSingleton<BackupJobService>();
 builder.Services.AddSingleton<AndroidAppArtifactService>();
 builder.Services.AddSingleton<AppUpdateService>();
@@ -93,8 +100,8 @@ builder.Services.AddSingleton<PasskeyCompanionService>();
 builder.Services.AddSingleton<SharingService>();
 builder.Services.AddSingleton<TransferCenterService>();
 builder.Services.AddSingleton<FileVersionService>();
-builder.Services.AddSingleton<FaceClusterService>();
-builder.Services.AddSingleton<FaceClusteringQueue>();
+builder.Services.AddSingleton<SmartMediaIndexService>();
+builder.Services.AddSingleton<SmartMediaIndexService>();
 builder.Services.AddSingleton<DuplicatePhotoService>();
 builder.Services.AddHttpClient();
 builder.Services.AddOptions<VaultOptions>().BindConfiguration(VaultOptions.SectionName);
@@ -110,7 +117,8 @@ builder.Services.Configure<FormOptions>(o =>
 
 builder.Services.Configure<Microsoft.AspNetCore.Http.Json.JsonOptions>(o =>
 {
-    o.SerializerOptions.TypeInfoResolver = PersonalCloud.Server.Json.AppJsonSerializerContext.Default;
+    o.SerializerOptions.TypeInfoResolver = System.Text.Json.Serialization.Metadata.JsonTypeInfoResolver.Combine(
+        PersonalCloud.Server.Json.AppJsonSerializerContext.Default, new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver());
 });
 
 builder.Services.AddRateLimiter(limiter =>
@@ -169,6 +177,39 @@ builder.Services.AddHostedService<PersonalCloud.Server.Services.CompanionEventPu
 
 var app = builder.Build();
 app.UseRateLimiter();
+app.UseAuthentication();
+app.UseAuthorization();
+MapProgram2(app);
+MapProgram4(app);
+MapProgram3(app);
+MapProgram8(app);
+MapFiles(app);
+app.MapGroup("/api").MapCommandEndpoints();
+app.MapPublicShareEndpoints();
+// Library handlers (Program.6, Program.7)
+// Multipart upload parts go where Program.2's body cap lets them through: PUT /api/uploads/.../parts/...
+app.MapPut("/api/uploads/{libraryId}/parts/{partNumber}", HandleMultipartUpload);
+app.MapPost("/api/server/{libraryId}/move", HandleMoveFiles);
+app.MapPost("/api/server/{libraryId}/delete", HandleDeleteFiles);
+app.MapGet("/api/eulk/trash", HandleTrashList);
+app.MapGet("/api/libraries/{libraryId}/files/versions", ListFileVersionsAsync);
+app.MapPost("/api/file-versions/{versionId}/restore", RestoreFileVersionAsync);
+// Smart media handlers (Program.6)
+app.MapGet("/api/smart-media", GetSmartMediaSnapshotAsync);
+app.MapGet("/api/smart-media/search", SearchSmartMediaAsync);
+app.MapPost("/api/smart-media/scan", StartSmartMediaScan);
+app.MapPut("/api/smart-media/people/{personId}/name", RenameSmartPersonAsync);
+app.MapPut("/api/smart-media/place-label", SetSmartPlaceLabelAsync);
+// Transfer handlers (Program.6)
+app.MapGet("/api/transfers", ListTransfersAsync);
+app.MapPost("/api/transfers", CreateTransferAsync);
+app.MapPost("/api/transfers/{transferId}/chunks", AppendTransferChunkAsync);
+app.MapPost("/api/transfers/{transferId}/complete", CompleteTransferAsync);
+app.MapPost("/api/transfers/{transferId}/pause", PauseTransferAsync);
+app.MapPost("/api/transfers/{transferId}/resume", ResumeTransferAsync);
+app.MapPost("/api/transfers/{transferId}/cancel", CancelTransferAsync);
+// Shared item handler (Program.6)
+app.MapMethods("/s/{token}/{**itemId}", [HttpMethods.Get, HttpMethods.Post], OpenSharedItemAsync);
 app.MapGet("/api/android/app/latest.apk", async (
     AndroidAppArtifactService artifacts,
     IConfiguration config,
@@ -243,10 +284,10 @@ app.MapPost("/api/webauthn/companion-page", async (
 app.MapGet("/", () => RedirectWithoutCache("/embed/"))
     .AllowAnonymous();
 
-app.MapGet("/embed", () => RedirectWithoutCache("/embed/"))
-    .AllowAnonymous();
-
-app.MapGet("/embed/", () => CachedStaticFile("wwwroot/embed/index.html", "text/html; charset=utf-8"))
+// Routing ignores a trailing slash, so "/embed" and "/embed/" are one route: the slash picks redirect or page.
+app.MapGet("/embed/", (HttpRequest request) => request.Path.Value?.EndsWith('/') == true
+        ? CachedStaticFile("wwwroot/embed/index.html", "text/html; charset=utf-8")
+        : RedirectWithoutCache("/embed/"))
     .AllowAnonymous()
     .RequireRateLimiting("StreamHigh");
 
@@ -359,7 +400,7 @@ app.MapPost("/api/pairing/claim-token", (
 {
     var settings = config.GetSection(SyncLibraryOptions.SectionName).Get<SyncLibraryOptions>() ?? new SyncLibraryOptions();
 
-    if (!pairings.IsExpectedToken(request.Token))
+    if (!tokenService.TryConsume(request.Token))
         return RecordPairingClaimFailureWithDelay("invalid_pairing_token", context, securityEvents);
 
     var normalizedDeviceId = GetCompanionDeviceId(context, "claim-token");
@@ -368,12 +409,12 @@ app.MapPost("/api/pairing/claim-token", (
         : request.DeviceName.Trim();
 
     var bearerToken = tokenService.CreateToken(normalizedDeviceId, settings.PairingTokenLifetime);
-    var device = PairedDeviceRegistryService.RegisterOrUpdate(
+    var device = pairings.Register(
+        config.GetSection(PersonalCloudOptions.SectionName).Get<PersonalCloudOptions>() ?? new PersonalCloudOptions(),
         normalizedDeviceId,
         normalizedDeviceName,
-        "claim-token",
-        AppPaths.GetPreferred(nameof(Program)).OperationsLog.RootDirectory);
-    pairings.Remove(request.Token);
+        request.Platform,
+        context.Connection.RemoteIpAddress?.ToString());
     securityEvents.Record(
         "pairing_token_claimed",
         outcome: "success",
@@ -383,7 +424,7 @@ app.MapPost("/api/pairing/claim-token", (
         context: context,
         metadata: new
         {
-            deviceName = SecurityEventLogService.SanitizeDetail(device.Name),
+            deviceName = SecurityEventLogService.SanitizeDetail(device.DeviceName),
             tokenExpiresAt = tokenService.GetTokenExpiration(bearerToken)
         });
 
@@ -414,84 +455,6 @@ app.MapGet("/api/pairing/current-challenge", (
 })
 .RequireRateLimiting("AuthSensitive");
 
-app.MapPost("/api/pairing/register", (
-    RegisterPairingRequest request,
-    HttpContext context,
-    IConfiguration config,
-    PairingStateService pairings,
-    SecurityEventLogService securityEvents) =>
-{
-    var settings = config.GetSection(SyncLibraryOptions.SectionName).Get<SyncLibraryOptions>() ?? new SyncLibraryOptions();
-    if (!pairings.TryConsume(request.Token, out _))
-    {
-        return RecordPairingRegistrationFailureWithDelay("invalid_pairing_token", context, securityEvents);
-    }
-
-    var normalizedServerId = request.ServerId?.Trim() ?? "";
-    if (!string.IsNullOrEmpty(normalizedServerId) && !string.Equals(normalizedServerId, settings.ServerId, StringComparison.Ordinal))
-    {
-        RecordPairingRegistrationFailureWithDelay("server_id_mismatch", context, securityEvents, "device");
-        return Results.Json(
-            new { success = false, error = "server_id_mismatch" },
-            statusCode: StatusCodes.Status409Conflict
-        );
-    }
-
-    var normalizedDeviceId = request.DeviceId?.Trim();
-    if (string.IsNullOrWhiteSpace(normalizedDeviceId))
-    {
-        RecordPairingRegistrationFailureWithDelay("device_id_required", context, securityEvents, "device");
-        return Results.BadRequest(new { error = "DeviceId is required" });
-    }
-
-    var normalizedDevice = PairedDeviceRegistryService.RegisterOrUpdate(
-        normalizedDeviceId,
-        request.DeviceName,
-        "pairing-token",
-        AppPaths.GetPreferred(nameof(Program)).OperationsLog.RootDirectory);
-    securityEvents.Record(
-        "pairing_registration_success",
-        outcome: "success",
-        status: StatusCodes.Status200OK,
-        targetType: "device",
-        targetId: normalizedDevice.DeviceId,
-        context: context,
-        metadata: new
-        {
-            deviceName = SecurityEventLogService.SanitizeDetail(normalizedDevice.Name),
-            serverIdPresent = !string.IsNullOrWhiteSpace(normalizedServerId),
-            receivedServerId = Redact(normalizedServerId),
-            nativeCleartextCompatibility = true,
-            completionModel = "token_plus_stored_device_identity"
-        });
-    return Results.Ok(new
-    {
-        success = true,
-        deviceId = normalizedDevice.DeviceId,
-        deviceName = normalizedDevice.Name,
-        registeredAt = new DateTimeOffset(normalizedDevice.CreatedAtUtc).ToUnixTimeMilliseconds(),
-        serverId = normalizedServerId
-    });
-}).RequireRateLimiting("AuthSensitive");
-
-app.MapGet("/api/pairing/devices", (PairingStateService pairings, IConfiguration config) =>
-{
-    return Results.Ok(new
-    {
-        serverDeviceId = PairedDeviceRegistryService.GetServerDeviceId(AppPaths.GetPreferred(nameof(Program)).OperationsLog.RootDirectory),
-        devices = pairings.ListPairedDevices().Select(device => new
-        {
-            deviceId = device.Id,
-            deviceName = device.DeviceName,
-            firstPairedAt = device.FirstPairedAt.ToUniversalTime().ToString("O"),
-            lastSeenAt = device.LastSeenAt.ToUniversalTime().ToString("O"),
-            platform = device.Platform,
-            appVersion = device.AppVersion,
-            isRelayPeer = device.IsRelayPeer
-        })
-    });
-}).RequireRateLimiting("AuthSensitive");
-
 app.MapPut("/api/pairing/devices/{id}/name", (
     string id,
     RenamePairedDeviceRequest request,
@@ -505,53 +468,31 @@ app.MapPut("/api/pairing/devices/{id}/name", (
         return Results.BadRequest(new { error = "DeviceName is required" });
     }
 
-    var settings = config.GetSection(SyncLibraryOptions.SectionName).Get<SyncLibraryOptions>() ?? new SyncLibraryOptions();
-    if (!pairings.TryRenameDevice(id, normalizedName, out var updated))
+    var options = config.GetSection(PersonalCloudOptions.SectionName).Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
+    if (!pairings.Rename(options, id, normalizedName, out var updated) || updated is null)
     {
         return Results.NotFound(new { error = "paired device not found" });
     }
 
     return Results.Ok(new
     {
-        deviceId = updated.Id,
-        deviceName = updated.DeviceName,
-        firstPairedAt = updated.FirstPairedAt.ToUniversalTime().ToString("O"),
-        lastSeenAt = updated.LastSeenAt.ToUniversalTime().ToString("O")
-    });
-}).RequireRateLimiting("AuthSensitive");
-
-app.MapPost("/api/pairing/devices/{id}/revoke", (
-    string id,
-    PairingStateService pairings,
-    IConfiguration config,
-    SecurityEventLogService securityEvents) =>
-{
-    var settings = config.GetSection(SyncLibraryOptions.SectionName).Get<SyncLibraryOptions>() ?? new SyncLibraryOptions();
-    if (!pairings.TryGetDevice(id, out var device))
-    {
-        return Results.NotFound(new { error = "paired device not found" });
-    }
-
-    if (!pairings.TryRevoke(id, out _))
-    {
-        return Results.NotFound(new { error = "paired device not found" });
-    }
-
-    return Results.Ok(new
-    {
-        deviceId = device.Id,
-        deviceName = device.DeviceName,
-        revoked = true,
-        revokedAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
+        deviceId = updated.DeviceId,
+        deviceName = updated.DisplayName,
+        firstPairedAt = updated.PairedAtUtc.ToUniversalTime().ToString("O"),
+        lastSeenAt = updated.LastSeenUtc.ToUniversalTime().ToString("O")
     });
 }).RequireRateLimiting("AuthSensitive");
 
 app.MapGet("/api/pairing/current-qr", (
-    HttpContext context) =>
+    HttpContext context,
+    IConfiguration config,
+    PairingStateService pairings) =>
 {
+    var settings = config.GetSection(SyncLibraryOptions.SectionName).Get<SyncLibraryOptions>() ?? new SyncLibraryOptions();
+    var details = pairings.CurrentOrCreate(settings.PairingTokenLifetime).ToDetails(context.Request);
     return Results.Json(new
     {
-        pairingUrl = "https://relay.example/pairing"
+        pairingUrl = "data:image/png;base64," + details.QrCodePngBase64
     });
 })
 .RequireRateLimiting("AuthSensitive");

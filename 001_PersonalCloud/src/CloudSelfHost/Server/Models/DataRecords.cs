@@ -1,4 +1,3 @@
-using CloudSelfHost.Server.Storage;
 using System;
 using System.Collections.Generic;
 using SixLabors.ImageSharp;

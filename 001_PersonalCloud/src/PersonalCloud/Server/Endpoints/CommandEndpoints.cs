@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http.HttpResults;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
+using PairingStore = PersonalCloud.Server.Security.PairingStateService;
 
 namespace PersonalCloud.Server.Endpoints;
 
@@ -76,8 +77,8 @@ public static class CommandEndpoints
                 }
             })
             .AddEndpointFilter<RequestValidationFilter<long?, long?, string?>>()
-            .DisableRequestTimeout()
             .Accepts<Stream>("application/octet-stream")
+            .DisableRequestTimeout()
             .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
             .WithName("MobileUploadPulledFileChunk");
 

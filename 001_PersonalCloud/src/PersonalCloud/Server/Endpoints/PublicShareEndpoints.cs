@@ -21,15 +21,20 @@ public static class PublicShareEndpoints
                                   .Get<PersonalCloudOptions>() ?? new();
                 try
                 {
+                    var unlocked = await HasShareAccessAsync(
+                        request, options, sharing, token, cancellationToken);
                     var view = await sharing.GetPublicShareAsync(
-                        options, token, false, cancellationToken);
-                    return TypedResults.Content(
+                        options, token, unlocked, cancellationToken);
+                    if (request.Query["download"] == "1" && view.Unlocked)
+                        return await DownloadAsync(
+                            token, view, request, configuration, sharing, cancellationToken);
+                    return Results.Content(
                         Html(view, PublicToken(request, token)),
                         "text/html; charset=utf-8");
                 }
                 catch (KeyNotFoundException)
                 {
-                    return TypedResults.Content(
+                    return Results.Content(
                         NotFound(), "text/html; charset=utf-8", null, 404);
                 }
             })
@@ -54,6 +59,18 @@ public static class PublicShareEndpoints
                         options, token, password, cancellationToken);
                     var view = await sharing.GetPublicShareAsync(
                         options, token, valid, cancellationToken);
+                    if (valid && view.PasswordProtected)
+                        request.HttpContext.Response.Cookies.Append(
+                            AccessCookieName(view.Id),
+                            sharing.IssueShareAccess(options, view.Id),
+                            new CookieOptions
+                            {
+                                HttpOnly = true,
+                                Secure = request.IsHttps,
+                                SameSite = SameSiteMode.Strict,
+                                Path = "/s",
+                                MaxAge = TimeSpan.FromHours(12)
+                            });
                     return Results.Content(
                         Html(view, PublicToken(request, token),
                             valid ? password : null,
@@ -73,34 +90,70 @@ public static class PublicShareEndpoints
             })
             .WithName("OpenPasswordProtectedPublicShare");
 
-        app.MapGet("/s/{token}/{**itemPath}", async (
-                string token,
-                string? itemPath,
-                IConfiguration configuration,
-                SharingService sharing,
-                CancellationToken cancellationToken) =>
-            {
-                var options = configuration.GetSection("PersonalCloud")
-                                  .Get<PersonalCloudOptions>() ?? new();
-                try
-                {
-                    var item = await sharing.OpenPublicItemAsync(
-                        options, token, itemPath ?? string.Empty, cancellationToken);
-                    return Results.File(
-                        item.Path, item.MimeType, item.Name, enableRangeProcessing: false);
-                }
-                catch (KeyNotFoundException)
-                {
-                    return Results.NotFound();
-                }
-                catch (FileNotFoundException)
-                {
-                    return Results.NotFound();
-                }
-            })
-            .WithName("OpenPublicShareItem");
-
         return app;
+    }
+
+    private static string AccessCookieName(string shareId) => "phonetopc_share_" + shareId;
+
+    /// <summary>
+    /// True when the request carries the unlock that POST /s/{token} issued for this share's password.
+    /// </summary>
+    internal static async Task<bool> HasShareAccessAsync(
+        HttpRequest request,
+        PersonalCloudOptions options,
+        SharingService sharing,
+        string token,
+        CancellationToken cancellationToken)
+    {
+        var view = await sharing.GetPublicShareAsync(options, token, false, cancellationToken);
+        return view.PasswordProtected &&
+               sharing.ValidateShareAccess(options, view.Id, request.Cookies[AccessCookieName(view.Id)]);
+    }
+
+    /// <summary>
+    /// The page's download link: a single item goes through the shared item handler, several items
+    /// come as one ZIP, each counted as a download.
+    /// </summary>
+    private static async Task<IResult> DownloadAsync(
+        string token,
+        PublicShareView view,
+        HttpRequest request,
+        IConfiguration configuration,
+        SharingService sharing,
+        CancellationToken cancellationToken)
+    {
+        if (view.Items.Length == 1)
+            return await global::Program.OpenSharedItemAsync(
+                token, view.Items[0].Id, request, configuration, sharing, cancellationToken);
+        if (view.MaxDownloads is { } maxDownloads && view.DownloadCount + view.Items.Length > maxDownloads)
+            return Results.Json(new { error = "Paylasim indirme limitine ulasti." }, statusCode: 410);
+
+        var options = configuration.GetSection("PersonalCloud")
+                          .Get<PersonalCloudOptions>() ?? new();
+        var contents = new List<SharedContent>();
+        try
+        {
+            foreach (var item in view.Items)
+                contents.Add(await sharing.OpenPublicContentAsync(
+                    options, token, item.Id, view.Unlocked, cancellationToken));
+        }
+        catch (Exception ex) when (ex is KeyNotFoundException or FileNotFoundException)
+        {
+            return Results.NotFound(new { error = ex.Message });
+        }
+
+        // Built in a temporary file that is removed when the response closes it.
+        var zipFile = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite,
+            FileShare.None, 81920, FileOptions.DeleteOnClose);
+        using (var zip = new System.IO.Compression.ZipArchive(
+                   zipFile, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+        {
+            foreach (var content in contents)
+                System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, content.Path, content.FileName);
+        }
+
+        zipFile.Position = 0;
+        return Results.File(zipFile, "application/zip", view.Name + ".zip");
     }
 
     private static string PublicToken(HttpRequest request, string fallback)
@@ -119,8 +172,8 @@ public static class PublicShareEndpoints
         string? password = null,
         string? error = null)
     {
-        var title = Text(view.Share.Name, 500);
-        if (view.PasswordRequired)
+        var title = Text(view.Name, 500);
+        if (view.PasswordProtected && !view.Unlocked)
         {
             var passwordValue = string.IsNullOrWhiteSpace(password)
                 ? string.Empty
@@ -268,8 +321,8 @@ if (typeof fetch === "function") {
   <header>
     <div>
       <p class="eyebrow">Güvenli paylaşım</p>
-      <h1>{{Enc(view.Share.Name)}}</h1>
-      <p>Son geçerlilik: <span id="previewExpirySummary" data-epoch="{{view.Share.ExpiresAtEpochSeconds}}"></span></p>
+      <h1>{{Enc(view.Name)}}</h1>
+      <p>Son geçerlilik: <span id="previewExpirySummary" data-epoch="{{view.ExpiresAtUtc.ToUnixTimeSeconds()}}"></span></p>
       <div class="actions">
         <span class="notice" id="previewSessionNotice">Önizleme bu tarayıcı sekmesinde geçici olarak açıktır.</span>
       </div>
@@ -279,7 +332,7 @@ if (typeof fetch === "function") {
   <main>
     <aside class="card">
       <h2>Öğeler</h2>
-      <ul class="items">{{ItemsHtml(view.Items)}}</ul>
+      <ul class="items">{{ItemsHtml(view.Items, publicToken)}}</ul>
     </aside>
     <section class="card preview">
       <strong>Önizleme</strong>
@@ -291,15 +344,15 @@ if (typeof fetch === "function") {
 """;
     }
 
-    private static string ItemsHtml(IEnumerable<PublicShareItem> items)
+    private static string ItemsHtml(IEnumerable<PublicShareItem> items, string publicToken)
     {
         var builder = new System.Text.StringBuilder();
         foreach (var item in items)
         {
             builder.Append("<li><a href=\"");
-            builder.Append(Enc(item.RelativePath));
+            builder.Append(Enc(Uri.EscapeDataString(publicToken) + "/" + Uri.EscapeDataString(item.Id)));
             builder.Append("\">");
-            builder.Append(Text(item.RelativePath, 900));
+            builder.Append(Text(item.FileName, 900));
             builder.Append("</a></li>");
         }
 
@@ -359,11 +412,11 @@ if (typeof fetch === "function") {
 
     private static int RemainingPreviewSeconds(PublicShareView view)
     {
-        if (view.TemporaryPreviewDisabled || view.Share.ExpiresAtEpochSeconds is null)
+        if (view.TemporaryPreviewDisabled)
             return 0;
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         return (int)Math.Clamp(
-            view.Share.ExpiresAtEpochSeconds.Value - now,
+            view.ExpiresAtUtc.ToUnixTimeSeconds() - now,
             0,
             Math.Max(
                 0,

@@ -8,6 +8,11 @@ public sealed class PersonalCloudOptions
     public const string SectionName = "PersonalCloud";
 
     public string DeviceName { get; set; } = Environment.MachineName;
+    public string ServerName { get; set; } = "Personal Cloud";
+    public string Host { get; set; } = "0.0.0.0";
+    public int Port { get; set; } = 9090;
+    public string? HostHeader { get; set; }
+    public string AccessMode { get; set; } = string.Empty;
     public string StorageRoot { get; set; } = @"E:\CloudStorage";
     public string ApiKey { get; set; } = "change-me";
     public string? PublicBaseUrl { get; set; }
@@ -46,6 +51,8 @@ public sealed class PersonalCloudOptions
     /// 100 GiB per request, five times the 20 GiB per-file limit.
     /// </summary>
     public long MaxUploadRequestBytes { get; set; } = 100L * 1024 * 1024 * 1024;
+    public long MaxUploadSizeBytes => MaxUploadRequestBytes;
+    public int ChunkCleanupRetentionHours { get; set; } = 24;
     /// <summary>
     /// 10 GiB of free disk space, computed in long for the same reason as the upload limits.
     /// </summary>
@@ -60,5 +67,9 @@ public sealed class PersonalCloudOptions
     ];
     public bool AllowPairingFromPublicNetworks { get; set; }
     public bool AllowApiKeyInQuery { get; set; }
+    public bool RequireAccessToken { get; set; }
+    public string? AccessTokenPath { get; set; }
+    public bool InternalIpLocalFileAccessEnabled { get; set; }
+    public List<string> ProtectedPathPatterns { get; set; } = [];
     public List<SyncLibraryOptions> Libraries { get; set; } = [];
 }

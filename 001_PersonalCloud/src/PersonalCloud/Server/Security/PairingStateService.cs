@@ -1,16 +1,45 @@
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
 using PersonalCloud.Server.Options;
+using PersonalCloud.Server.Services;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace PersonalCloud.Server.Security;
 
-public sealed class PairingStateService
+public sealed class PairingStateService(PairingTokenService pairingTokens)
 {
+    public const string DeviceRole = "device";
+    public const string ComputerRole = "computer";
     private readonly object _gate = new();
     private List<PairedDevice> _devices = [];
     private string? _loadedPath;
+    private PairingTicket? _currentTicket;
+
+    /// <summary>
+    /// Issues a new pairing ticket (voiding the previous one) through the one ticket store.
+    /// </summary>
+    public Task<PairingTicket> AddAsync(CancellationToken cancellationToken)
+    {
+        lock (_gate)
+        {
+            return Task.FromResult(_currentTicket = pairingTokens.Issue());
+        }
+    }
+
+    /// <summary>
+    /// The ticket shown on screen: the last one handed out here while it is still valid, else a
+    /// new one.
+    /// </summary>
+    public PairingTicket CurrentOrCreate(TimeSpan? lifetime)
+    {
+        lock (_gate)
+        {
+            return _currentTicket is not null && pairingTokens.IsValid(_currentTicket.Token, out _)
+                ? _currentTicket
+                : _currentTicket = pairingTokens.Issue(lifetime);
+        }
+    }
 
     public PairedDevice? GetCurrent(PersonalCloudOptions options)
     {
@@ -243,7 +272,7 @@ public sealed class PairingStateService
         return normalized.Length > 80 ? normalized[..80] : normalized;
     }
 
-    private static string GetClientValue(HttpRequest request, string headerName, string queryName)
+    internal static string GetClientValue(HttpRequest request, string headerName, string queryName)
     {
         var headerValue = request.Headers[headerName].ToString();
         return string.IsNullOrWhiteSpace(headerValue) ? request.Query[queryName].ToString() : headerValue;

@@ -1,9 +1,27 @@
+using QRCoder;
+
 namespace PersonalCloud.Server.Services;
 
 /// <summary>
 /// Represents one short-lived pairing ticket that a client can redeem once.
 /// </summary>
-public sealed record PairingTicket(string Token, DateTimeOffset ExpiresAtUtc);
+public sealed record PairingTicket(string Token, DateTimeOffset ExpiresAtUtc)
+{
+    /// <summary>
+    /// The ticket as a screen shows it: the local pairing payload as text and as a PNG QR code.
+    /// </summary>
+    public PairingTicketDetails ToDetails(HttpRequest request)
+    {
+        var configuration = request.HttpContext.RequestServices.GetRequiredService<IConfiguration>();
+        var payload = PairingQrBuilder.BuildLocalPairingPayload(request.HttpContext, configuration, Token, ExpiresAtUtc);
+        using var generator = new QRCodeGenerator();
+        using var data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
+        var png = new PngByteQRCode(data).GetGraphic(8);
+        return new PairingTicketDetails(Token, ExpiresAtUtc.UtcDateTime, Convert.ToBase64String(png), payload);
+    }
+}
+
+public sealed record PairingTicketDetails(string Token, DateTime ExpiresAtUtc, string QrCodePngBase64, string ManualPayload);
 
 /// <summary>
 /// Issues and validates short-lived pairing tickets used by the mobile pairing handshake.
@@ -23,11 +41,14 @@ public sealed class PairingTokenService
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, DateTimeOffset> _tickets =
         new(StringComparer.Ordinal);
 
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string DeviceId, DateTimeOffset ExpiresAtUtc)> _bearerTokens =
+        new(StringComparer.Ordinal);
+
     /// <summary>
     /// Creates one new pairing ticket and invalidates any previously issued ticket.
     /// </summary>
     /// <returns>The issued pairing ticket.</returns>
-    public PairingTicket Issue()
+    public PairingTicket Issue(TimeSpan? lifetime = null)
     {
         RemoveExpired();
         // Clearing after the sweep leaves at most one live ticket, so issuing a new code always
@@ -36,7 +57,7 @@ public sealed class PairingTokenService
 
         // 32 random bytes give 43 URL-safe characters once the single '=' pad is trimmed.
         var rawToken = Base64UrlEncode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-        var expiresAtUtc = DateTimeOffset.UtcNow.Add(TicketLifetime);
+        var expiresAtUtc = DateTimeOffset.UtcNow.Add(lifetime ?? TicketLifetime);
         _tickets[HashToken(rawToken)] = expiresAtUtc;
         return new PairingTicket(rawToken, expiresAtUtc);
     }
@@ -77,6 +98,25 @@ public sealed class PairingTokenService
         // Only the caller whose TryRemove succeeds gets true, so two concurrent redemptions of one
         // token cannot both succeed.
         return IsValid(token, out _) && _tickets.TryRemove(HashToken(token), out _);
+    }
+
+    /// <summary>
+    /// Issues a bearer token for a device that claimed a ticket; like tickets, only its hash is
+    /// kept.
+    /// </summary>
+    public string CreateToken(string deviceId, TimeSpan lifetime)
+    {
+        var rawToken = Base64UrlEncode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        _bearerTokens[HashToken(rawToken)] = (deviceId, DateTimeOffset.UtcNow.Add(lifetime));
+        return rawToken;
+    }
+
+    /// <summary>
+    /// Expiry of a bearer token issued by <see cref="CreateToken"/>, or null if unknown.
+    /// </summary>
+    public DateTimeOffset? GetTokenExpiration(string token)
+    {
+        return _bearerTokens.TryGetValue(HashToken(token), out var entry) ? entry.ExpiresAtUtc : null;
     }
 
     /// <summary>

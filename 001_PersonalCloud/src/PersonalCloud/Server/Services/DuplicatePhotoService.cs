@@ -298,3 +298,18 @@ public sealed record DuplicatePhotoScan(
     int ExtraCopyCount,
     long ReclaimableBytes,
     IReadOnlyList<DuplicatePhotoGroup> Groups);
+
+public sealed record DuplicatePhotoGroup(
+    string Id,
+    string Sha256,
+    long Size,
+    int Count,
+    long ReclaimableBytes,
+    IReadOnlyList<DuplicatePhotoItem> Items);
+
+public sealed record DuplicatePhotoItem(
+    string LibraryId,
+    string RelativePath,
+    string Name,
+    long Size,
+    DateTimeOffset LastModifiedUtc);

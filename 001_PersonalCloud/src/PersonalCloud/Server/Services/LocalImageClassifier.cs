@@ -4,6 +4,7 @@ using PersonalCloud.Server.Options;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
+using SessionOptions = Microsoft.ML.OnnxRuntime.SessionOptions;
 
 namespace PersonalCloud.Server.Services;
 

@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace PersonalCloud.Server.Services;
 
-public sealed class MobileBridgeService
+public sealed partial class MobileBridgeService
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
     {

@@ -33,5 +33,5 @@ public sealed record RemoteRelayDeviceView(
 public sealed record RemoteRelayCleanupResult(
 	bool Success,
 	string? Error,
-	string? DeviceId
+	string? DeviceId = null
 );

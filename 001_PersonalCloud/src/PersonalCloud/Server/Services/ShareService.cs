@@ -42,7 +42,13 @@ public sealed record PublicShareView(
     bool PasswordProtected,
     bool Unlocked,
     PublicShareItem[] Items
-);
+)
+{
+    /// <summary>
+    /// Every opened item counts as a download, so once the limit is reached no preview can load.
+    /// </summary>
+    public bool TemporaryPreviewDisabled => MaxDownloads is not null && DownloadCount >= MaxDownloads;
+}
 
 /// <summary>
 /// Resolved file content for a public share.

@@ -455,15 +455,15 @@ public sealed class SmartMediaIndexService(
     }
 
     private static string ReadExifText<T>(ExifProfile? profile, ExifTag<T> tag)
-        => profile is not null && profile.TryGetValue(tag, out var value)
+        => profile?.GetValue(tag) is { } value
             ? Convert.ToString(value.Value, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty
             : string.Empty;
 
     private static (double? Latitude, double? Longitude) ReadGps(ExifProfile? profile)
     {
         if (profile is null ||
-            !profile.TryGetValue(ExifTag.GPSLatitude, out var latitude) ||
-            !profile.TryGetValue(ExifTag.GPSLongitude, out var longitude))
+            profile.GetValue(ExifTag.GPSLatitude) is not { } latitude ||
+            profile.GetValue(ExifTag.GPSLongitude) is not { } longitude)
             return (null, null);
         // The value still shows S/W on its own; a missing or other reference leaves it positive.
         if (latitude.Value is null || longitude.Value is null) return (null, null);

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
-using PersonalCloud.Contracts;
 using PersonalCloud.Server.Options;
 
 namespace PersonalCloud.Server.Services;
@@ -583,7 +582,7 @@ public sealed class TransferCenterService
         return normalized;
     }
 
-    private static string BuildAvailableFileName(
+    internal static string BuildAvailableFileName(
         string destinationDirectory,
         string fileName)
     {
@@ -660,3 +659,32 @@ public sealed record CreateTransferRequest(
     int? ChunkSize,
     string? Sha256,
     bool Overwrite);
+
+public sealed record TransferSessionSummary(
+    string Id,
+    string LibraryId,
+    string RelativePath,
+    string FileName,
+    long TotalBytes,
+    long ReceivedBytes,
+    int ChunkSize,
+    string Status,
+    bool Overwrite,
+    string? ExpectedSha256,
+    string? ActualSha256,
+    string? SavedRelativePath,
+    string? Error,
+    DateTimeOffset CreatedAtUtc,
+    DateTimeOffset UpdatedAtUtc,
+    DateTimeOffset? CompletedAtUtc,
+    string? ClientId);
+
+/// <summary>
+/// A chunk arrived at another offset than the bytes already received; ExpectedOffset tells where to
+/// resume.
+/// </summary>
+public sealed class TransferOffsetException(long expectedOffset)
+    : InvalidOperationException($"Aktarım parçası beklenen ofsette değil. Beklenen ofset: {expectedOffset}.")
+{
+    public long ExpectedOffset { get; } = expectedOffset;
+}

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -15,7 +16,7 @@ public sealed class VaultService
     private const int TagSize = 16;
     private const int ChunkSize = 1024 * 1024;
     private const int Iterations = 310_000;
-    private readonly IOptionsMonitor<PersonalCloudOptions> _optionsMonitor;
+    private readonly Func<PersonalCloudOptions> _options;
     private readonly StoragePathService _storagePaths;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly ConcurrentDictionary<string, VaultSession> _sessions = new(StringComparer.Ordinal);
@@ -23,8 +24,30 @@ public sealed class VaultService
 
     public VaultService(IOptionsMonitor<PersonalCloudOptions> optionsMonitor, StoragePathService storagePaths)
     {
-        _optionsMonitor = optionsMonitor;
+        _options = () => optionsMonitor.CurrentValue;
         _storagePaths = storagePaths;
+    }
+
+    // The start-up form Program.cs uses before the container is built; internal so DI sees one constructor.
+    internal VaultService(StoragePathService storagePaths, IConfiguration configuration)
+    {
+        _options = () => configuration.GetSection(PersonalCloudOptions.SectionName).Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
+        _storagePaths = storagePaths;
+    }
+
+    public void Initialize() => Directory.CreateDirectory(BlobRoot());
+
+    // The vault and the server's own data folder sit in the storage root beside the libraries.
+    public static bool IsInternalStoragePath(string relativePath) =>
+        relativePath.Replace('\\', '/').TrimStart('/').Split('/')[0].ToLowerInvariant() is ".vault" or ".phonetopc";
+
+    public VaultPathCategory GetRelativePathCategory(PersonalCloudOptions options, string relativePath)
+    {
+        var root = Path.GetFullPath(_storagePaths.ResolveStorageRoot(options));
+        var fullPath = Path.GetFullPath(Path.Combine(root, relativePath));
+        if (string.Equals(Path.GetDirectoryName(fullPath), Path.Combine(root, ".vault", "blobs"), StringComparison.OrdinalIgnoreCase)
+            && fullPath.EndsWith(".vault", StringComparison.OrdinalIgnoreCase)) return VaultPathCategory.VaultItem;
+        return IsInternalStoragePath(Path.GetRelativePath(root, fullPath)) ? VaultPathCategory.Internal : VaultPathCategory.None;
     }
 
     public async Task<VaultStatus> GetStatusAsync(string? token, CancellationToken cancellationToken)
@@ -40,7 +63,7 @@ public sealed class VaultService
             : new VaultStatus(true, locked, config.RecoveryQuestions.Select(item => item.Prompt).ToArray());
     }
 
-    public async Task<string> SetupAsync(string password, IReadOnlyList<VaultRecoveryAnswer> recovery, CancellationToken cancellationToken)
+    public async Task<string> SetupAsync(string? password, IReadOnlyList<VaultRecoveryAnswer>? recovery, CancellationToken cancellationToken)
     {
         ValidatePassword(password);
         ValidateRecovery(recovery);
@@ -76,10 +99,10 @@ public sealed class VaultService
         finally { _gate.Release(); }
     }
 
-    public async Task<string?> UnlockWithPasswordAsync(string password, CancellationToken cancellationToken)
+    public async Task<string?> UnlockWithPasswordAsync(string? password, CancellationToken cancellationToken)
     {
         var config = await LoadConfigAsync(cancellationToken);
-        if (config == null) return null;
+        if (config == null || password == null) return null;
         var salt = Convert.FromBase64String(config.Salt);
         var key = DeriveKey(password, salt);
         try
@@ -101,10 +124,10 @@ public sealed class VaultService
         finally { CryptographicOperations.ZeroMemory(key); }
     }
 
-    public async Task<string?> UnlockWithRecoveryAsync(IReadOnlyList<VaultRecoveryAnswer> answers, CancellationToken cancellationToken)
+    public async Task<string?> UnlockWithRecoveryAsync(IReadOnlyList<VaultRecoveryAnswer>? answers, CancellationToken cancellationToken)
     {
         var config = await LoadConfigAsync(cancellationToken);
-        if (config == null || answers.Count != config.RecoveryQuestions.Count) return null;
+        if (config == null || answers == null || answers.Count != config.RecoveryQuestions.Count) return null;
         var key = DeriveRecoveryKey(answers, Convert.FromBase64String(config.RecoverySalt));
         try
         {
@@ -187,7 +210,7 @@ public sealed class VaultService
         finally { _gate.Release(); }
     }
 
-    public async Task ChangePasswordAsync(string token, string newPassword, CancellationToken cancellationToken)
+    public async Task ChangePasswordAsync(string token, string? newPassword, CancellationToken cancellationToken)
     {
         ValidatePassword(newPassword);
         var master = GetSessionKey(token);
@@ -378,19 +401,19 @@ public sealed class VaultService
         finally { if (File.Exists(temp)) File.Delete(temp); }
     }
 
-    private static void ValidatePassword(string password)
+    private static void ValidatePassword([NotNull] string? password)
     {
         if (string.IsNullOrWhiteSpace(password) || password.Length < 10 || password.Length > 256)
             throw new InvalidOperationException("Vault password must contain at least 10 characters.");
     }
 
-    private static void ValidateRecovery(IReadOnlyList<VaultRecoveryAnswer> recovery)
+    private static void ValidateRecovery([NotNull] IReadOnlyList<VaultRecoveryAnswer>? recovery)
     {
-        if (recovery.Count is < 2 or > 5 || recovery.Any(item => string.IsNullOrWhiteSpace(item.Question) || item.Question.Length > 160 || string.IsNullOrWhiteSpace(item.Answer) || item.Answer.Length > 256))
+        if (recovery == null || recovery.Count is < 2 or > 5 || recovery.Any(item => string.IsNullOrWhiteSpace(item.Question) || item.Question.Length > 160 || string.IsNullOrWhiteSpace(item.Answer) || item.Answer.Length > 256))
             throw new InvalidOperationException("Provide between 2 and 5 valid security questions.");
     }
 
-    private string VaultRoot() => Path.Combine(_storagePaths.ResolveStorageRoot(_optionsMonitor.CurrentValue), ".vault");
+    private string VaultRoot() => Path.Combine(_storagePaths.ResolveStorageRoot(_options()), ".vault");
     private string BlobRoot() => Path.Combine(VaultRoot(), "blobs");
     private string ConfigPath() => Path.Combine(VaultRoot(), "config.json");
     private string IndexPath() => Path.Combine(VaultRoot(), "index.bin");

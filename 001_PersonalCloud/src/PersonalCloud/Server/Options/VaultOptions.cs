@@ -1,0 +1,6 @@
+namespace PersonalCloud.Server.Options;
+
+public sealed class VaultOptions
+{
+    public const string SectionName = "Vault";
+}
