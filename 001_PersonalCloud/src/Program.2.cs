@@ -249,9 +249,9 @@ app.Use(async (context, next) =>
         return;
     }
 
-    // Non-write methods and multipart or batch upload part PUTs bypass the 1 MB cap. Those uploads
-    // are bounded by the form limit instead.
-    if (!IsApiWriteRequest(context.Request) || IsUploadMultipartPut(context.Request))
+    // Non-write methods, multipart or batch upload part PUTs and the file bodies of the other routes
+    // bypass the 1 MB cap. Those uploads are bounded by the form limit or their own chunk limit instead.
+    if (!IsApiWriteRequest(context.Request) || IsUploadMultipartPut(context.Request) || IsFileBodyWrite(context.Request))
     {
         await next();
         return;
@@ -276,8 +276,8 @@ app.Use(async (context, next) =>
 });
 app.Use(async (context, next) =>
 {
-    // Only /api/pairing/qr is gated here. The other pairing endpoints go through the API key
-    // middleware instead.
+    // Only /api/pairing/qr is gated here. The other pairing endpoints either need the API key or
+    // answer only to a valid ticket (IsApiKeyExemptRoute).
     if (!IsPairingRoute(context.Request))
     {
         await next();
@@ -718,6 +718,15 @@ static bool IsUploadMultipartPut(HttpRequest request)
            request.Path.ToString().Contains("/parts/", StringComparison.OrdinalIgnoreCase) &&
            (request.Headers.ContentType.ToString().StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase) ||
             request.Path.ToString().Contains("/batch", StringComparison.OrdinalIgnoreCase));
+}
+
+// Multipart form uploads (vault items, pushes to the phone) and the raw pull and transfer chunks.
+static bool IsFileBodyWrite(HttpRequest request)
+{
+    var path = request.Path.Value ?? "";
+    return request.ContentType?.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase) == true ||
+           path.EndsWith("/pull-chunk", StringComparison.OrdinalIgnoreCase) ||
+           path.StartsWith("/api/transfers/", StringComparison.OrdinalIgnoreCase) && path.EndsWith("/chunks", StringComparison.OrdinalIgnoreCase);
 }
 
 static bool IsOfflineDownloadPublicRoute(HttpRequest request)

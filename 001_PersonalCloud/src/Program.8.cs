@@ -533,17 +533,7 @@ app.MapGet("/api/eulk", (
     try
     {
         var libraries = options.Libraries
-            .Select(library =>
-            {
-                var libraryDirectory = storagePathService.ResolveLibraryDirectory(options, library, null);
-                var usage = GetDirectoryUsage(libraryDirectory);
-                return new LibraryStorageSummary(
-                    library.Id,
-                    string.IsNullOrWhiteSpace(library.Name) ? library.Id : library.Name,
-                    usage.Bytes,
-                    usage.FileCount,
-                    NormalizeExtensions(library.AllowedUploadExtensions));
-            })
+            .Select(library => BuildLibraryStorageSummary(library, options, storagePathService))
             .ToArray();
 
         var trash = trashService.GetSummary(options);
@@ -586,17 +576,7 @@ app.MapGet("/api/azil", (
     try
     {
         var libraries = options.Libraries
-            .Select(library =>
-            {
-                var libraryDirectory = storagePathService.ResolveLibraryDirectory(options, library, null);
-                var usage = GetDirectoryUsage(libraryDirectory);
-                return new LibraryStorageSummary(
-                    library.Id,
-                    string.IsNullOrWhiteSpace(library.Name) ? library.Id : library.Name,
-                    usage.Bytes,
-                    usage.FileCount,
-                    NormalizeExtensions(library.AllowedUploadExtensions));
-            })
+            .Select(library => BuildLibraryStorageSummary(library, options, storagePathService))
             .ToArray();
 
         var trash = trashService.GetSummary(options);

@@ -94,6 +94,7 @@ public sealed class BridgeTests : IClassFixture<ServerFactory>
         Assert.Equal(bytes, await phone.GetByteArrayAsync($"/api/commands/{id}/content"));
         var negative = await phone.PostAsync($"/api/commands/{id}/pull-chunk?offset=-1&totalSize=5&sha256=aa", new ByteArrayContent(bytes));
         Assert.Equal(HttpStatusCode.BadRequest, negative.StatusCode);
+        Assert.Equal("application/problem+json", negative.Content.Headers.ContentType?.MediaType);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 
 namespace PersonalCloud.Server.Tests;
 
@@ -11,7 +12,7 @@ namespace PersonalCloud.Server.Tests;
 public sealed class LibraryTests : IClassFixture<ServerFactory>
 {
     private readonly ServerFactory _factory;
-    private readonly HttpClient _client;
+    private HttpClient _client;
 
     public LibraryTests(ServerFactory factory)
     {
@@ -84,6 +85,33 @@ public sealed class LibraryTests : IClassFixture<ServerFactory>
         var after = await _client.GetFromJsonAsync<JsonElement>("/api/libraries/photos/files/versions?path=ver/doc.txt");
         Assert.Equal(2, after.GetArrayLength());
         Assert.Equal(HttpStatusCode.NotFound, (await _client.PostAsync("/api/file-versions/missing/restore", null)).StatusCode);
+    }
+
+    [Fact]
+    public async Task RetentionPrunesVersionsBeyondTheKeepCountAndExpiredTrash()
+    {
+        using var factory = _factory.WithWebHostBuilder(builder => builder
+            .UseSetting("PersonalCloud:FileVersionKeepPerFile", "2")
+            .UseSetting("PersonalCloud:TrashRetentionDays", "7"));
+        var client = factory.CreateClient();
+        client.DefaultRequestHeaders.Add("X-Api-Key", ServerFactory.ApiKey);
+        var trashRoot = Path.Combine(_factory.StorageRoot, ".phonetopc", "trash");
+        Directory.CreateDirectory(Path.Combine(trashRoot, "items", "old"));
+        await File.WriteAllTextAsync(Path.Combine(trashRoot, "items", "old", "old.txt"), "x");
+        await File.WriteAllTextAsync(Path.Combine(trashRoot, "index.json"),
+            """[{"id":"old","libraryId":"photos","originalRelativePath":"keep/old.txt","fileName":"old.txt","size":1,"trashedAtUtc":"2000-01-01T00:00:00Z","storedRelativePath":"old/old.txt"}]""");
+        _client = client; // the uploads below go to the server with these settings
+        for (var round = 0; round < 4; round++)
+        {
+            await UploadWith("keep", true, false, ("k.txt", "v" + round));
+        }
+
+        var versions = await client.GetFromJsonAsync<JsonElement>("/api/libraries/photos/files/versions?path=keep/k.txt");
+        var trash = await client.GetFromJsonAsync<JsonElement>("/api/eulk/trash");
+
+        Assert.Equal(2, versions.GetArrayLength());
+        Assert.DoesNotContain(trash.EnumerateArray(), item => item.GetProperty("id").GetString() == "old");
+        Assert.False(File.Exists(Path.Combine(trashRoot, "items", "old", "old.txt")));
     }
 
     [Fact]

@@ -7,7 +7,6 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Metadata.Profiles.Exif;
 using SixLabors.ImageSharp.PixelFormats;
 using SkiaSharp;
-using Xunit;
 
 namespace PersonalCloud.Server.Tests;
 
@@ -131,7 +130,7 @@ public sealed class SmartMediaTests(SmartMediaFixture fixture) : IClassFixture<S
     }
 }
 
-public sealed class SmartMediaPeriodicScanTests
+public sealed class SmartMediaStartupTests
 {
     [Fact]
     public async Task IndexIsBuiltAtStartWithoutAScanRequest()
@@ -145,6 +144,48 @@ public sealed class SmartMediaPeriodicScanTests
 
         Assert.Equal(1, snapshot.GetProperty("itemCount").GetInt32());
         Assert.True(File.Exists(Path.Combine(server.StorageRoot, ".phonetopc", "smart-media", "index.json")));
+    }
+
+    [Fact]
+    public async Task StoredFaceGroupKeepsItsIdAcrossScansAndCanBeRenamed()
+    {
+        using var server = new ServerFactory();
+        var photo = Path.Combine(server.StorageRoot, "Photos", "family.jpg");
+        SmartMediaFiles.WriteGpsJpeg(photo, "2024:05:01 10:00:00", [41, 0, 50], [28, 57, 0]);
+        File.SetLastWriteTimeUtc(photo, new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+        // An index written by an earlier scan that found one face in the photo.
+        var index = Path.Combine(server.StorageRoot, ".phonetopc", "smart-media", "index.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(index)!);
+        File.WriteAllText(index, JsonSerializer.Serialize(new
+        {
+            items = new[]
+            {
+                new
+                {
+                    libraryId = "photos", relativePath = "family.jpg", name = "family.jpg", fullPath = photo,
+                    size = new FileInfo(photo).Length, modifiedAt = "2024-01-02T03:04:05+00:00",
+                    faceEmbeddings = new[] { new[] { 0.6f, 0.8f } }
+                }
+            },
+            people = new[] { new { id = "p1", name = "Ayse", centroid = new[] { 0.6f, 0.8f } } }
+        }));
+        using var factory = SmartMediaFiles.WithPhotosLibrary(server, ("PersonalCloud:EnableOcr", "false"));
+        var client = SmartMediaFiles.CreateApiClient(factory);
+
+        var started = await SmartMediaFiles.WaitForIdleAsync(client);
+        var person = started.GetProperty("people").EnumerateArray().Single();
+        var renamed = await client.PutAsJsonAsync("/api/smart-media/people/p1/name", new { name = " Ayse Yilmaz " });
+        await client.PostAsync("/api/smart-media/scan", null);
+        var rescanned = await SmartMediaFiles.WaitForAsync(client, body =>
+            body.GetProperty("status").GetProperty("state").GetString() == "idle" &&
+            body.GetProperty("lastScanAt").GetString() != started.GetProperty("lastScanAt").GetString());
+
+        Assert.Equal("p1", person.GetProperty("id").GetString());
+        Assert.Equal(1, person.GetProperty("photoCount").GetInt32());
+        renamed.EnsureSuccessStatusCode();
+        Assert.Equal("Ayse Yilmaz", rescanned.GetProperty("people")[0].GetProperty("name").GetString());
+        var found = await client.GetFromJsonAsync<JsonElement>("/api/smart-media/search?query=yilmaz&personId=p1");
+        Assert.Equal("family.jpg", found.GetProperty("items")[0].GetProperty("name").GetString());
     }
 
     [Fact]

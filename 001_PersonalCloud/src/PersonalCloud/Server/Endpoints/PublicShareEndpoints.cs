@@ -322,7 +322,7 @@ if (typeof fetch === "function") {
     <div>
       <p class="eyebrow">Güvenli paylaşım</p>
       <h1>{{Enc(view.Name)}}</h1>
-      <p>Son geçerlilik: <span id="previewExpirySummary" data-epoch="{{view.ExpiresAtUtc.ToUnixTimeSeconds()}}"></span></p>
+      <p>Son geçerlilik: <span id="previewExpirySummary" data-epoch="{{view.ExpiresAtUtc.ToUnixTimeSeconds()}}">{{view.ExpiresAtUtc:yyyy-MM-dd HH:mm}} UTC</span></p>
       <div class="actions">
         <span class="notice" id="previewSessionNotice">Önizleme bu tarayıcı sekmesinde geçici olarak açıktır.</span>
       </div>

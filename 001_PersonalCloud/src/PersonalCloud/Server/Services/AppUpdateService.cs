@@ -25,7 +25,7 @@ public sealed class AppUpdateService(IConfiguration configuration)
             published.PublishedAt,
             published.TargetDeviceId ?? device.DeviceId,
             published.PackageReferences,
-            isAvailable ? published.Message : "No app update is published for this device."));
+            published.Message));
     }
 
     private sealed class PublishedAppUpdate

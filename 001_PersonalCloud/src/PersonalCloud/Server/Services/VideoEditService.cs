@@ -169,7 +169,7 @@ public sealed class VideoEditingService(
                 {
                     lock (job) Update(job, "canceled", job.Progress, null);
                 }
-                catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+                catch (Exception ex)
                 {
                     logger.LogWarning(ex, "Video edit job {JobId} failed.", job.Id);
                     lock (job) Update(job, "failed", job.Progress, ex.Message);
