@@ -72,7 +72,7 @@ public sealed class VaultTests
         using var factory = new ServerFactory();
         var client = factory.CreateApiClient();
         var token = await SetUpAsync(client);
-        var first = Enumerable.Range(0, 900_000).Select(i => (byte)(i * 7)).ToArray();
+        var first = Enumerable.Range(0, 1_500_000).Select(i => (byte)(i * 7)).ToArray();
         var firstId = await UploadAsync(client, token, "passport.jpg", first);
         var secondId = await UploadAsync(client, token, "notes.txt", "secret text"u8.ToArray());
 
