@@ -79,6 +79,7 @@ builder.Services.AddSingleton<SecurityEventLogService>();
 builder.Services.AddSingleton<UploadPolicyService>();
 builder.Services.AddSingleton<UploadFileRecordService>();
 builder.Services.AddSingleton<TrashService>();
+builder.Services.AddHostedService<TrashRetentionService>();
 builder.Services.AddSingleton<ServerIdentityService>();
 builder.Services.AddSingleton<RelayTunnelConnectionPool>();
 builder.Services.AddSingleton<RelayHeartbeatClient>();

@@ -115,6 +115,25 @@ public sealed class LibraryTests : IClassFixture<ServerFactory>
     }
 
     [Fact]
+    public async Task ExpiredTrashIsPurgedInTheBackgroundWithoutAnyTrashRequest()
+    {
+        using var factory = new ServerFactory();
+        var trashRoot = Path.Combine(factory.StorageRoot, ".phonetopc", "trash");
+        Directory.CreateDirectory(Path.Combine(trashRoot, "items", "old"));
+        await File.WriteAllTextAsync(Path.Combine(trashRoot, "items", "old", "old.txt"), "x");
+        await File.WriteAllTextAsync(Path.Combine(trashRoot, "index.json"),
+            """[{"id":"old","libraryId":"photos","originalRelativePath":"a/old.txt","fileName":"old.txt","size":1,"trashedAtUtc":"2000-01-01T00:00:00Z","storedRelativePath":"old/old.txt"}]""");
+
+        factory.CreateClient();
+        for (var attempt = 0; attempt < 50 && File.Exists(Path.Combine(trashRoot, "items", "old", "old.txt")); attempt++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.False(File.Exists(Path.Combine(trashRoot, "items", "old", "old.txt")));
+    }
+
+    [Fact]
     public async Task UploadWithoutOverwriteRenamesOrSkipsIdenticalFiles()
     {
         await Upload("dup", ("same.txt", "abc"));
