@@ -276,8 +276,8 @@ app.Use(async (context, next) =>
 });
 app.Use(async (context, next) =>
 {
-    // Only /api/pairing/qr is gated here. The other pairing endpoints either need the API key or
-    // answer only to a valid ticket (IsApiKeyExemptRoute).
+    // Only /api/pairing/qr is gated here. The other pairing endpoints go through the API key
+    // middleware, which lets those in IsApiKeyExemptRoute past.
     if (!IsPairingRoute(context.Request))
     {
         await next();

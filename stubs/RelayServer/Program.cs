@@ -6,7 +6,7 @@
 //   DELETE api/devices/{id}      Bearer -> {deviceId}
 //   POST   api/agent/heartbeat   X-Agent-Key, {deviceId, deviceName, libraries}
 //   GET    api/agent/tunnel      X-Agent-Key, ?deviceId= ; WebSocket carrying tunnel requests and responses
-//   POST   api/agent/outbox      X-Agent-Key, {deviceId, items}; GET api/devices/{id}/outbox (Bearer)
+//   POST   api/agent/outbox      X-Agent-Key, {deviceId, items} -> {accepted}
 //   ANY    api/devices/{id}/tunnel/{**path}  Bearer -> relayed to the device's agent through its tunnel
 //   POST   api/pairing/callback  a server's pairing response; GET api/pairing/callback/{deviceId}
 // Start: RelayServer --port <port> --agent-key <key> [--agent-key <key> ...]  (listens on 127.0.0.1)
@@ -151,19 +151,9 @@ app.MapPost("/api/agent/heartbeat", (HttpContext context, HeartbeatRequest reque
 
 app.MapPost("/api/agent/outbox", (HttpContext context, OutboxRequest request) =>
 {
-    var (device, failure) = AgentDevice(context, request.DeviceId);
+    var (_, failure) = AgentDevice(context, request.DeviceId);
     if (failure is not null) return failure;
-    foreach (var item in request.Items ?? []) device!.Outbox.Enqueue(item);
     return Results.Ok(new { accepted = request.Items?.Length ?? 0 });
-});
-
-app.MapGet("/api/devices/{deviceId}/outbox", (HttpContext context, string deviceId) =>
-{
-    var user = UserOf(context);
-    if (user is null) return Error(401, "Login required.");
-    if (!devices.TryGetValue(deviceId, out var device) || !string.Equals(device.ClaimedBy, user, StringComparison.OrdinalIgnoreCase))
-        return Error(404, "Device not found.");
-    return Results.Ok(device.Outbox.ToArray());
 });
 
 app.Map("/api/agent/tunnel", async (HttpContext context) =>
@@ -269,7 +259,6 @@ sealed class RelayDevice(string deviceId, string agentKey)
     public DateTimeOffset RegisteredAtUtc { get; } = DateTimeOffset.UtcNow;
     public DateTimeOffset LastSeenUtc { get; set; } = DateTimeOffset.UtcNow;
     public Tunnel? Tunnel;
-    public ConcurrentQueue<JsonElement> Outbox { get; } = new();
 }
 
 sealed class Tunnel(WebSocket socket, JsonSerializerOptions json)

@@ -24,7 +24,8 @@ public sealed class SyncLibraryOptions
         ".jpg", ".jpeg", ".png", ".gif", ".webp", ".heic", ".heif", ".mp4", ".mov", ".m4v", ".pdf", ".txt"
     ];
     public string? ServerId { get; set; }
-    public TimeSpan PairingTokenLifetime { get; set; } = TimeSpan.FromDays(30);
+    // Unset, pairing tickets keep PairingTokenService's short lifetime and bearer tokens its long one.
+    public TimeSpan? PairingTokenLifetime { get; set; }
     public TimeSpan BackupTokenLifetime { get; set; } = TimeSpan.FromDays(30);
 
     public static string[] NormalizeAllowedExtensions(IEnumerable<string>? extensions) =>

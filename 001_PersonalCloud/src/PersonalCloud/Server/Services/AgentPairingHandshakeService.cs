@@ -33,6 +33,7 @@ public sealed class PairingTokenService
     /// 10:00:00 is rejected from 10:02:00 on, since expiry uses &lt;=.
     /// </summary>
     private static readonly TimeSpan TicketLifetime = TimeSpan.FromMinutes(2);
+    private static readonly TimeSpan BearerTokenLifetime = TimeSpan.FromDays(30);
 
     /// <summary>
     /// Keyed by the SHA-256 hex of the raw token, so the raw token is held only by the caller that
@@ -104,10 +105,10 @@ public sealed class PairingTokenService
     /// Issues a bearer token for a device that claimed a ticket; like tickets, only its hash is
     /// kept.
     /// </summary>
-    public string CreateToken(string deviceId, TimeSpan lifetime)
+    public string CreateToken(string deviceId, TimeSpan? lifetime)
     {
         var rawToken = Base64UrlEncode(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-        _bearerTokens[HashToken(rawToken)] = (deviceId, DateTimeOffset.UtcNow.Add(lifetime));
+        _bearerTokens[HashToken(rawToken)] = (deviceId, DateTimeOffset.UtcNow.Add(lifetime ?? BearerTokenLifetime));
         return rawToken;
     }
 

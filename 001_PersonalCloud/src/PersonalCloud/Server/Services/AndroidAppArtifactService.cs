@@ -2,7 +2,7 @@ namespace PersonalCloud.Server.Services;
 
 using System.Security.Cryptography;
 
-public sealed record AndroidAppArtifact(string FilePath, string Sha256, long SizeBytes, DateTimeOffset LastModifiedUtc)
+public sealed record AndroidAppArtifact(string FilePath, string Sha256, long SizeBytes)
 {
     public Stream OpenReadStream() => File.OpenRead(FilePath);
 }
@@ -29,6 +29,6 @@ public sealed class AndroidAppArtifactService(IWebHostEnvironment environment)
 
         await using var stream = newest.OpenRead();
         var hash = await SHA256.HashDataAsync(stream, cancellationToken);
-        return new AndroidAppArtifact(newest.FullName, Convert.ToHexStringLower(hash), newest.Length, newest.LastWriteTimeUtc);
+        return new AndroidAppArtifact(newest.FullName, Convert.ToHexStringLower(hash), newest.Length);
     }
 }

@@ -1,7 +1,5 @@
-using System.Globalization;
 using Microsoft.AspNetCore.StaticFiles;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Metadata.Profiles.Exif;
 
 namespace PersonalCloud.Server.Services;
 
@@ -33,15 +31,6 @@ public static class PhotoMetadataExtractor
             info = null;
         }
 
-        return new FileMetadata(mimeType, file.Length, ReadTaken(info?.Metadata.ExifProfile), info?.Width, info?.Height);
-    }
-
-    private static DateTimeOffset? ReadTaken(ExifProfile? profile)
-    {
-        var raw = profile?.GetValue(ExifTag.DateTimeOriginal)?.Value ?? profile?.GetValue(ExifTag.DateTime)?.Value;
-        // The EXIF time has no zone, so it is read as server local time.
-        return DateTime.TryParseExact(raw?.Trim(), "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var value)
-            ? new DateTimeOffset(value)
-            : null;
+        return new FileMetadata(mimeType, file.Length, SmartMediaIndexService.ReadExifDate(info?.Metadata.ExifProfile), info?.Width, info?.Height);
     }
 }

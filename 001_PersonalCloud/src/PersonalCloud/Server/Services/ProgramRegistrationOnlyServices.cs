@@ -11,6 +11,8 @@ public sealed class PhotoHandoffService;
 
 public sealed class PasskeyService;
 
+public sealed class VideoEditingSessionService;
+
 public sealed class BackupJobService;
 
 public sealed class RestoreJobService;

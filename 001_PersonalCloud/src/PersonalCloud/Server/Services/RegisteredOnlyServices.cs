@@ -17,6 +17,7 @@ public sealed class LocalStorageService : IStorageService;
 public sealed class LibraryOptionsValidator;
 public sealed class StorageInspector(string storageRoot, LibraryOptionsValidator validator, VaultService vault);
 public sealed class OfflineDownloadLinkService;
+public sealed class TransferReceiptService;
 public sealed class NetworkSecurityInfoService;
 public sealed class VirtualFolderMappingService;
 public sealed class p2pTunnelRelayService;

@@ -444,7 +444,7 @@ public sealed class SmartMediaIndexService(
         return clone;
     }
 
-    private static DateTimeOffset? ReadExifDate(ExifProfile? profile)
+    internal static DateTimeOffset? ReadExifDate(ExifProfile? profile)
     {
         var raw = ReadExifText(profile, ExifTag.DateTimeOriginal);
         // The EXIF time has no zone, so it is read as server local time.

@@ -341,5 +341,3 @@ public sealed class VideoTranscodingCleanupService(
 
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
-
-public sealed class VideoEditingSessionService;
