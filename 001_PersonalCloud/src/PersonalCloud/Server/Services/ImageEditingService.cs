@@ -112,7 +112,7 @@ public sealed class ImageEditingService(IOptionsMonitor<PersonalCloudOptions> op
         return new Rectangle(x, y, cropWidth, cropHeight);
     }
 
-    private static string BuildTargetPath(string source, string? requestedName)
+    internal static string BuildTargetPath(string source, string? requestedName)
     {
         var directory = Path.GetDirectoryName(source)!;
         var extension = Path.GetExtension(source);

@@ -251,7 +251,7 @@ public sealed class VideoEditingService(
                 lock (errorTail) throw new InvalidOperationException($"ffmpeg exited with code {process.ExitCode}: {string.Join(" ", errorTail)}");
             }
             lock (job) if (job.Status != "running") throw new OperationCanceledException();
-            var target = BuildTargetPath(source, job.OutputName);
+            var target = ImageEditingService.BuildTargetPath(Path.ChangeExtension(source, ".mp4"), job.OutputName);
             File.Move(temp, target);
             lock (job)
             {
@@ -277,19 +277,6 @@ public sealed class VideoEditingService(
         arguments.AddRange(job.Mute ? ["-an"] : ["-c:a", "aac", "-b:a", "160k"]);
         arguments.AddRange(["-movflags", "+faststart", output]);
         return arguments;
-    }
-
-    private static string BuildTargetPath(string source, string requestedName)
-    {
-        var directory = Path.GetDirectoryName(source)!;
-        var stem = Path.GetFileNameWithoutExtension(Path.GetFileName(requestedName));
-        if (string.IsNullOrWhiteSpace(stem)) stem = Path.GetFileNameWithoutExtension(source) + "-edited";
-        for (var attempt = 0; attempt < 10_000; attempt += 1)
-        {
-            var candidate = Path.Combine(directory, stem + (attempt == 0 ? string.Empty : $"-{attempt + 1}") + ".mp4");
-            if (!File.Exists(candidate)) return candidate;
-        }
-        throw new IOException("A unique edited video name could not be created.");
     }
 
     private static string? FindFfmpeg()
