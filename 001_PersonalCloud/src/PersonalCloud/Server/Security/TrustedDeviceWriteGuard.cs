@@ -11,6 +11,8 @@ public static class TrustedDeviceWriteGuard
     public static bool ShouldRejectWrite(HttpRequest request, out string reason)
     {
         reason = "";
+        // "none" is what browsers send for user-typed navigations. Non-browser clients send no header
+        // at all, and both are allowed.
         var fetchSite = request.Headers["Sec-Fetch-Site"].ToString();
         if (!string.IsNullOrWhiteSpace(fetchSite) &&
             !string.Equals(fetchSite, "same-origin", StringComparison.OrdinalIgnoreCase) &&
@@ -20,26 +22,32 @@ public static class TrustedDeviceWriteGuard
             return true;
         }
 
-        var expectedOrigin = (request.Scheme + "://" + request.Host.Value).TrimEnd('/');
+        var expectedOrigin = request.Scheme + "://" + request.Host.Value;
         var origin = request.Headers.Origin.ToString();
-        if (!string.IsNullOrWhiteSpace(origin))
+        if (!string.IsNullOrWhiteSpace(origin) &&
+            !string.Equals(origin.TrimEnd('/'), expectedOrigin.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
         {
-            if (!string.Equals(origin.TrimEnd('/'), expectedOrigin, StringComparison.OrdinalIgnoreCase))
-            {
-                reason = "Origin " + origin + ", beklenen " + expectedOrigin;
-                return true;
-            }
-
-            return false;
+            reason = "Origin " + origin + ", beklenen ham origin " + expectedOrigin;
+            return true;
         }
 
         var referer = request.Headers.Referer.ToString();
-        if (!string.IsNullOrWhiteSpace(referer) &&
-            (!Uri.TryCreate(referer, UriKind.Absolute, out var uri) ||
-             !string.Equals(uri.GetLeftPart(UriPartial.Authority), expectedOrigin, StringComparison.OrdinalIgnoreCase)))
+        // Referer is only consulted when Origin is absent. Its scheme and authority are compared the
+        // same way as Origin.
+        if (string.IsNullOrWhiteSpace(origin) && !string.IsNullOrWhiteSpace(referer))
         {
-            reason = "Referer " + referer + ", beklenen " + expectedOrigin;
-            return true;
+            if (!Uri.TryCreate(referer, UriKind.Absolute, out var uri))
+            {
+                reason = "Referer gecersiz";
+                return true;
+            }
+
+            var refererOrigin = uri.Scheme + "://" + uri.Authority;
+            if (!string.Equals(refererOrigin.TrimEnd('/'), expectedOrigin.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+            {
+                reason = "Referer origin " + refererOrigin + ", beklenen ham origin " + expectedOrigin;
+                return true;
+            }
         }
 
         return false;
