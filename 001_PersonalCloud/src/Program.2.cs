@@ -276,8 +276,12 @@ app.Use(async (context, next) =>
 });
 app.Use(async (context, next) =>
 {
-    // Only /api/pairing/qr is gated here. The other pairing endpoints go through the API key
-    // middleware, which lets those in IsApiKeyExemptRoute past.
+    // Callers on this machine or the LAN are local (GET /api/relay/batch-offers reads it); a request
+    // that the relay tunnel forwards over loopback is a remote one.
+    context.Items["isLocal"] = IsLocalNetworkRequest(context.Request) && !context.Request.Headers.ContainsKey(RelayTunnelClient.TunnelHeader);
+
+    // Only /api/pairing/qr and the relay pairing page are gated here. The other pairing endpoints go
+    // through the API key middleware, which lets those in IsApiKeyExemptRoute past.
     if (!IsPairingRoute(context.Request))
     {
         await next();
@@ -403,7 +407,14 @@ app.Use(async (context, next) =>
         providedKey = queryApiKey;
     }
 
-    if (!ApiAuthFailureTracker.IsValidApiKey(currentOptions.ApiKey, providedKey))
+    // A phone paired through claim-token sends its bearer token in place of the key and acts as the
+    // device that the token was issued to.
+    var bearerDeviceId = context.RequestServices.GetRequiredService<PairingTokenService>().GetBearerDeviceId(context.Request);
+    if (bearerDeviceId is not null)
+    {
+        context.Request.Headers["X-PhoneToPC-Client-Id"] = bearerDeviceId;
+    }
+    else if (!ApiAuthFailureTracker.IsValidApiKey(currentOptions.ApiKey, providedKey))
     {
         apiAuthFailures.RecordFailure(clientKey, currentOptions);
         securityEvents.Append(currentOptions, "warning", "auth.failure", "Hatali API anahtari", $"{context.Request.Method} {context.Request.Path} icin gecersiz API key denendi.", null, clientKey);
@@ -412,7 +423,7 @@ app.Use(async (context, next) =>
         return;
     }
 
-    // This runs only after a valid key. The tracker clears state on success, not on rejected
+    // This runs only after a valid key or token. The tracker clears state on success, not on rejected
     // requests.
     apiAuthFailures.RecordSuccess(clientKey);
 
@@ -756,12 +767,23 @@ static bool IsApiKeyExemptRoute(HttpRequest request)
            path.StartsWithSegments("/api/pairing/status") ||
            path.StartsWithSegments("/api/relay/pairing-request") ||
            path.StartsWithSegments("/api/relay/batch-offers") ||
-           path.StartsWithSegments("/api/system/relay-gateway-target");
+           path.StartsWithSegments("/api/system/relay-gateway-target") ||
+           IsRelayPairingPageRoute(request);
 }
 
 static bool IsPairingRoute(HttpRequest request)
 {
-    return request.Path.StartsWithSegments("/api/pairing/qr", StringComparison.OrdinalIgnoreCase);
+    return request.Path.StartsWithSegments("/api/pairing/qr", StringComparison.OrdinalIgnoreCase) ||
+           IsRelayPairingPageRoute(request);
+}
+
+// The relay pairing page, its QR image and its provision call, which a browser on this machine or
+// the LAN opens without a key.
+static bool IsRelayPairingPageRoute(HttpRequest request)
+{
+    return request.Path.StartsWithSegments("/api/pairing/relay/manage", StringComparison.OrdinalIgnoreCase) ||
+           request.Path.StartsWithSegments("/api/pairing/relay/qr.svg", StringComparison.OrdinalIgnoreCase) ||
+           request.Path.StartsWithSegments("/api/pairing/relay/provision", StringComparison.OrdinalIgnoreCase);
 }
 
 // Checks run in order: local-admin origin, then Sec-Fetch-Site, then Origin, then Referer. The

@@ -420,7 +420,7 @@ public partial class Program
 """
                 : """
 <div id="dynamicQr" class="qr">
-  <img src="/api/pairing/relay/qr" alt="PhoneToPC relay pairing QR code">
+  <img src="/api/pairing/relay/qr.svg" alt="PhoneToPC relay pairing QR code">
 </div>
 """;
             var html = $$"""

@@ -177,9 +177,10 @@ builder.Services.AddHostedService<PersonalCloud.Server.Services.CompanionEventPu
 
 var app = builder.Build();
 app.UseRateLimiter();
+MapProgram2(app);
+// After Program.2's API-key middleware, so every wrong key is counted and logged before roles apply.
 app.UseAuthentication();
 app.UseAuthorization();
-MapProgram2(app);
 MapProgram4(app);
 MapProgram3(app);
 MapProgram8(app);

@@ -87,6 +87,29 @@ public sealed class PairingTests : IClassFixture<ServerFactory>
     }
 
     [Fact]
+    public async Task BearerTokenFromClaimTokenOpensTheApiAsItsDeviceUntilRevoked()
+    {
+        var api = _factory.CreateApiClient();
+        var token = (await api.GetFromJsonAsync<JsonElement>("/api/pairing/current-challenge")).GetProperty("pairingToken").GetString();
+        var phone = _factory.CreateClient();
+        phone.DefaultRequestHeaders.Add("X-PhoneToPC-Client-Id", "bearer-phone");
+        var claimed = await phone.PostAsJsonAsync("/api/pairing/claim-token", new { token, baseUrl = "", deviceName = "Bearer phone", platform = "Android", deviceId = "" });
+        var bearer = (await claimed.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("bearerToken").GetString();
+
+        var device = _factory.CreateClient();
+        device.DefaultRequestHeaders.Add("Authorization", "Bearer " + bearer);
+        Assert.Equal(HttpStatusCode.OK, (await device.GetAsync("/api/libraries")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await device.GetAsync("/api/device/clipboard/latest")).StatusCode);
+
+        var stranger = _factory.CreateClient();
+        stranger.DefaultRequestHeaders.Add("Authorization", "Bearer not-a-token");
+        Assert.Equal(HttpStatusCode.Unauthorized, (await stranger.GetAsync("/api/libraries")).StatusCode);
+
+        await api.PostAsync("/api/pairing/devices/bearer-phone/revoke", null);
+        Assert.Equal(HttpStatusCode.Forbidden, (await device.GetAsync("/api/libraries")).StatusCode);
+    }
+
+    [Fact]
     public async Task ProtocolPairingChecksProtocolAndTicket()
     {
         var client = _factory.CreateClient();

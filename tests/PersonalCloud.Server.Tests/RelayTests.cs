@@ -165,8 +165,9 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         var state = await _relay.WaitForStatusAsync(client, item => item.GetProperty("status").GetString() == "connected");
         Assert.Equal("connected", state.GetProperty("status").GetString());
 
-        // Provisioning with the pairing user creates it on the relay and claims this device for it.
-        var provision = await client.PostAsJsonAsync("/api/pairing/relay/provision",
+        // Provisioning with the pairing user creates it on the relay and claims this device for it;
+        // the manage page calls it from a browser on this PC, with no key.
+        var provision = await _relay.Server.CreateClient().PostAsJsonAsync("/api/pairing/relay/provision",
             new { autoGenerate = false, username = RelayFixture.Owner, password = RelayFixture.OwnerPassword });
         var provisioned = await provision.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(HttpStatusCode.OK, provision.StatusCode);
@@ -179,6 +180,14 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         var ping = await _relay.Relay.SendAsync(relayed);
         Assert.Equal(HttpStatusCode.OK, ping.StatusCode);
         Assert.Equal("PhoneToPC", (await ping.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("service").GetString());
+
+        // A caller on this machine gets the LAN gateway; one through the relay tunnel the reverse gateway.
+        using var relayedOffers = new HttpRequestMessage(HttpMethod.Get, "api/devices/test-pc/tunnel/api/relay/batch-offers");
+        relayedOffers.Headers.Add("Authorization", "Bearer " + await _relay.LoginAsync());
+        var remote = await (await _relay.Relay.SendAsync(relayedOffers)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal("reverse-gateway", remote.GetProperty("gateway").GetProperty("mode").GetString());
+        var local = await client.GetFromJsonAsync<JsonElement>("/api/relay/batch-offers");
+        Assert.Equal("lan", local.GetProperty("gateway").GetProperty("mode").GetString());
     }
 
     [Fact]
@@ -213,15 +222,16 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
     public async Task RelayQrCarriesTheConfiguredRelayCredentials()
     {
         var client = _relay.ApiClient(_relay.Server);
+        var browser = _relay.Server.CreateClient();
 
         var payload = await client.GetFromJsonAsync<JsonElement>("/api/pairing/relay/qr");
-        var svg = await client.GetStringAsync("/api/pairing/relay/qr.svg");
-        var page = await client.GetStringAsync("/api/pairing/relay/manage");
+        var svg = await browser.GetStringAsync("/api/pairing/relay/qr.svg");
+        var page = await browser.GetStringAsync("/api/pairing/relay/manage");
 
         Assert.Equal(_relay.RelayUrl, payload.GetProperty("relayUrl").GetString());
         Assert.Equal(RelayFixture.Owner, payload.GetProperty("username").GetString());
         Assert.StartsWith("<svg", svg);
-        Assert.Contains("/api/pairing/relay/qr", page);
+        Assert.Contains("<img src=\"/api/pairing/relay/qr.svg\"", page);
     }
 
     [Fact]
@@ -254,7 +264,6 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         var offer = Decrypt(await client.GetFromJsonAsync<JsonElement>("/relay/pairing-offer"));
         var target = Decrypt(await client.GetFromJsonAsync<JsonElement>("/api/system/relay-gateway-target"));
         var batch = await client.PostAsJsonAsync("/api/relay/batch-offers", Sign(RelayFixture.ChannelId, "viewer-2"));
-        var localGateway = await client.GetFromJsonAsync<JsonElement>("/api/relay/batch-offers");
         var events = await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = client.BaseAddress }
             .GetAsync("/relay/events");
 
@@ -264,7 +273,6 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         var offers = await batch.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("reverse-gateway", offers.GetProperty("gateway").GetProperty("mode").GetString());
         Assert.Equal(_relay.RelayUrl, offers.GetProperty("gateway").GetProperty("baseUrl").GetString());
-        Assert.Equal("reverse-gateway", localGateway.GetProperty("gateway").GetProperty("mode").GetString());
         Assert.Equal(HttpStatusCode.Redirect, events.StatusCode);
         Assert.Equal(_relay.RelayUrl + "/v2/control", events.Headers.Location!.ToString());
     }

@@ -72,19 +72,22 @@ public sealed class SecurityTests : IClassFixture<ServerFactory>
     }
 
     [Fact]
-    public async Task RepeatedWrongKeysLockTheClientOut()
+    public async Task RepeatedWrongKeysLockTheClientOutOnRoleGuardedRoutesToo()
     {
         using var factory = From("192.168.7.20", ("PersonalCloud:AuthFailureLimit", "2"));
         var client = factory.CreateClient();
         client.DefaultRequestHeaders.Add("X-Api-Key", "wrong-key");
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/pairing/devices")).StatusCode);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/pairing/devices")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/family")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/family")).StatusCode);
 
         var locked = factory.CreateClient();
         locked.DefaultRequestHeaders.Add("X-Api-Key", ServerFactory.ApiKey);
-        var response = await locked.GetAsync("/api/pairing/devices");
+        var response = await locked.GetAsync("/api/family");
         Assert.Equal(HttpStatusCode.TooManyRequests, response.StatusCode);
         Assert.NotNull(response.Headers.RetryAfter);
+
+        var events = File.ReadAllText(Path.Combine(_factory.StorageRoot, ".phonetopc", "security-events.json"));
+        Assert.Contains("GET /api/family icin gecersiz API key denendi.", events);
     }
 
     [Fact]

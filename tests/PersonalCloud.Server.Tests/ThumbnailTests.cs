@@ -126,6 +126,21 @@ public sealed class ThumbnailTests(ThumbnailServer server) : IClassFixture<Thumb
     }
 
     [Fact]
+    public async Task PhotoByIdHidesTheVaultOfALibraryKeptInTheStorageRoot()
+    {
+        using var rootLibrary = server.Inner.WithWebHostBuilder(builder => builder
+            .UseSetting("PersonalCloud:Libraries:0:Id", "root")
+            .UseSetting("PersonalCloud:Libraries:0:RelativePath", ""));
+        var client = rootLibrary.CreateClient();
+        client.DefaultRequestHeaders.Add("X-Api-Key", ServerFactory.ApiKey);
+
+        var photo = BackupMetadataService.CreateFileId(Path.Combine(server.Photos, "a.jpg"));
+        var vaultConfig = BackupMetadataService.CreateFileId(Path.Combine(server.Inner.StorageRoot, ".vault", "config.json"));
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/api/tasji/{photo}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/tasji/{vaultConfig}")).StatusCode);
+    }
+
+    [Fact]
     public async Task LibraryAndRegionThumbnailsFitAndCrop()
     {
         Assert.Equal((100, 75, "image/jpeg"), await ReadImage(await _client.GetAsync("/api/hehkq?libraryId=photos&path=Trip/b.png&maxWidth=100&maxHeight=100&quality=50")));

@@ -4,6 +4,7 @@ using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.Extensions.Options;
 using PersonalCloud.Server.Options;
+using PersonalCloud.Server.Services;
 
 namespace PersonalCloud.Server.Authentication;
 
@@ -12,7 +13,7 @@ public static class PersonalCloudAuthenticationExtensions
     private const string SchemeName = "PersonalCloudApiKey";
 
     /// <summary>
-    /// A request with a valid API key is authenticated. It carries PairingStateService.DeviceRole when its
+    /// A request with a valid API key or claim-token bearer token is authenticated. It carries PairingStateService.DeviceRole when its
     /// X-PhoneToPC-Client-Id names a paired, not revoked device, and PairingStateService.ComputerRole when
     /// it comes from this machine.
     /// </summary>
@@ -30,7 +31,8 @@ internal sealed class PersonalCloudAuthenticationHandler(
     ILoggerFactory logger,
     UrlEncoder encoder,
     IConfiguration configuration,
-    PairingStateService pairings)
+    PairingStateService pairings,
+    PairingTokenService tokens)
     : AuthenticationHandler<AuthenticationSchemeOptions>(schemeOptions, logger, encoder)
 {
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()
@@ -42,7 +44,9 @@ internal sealed class PersonalCloudAuthenticationHandler(
             providedKey = Request.Query["apiKey"].ToString();
         }
 
-        if (!ApiAuthFailureTracker.IsValidApiKey(options.ApiKey, providedKey))
+        // A bearer token from claim-token stands for the key; the key middleware has already set its
+        // device as the client id.
+        if (!ApiAuthFailureTracker.IsValidApiKey(options.ApiKey, providedKey) && tokens.GetBearerDeviceId(Request) is null)
         {
             return Task.FromResult(AuthenticateResult.NoResult());
         }

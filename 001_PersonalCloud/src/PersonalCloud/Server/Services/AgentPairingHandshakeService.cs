@@ -121,6 +121,20 @@ public sealed class PairingTokenService
     }
 
     /// <summary>
+    /// The device that the request's "Authorization: Bearer" token was issued to, or null when it
+    /// sends none, or one that is unknown or expired.
+    /// </summary>
+    public string? GetBearerDeviceId(HttpRequest request)
+    {
+        var authorization = request.Headers.Authorization.ToString();
+        return authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+               && _bearerTokens.TryGetValue(HashToken(authorization["Bearer ".Length..].Trim()), out var entry)
+               && entry.ExpiresAtUtc > DateTimeOffset.UtcNow
+            ? entry.DeviceId
+            : null;
+    }
+
+    /// <summary>
     /// Removes expired pairing tickets from the in-memory cache.
     /// </summary>
     private void RemoveExpired()

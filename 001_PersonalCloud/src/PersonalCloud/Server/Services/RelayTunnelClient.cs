@@ -19,6 +19,9 @@ public sealed class RelayTunnelClient(
     RelayAgentState state,
     ILogger<RelayTunnelClient> logger)
 {
+    /// <summary>Marks a request forwarded from the relay, which reaches this server over loopback.</summary>
+    public const string TunnelHeader = "X-PhoneToPC-Relay-Tunnel";
+
     private static readonly HashSet<string> SkippedHeaders = new(StringComparer.OrdinalIgnoreCase)
     {
         "Host", "Connection", "Keep-Alive", "Transfer-Encoding", "Upgrade", "Proxy-Connection", "TE", "Trailer", "Content-Length"
@@ -120,6 +123,7 @@ public sealed class RelayTunnelClient(
             }
         }
 
+        message.Headers.TryAddWithoutValidation(TunnelHeader, "1");
         using var response = await client.SendAsync(message, cancellationToken);
         var responseBody = await response.Content.ReadAsByteArrayAsync(cancellationToken);
         var headers = response.Headers

@@ -8,7 +8,10 @@ public static class VaultPathGuard
 {
     private const string VaultFolderName = ".vault";
 
-    public static bool IsVaultRelativePath(string relativePath) => TryStripVaultPrefix(relativePath, out _);
+    // Photo paths start with their library's id ("photos/.vault/…" when the library's folder is the
+    // storage root itself), so the vault folder counts in any segment here.
+    public static bool IsVaultRelativePath(string relativePath) =>
+        relativePath.Replace('\\', '/').Split('/').Any(segment => string.Equals(segment.Trim(), VaultFolderName, StringComparison.OrdinalIgnoreCase));
 
     public static bool TryStripVaultPrefix(string path, out string remainder)
     {

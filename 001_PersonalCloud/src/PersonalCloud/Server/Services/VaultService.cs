@@ -37,9 +37,10 @@ public sealed class VaultService
 
     public void Initialize() => Directory.CreateDirectory(BlobRoot());
 
-    // The vault and the server's own data folder sit in the storage root beside the libraries.
+    // The vault and the server's own data folder sit in the storage root beside the libraries; a
+    // library kept in the storage root itself holds them below its id, so any segment counts.
     public static bool IsInternalStoragePath(string relativePath) =>
-        relativePath.Replace('\\', '/').TrimStart('/').Split('/')[0].ToLowerInvariant() is ".vault" or ".phonetopc";
+        relativePath.Replace('\\', '/').Split('/').Any(segment => segment.ToLowerInvariant() is ".vault" or ".phonetopc");
 
     public VaultPathCategory GetRelativePathCategory(PersonalCloudOptions options, string relativePath)
     {
