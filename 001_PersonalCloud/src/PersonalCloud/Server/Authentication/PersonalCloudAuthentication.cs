@@ -13,9 +13,9 @@ public static class PersonalCloudAuthenticationExtensions
     private const string SchemeName = "PersonalCloudApiKey";
 
     /// <summary>
-    /// A request with a valid API key or claim-token bearer token is authenticated. It carries PairingStateService.DeviceRole when its
-    /// X-PhoneToPC-Client-Id names a paired, not revoked device, and PairingStateService.ComputerRole when
-    /// it comes from this machine.
+    /// A request with a valid API key or claim-token bearer token is authenticated. It carries
+    /// PairingStateService.DeviceRole when its X-PhoneToPC-Client-Id names a paired, not revoked device,
+    /// and PairingStateService.ComputerRole when it comes from this machine.
     /// </summary>
     public static IServiceCollection AddPersonalCloudAuthentication(this IServiceCollection services, IConfiguration configuration)
     {
