@@ -49,7 +49,7 @@ public partial class Program
         {
             return Results.Unauthorized();
         }
-        catch (KeyNotFoundException error)
+        catch (Exception error) when (error is KeyNotFoundException or FileNotFoundException)
         {
             return Results.NotFound(new { error = error.Message });
         }

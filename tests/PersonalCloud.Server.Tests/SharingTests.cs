@@ -159,6 +159,17 @@ public sealed class SharingTests : IClassFixture<ServerFactory>
     }
 
     [Fact]
+    public async Task DeletedSharedFileShowsNotFound()
+    {
+        File.WriteAllBytes(Path.Combine(_root.StorageRoot, "Photos", "gone.jpg"), [8]);
+        var (token, _) = await ShareAsync(new { name = "", libraryId = "photos", relativePath = "gone.jpg", expiresInHours = 1 });
+        File.Delete(Path.Combine(_root.StorageRoot, "Photos", "gone.jpg"));
+        var browser = _factory.CreateClient();
+        Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync($"/s/{token}/file")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync($"/s/{token}?download=1")).StatusCode);
+    }
+
+    [Fact]
     public async Task ExpiredLinkShowsNotFound()
     {
         var (token, _) = await ShareAsync(new { name = "eski", libraryId = "photos", relativePath = "a.jpg", expiresInHours = 1 });

@@ -32,7 +32,7 @@ public static class PublicShareEndpoints
                         Html(view, PublicToken(request, token)),
                         "text/html; charset=utf-8");
                 }
-                catch (KeyNotFoundException)
+                catch (Exception ex) when (ex is KeyNotFoundException or FileNotFoundException)
                 {
                     return Results.Content(
                         NotFound(), "text/html; charset=utf-8", null, 404);
