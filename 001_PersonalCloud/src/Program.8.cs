@@ -527,6 +527,7 @@ app.MapGet("/api/hehkq", (
 app.MapGet("/api/eulk", (
     IConfiguration configuration,
     StoragePathService storagePathService,
+    ThumbnailCacheService thumbnailCacheService,
     TrashService trashService) =>
 {
     var options = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
@@ -537,6 +538,7 @@ app.MapGet("/api/eulk", (
             .ToArray();
 
         var trash = trashService.GetSummary(options);
+        var cacheUsage = GetDirectoryUsage(thumbnailCacheService.ResolveCacheRoot(options));
         var disk = GetDiskUsage(storagePathService.ResolveStorageRoot(options));
         var response = new StorageSummary(
             StorageRoot: storagePathService.ResolveStorageRoot(options),
@@ -554,8 +556,8 @@ app.MapGet("/api/eulk", (
             TrashBytes: trash.Bytes,
             TrashCount: trash.Count,
             TrashRetentionDays: Math.Max(options.TrashRetentionDays, 1),
-            ThumbnailCacheBytes: 0,
-            ThumbnailCacheFileCount: 0,
+            ThumbnailCacheBytes: cacheUsage.Bytes,
+            ThumbnailCacheFileCount: cacheUsage.FileCount,
             GeneratedAtUtc: DateTimeOffset.UtcNow);
 
         return Results.Ok(response);

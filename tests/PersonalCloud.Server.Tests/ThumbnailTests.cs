@@ -155,14 +155,22 @@ public sealed class ThumbnailTests(ThumbnailServer server) : IClassFixture<Thumb
         Assert.True(summary.GetProperty("thumbnailCacheFileCount").GetInt64() >= 1);
         Assert.True(summary.GetProperty("diskTotalBytes").GetInt64() > 0);
 
-        var plain = await _client.GetFromJsonAsync<JsonElement>("/api/eulk");
-        Assert.Equal(0, plain.GetProperty("thumbnailCacheBytes").GetInt64());
         var policy = await _client.GetFromJsonAsync<JsonElement>("/api/oasvc");
         Assert.True(policy.GetProperty("supportsDuplicateSkip").GetBoolean());
 
         var cleared = await (await _client.DeleteAsync("/api/bodthumbnails")).Content.ReadFromJsonAsync<JsonElement>();
         Assert.True(cleared.GetProperty("deletedCount").GetInt32() >= 1);
         Assert.Equal(0, CacheFileCount);
+    }
+
+    [Fact]
+    public async Task PlainStorageSummaryReportsTheThumbnailCache()
+    {
+        await _client.GetAsync("/api/libraries/photos/files/thumbnail?path=a.jpg&width=80");
+        var summary = await _client.GetFromJsonAsync<JsonElement>("/api/azil");
+        var plain = await _client.GetFromJsonAsync<JsonElement>("/api/eulk");
+        Assert.True(plain.GetProperty("thumbnailCacheFileCount").GetInt64() >= 1);
+        Assert.Equal(summary.GetProperty("thumbnailCacheBytes").GetInt64(), plain.GetProperty("thumbnailCacheBytes").GetInt64());
     }
 
     [Fact]
