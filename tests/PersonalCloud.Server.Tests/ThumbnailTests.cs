@@ -187,6 +187,25 @@ public sealed class ThumbnailTests(ThumbnailServer server) : IClassFixture<Thumb
     }
 
     [Fact]
+    public async Task QueuedImageStillOpenForWritingGetsItsThumbnailOnceClosed()
+    {
+        await _client.DeleteAsync("/api/bodthumbnails");
+        var path = Path.Combine(server.Photos, "Trip", "b.png");
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            server.App.Services.GetRequiredService<ThumbnailWarmupQueue>().Queue(new ThumbnailWarmupItem(path));
+            await Task.Delay(500);
+        }
+
+        for (var attempt = 0; attempt < 100 && CacheFileCount == 0; attempt++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(CacheFileCount >= 1);
+    }
+
+    [Fact]
     public async Task CacheEntriesPastRetentionAreRemoved()
     {
         await _client.GetAsync("/api/libraries/photos/files/thumbnail?path=a.jpg&width=64");

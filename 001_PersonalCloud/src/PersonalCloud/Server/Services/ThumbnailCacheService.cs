@@ -188,6 +188,13 @@ public sealed class ThumbnailCacheMaintenanceService(
                         await cache.GetOrCreateAsync(CurrentOptions(), item.FullPath, DefaultWidth, DefaultQuality, stoppingToken);
                     }
                 }
+                catch (IOException) when (item.Retries < 40 && File.Exists(item.FullPath))
+                {
+                    // Uploads queue an image before closing it; one still in use is tried again
+                    // a quarter second later, for up to ten seconds.
+                    await Task.Delay(250, stoppingToken);
+                    queue.Queue(item with { Retries = item.Retries + 1 });
+                }
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
                     // Files that are not images (or vanished) simply get no thumbnail.

@@ -2,7 +2,7 @@ using System.Threading.Channels;
 
 namespace PersonalCloud.Server.Services;
 
-public sealed record ThumbnailWarmupItem(string FullPath);
+public sealed record ThumbnailWarmupItem(string FullPath, int Retries = 0);
 
 /// <summary>
 /// Paths of newly stored images whose thumbnails are made outside the request; a consumer reads
