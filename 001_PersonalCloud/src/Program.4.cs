@@ -141,9 +141,13 @@ builder.WebHost.ConfigureKestrel(options =>
             {
                 // Relative certificate paths are made absolute against the process working
                 // directory, not against the content root set above.
-                listenOptions.UseHttps(System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(
-                    Path.GetFullPath(certPath),
-                    Path.GetFullPath(keyPath)));
+                // The PEM pair is re-imported as PKCS#12: SslStream on Windows can't use the
+                // ephemeral key that CreateFromPemFile gives.
+                listenOptions.UseHttps(System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(
+                    System.Security.Cryptography.X509Certificates.X509Certificate2.CreateFromPemFile(
+                        Path.GetFullPath(certPath),
+                        Path.GetFullPath(keyPath)).Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pkcs12),
+                    null));
             });
         }
     }
