@@ -170,8 +170,6 @@ public sealed class ThumbnailTests(ThumbnailServer server) : IClassFixture<Thumb
         Assert.True(summary.GetProperty("thumbnailCacheFileCount").GetInt64() >= 1);
         Assert.True(summary.GetProperty("diskTotalBytes").GetInt64() > 0);
 
-        var plain = await _client.GetFromJsonAsync<JsonElement>("/api/eulk");
-        Assert.Equal(0, plain.GetProperty("thumbnailCacheBytes").GetInt64());
         var policy = await _client.GetFromJsonAsync<JsonElement>("/api/oasvc");
         Assert.True(policy.GetProperty("supportsDuplicateSkip").GetBoolean());
 
@@ -181,10 +179,39 @@ public sealed class ThumbnailTests(ThumbnailServer server) : IClassFixture<Thumb
     }
 
     [Fact]
+    public async Task PlainStorageSummaryReportsTheThumbnailCache()
+    {
+        await _client.GetAsync("/api/libraries/photos/files/thumbnail?path=a.jpg&width=80");
+        var summary = await _client.GetFromJsonAsync<JsonElement>("/api/azil");
+        var plain = await _client.GetFromJsonAsync<JsonElement>("/api/eulk");
+        Assert.True(plain.GetProperty("thumbnailCacheFileCount").GetInt64() >= 1);
+        Assert.Equal(summary.GetProperty("thumbnailCacheBytes").GetInt64(), plain.GetProperty("thumbnailCacheBytes").GetInt64());
+    }
+
+    [Fact]
     public async Task QueuedFilesGetTheirThumbnailInTheBackground()
     {
         await _client.DeleteAsync("/api/bodthumbnails");
         server.App.Services.GetRequiredService<ThumbnailWarmupQueue>().Queue(new ThumbnailWarmupItem(Path.Combine(server.Photos, "a.jpg")));
+        for (var attempt = 0; attempt < 100 && CacheFileCount == 0; attempt++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.True(CacheFileCount >= 1);
+    }
+
+    [Fact]
+    public async Task QueuedImageStillOpenForWritingGetsItsThumbnailOnceClosed()
+    {
+        await _client.DeleteAsync("/api/bodthumbnails");
+        var path = Path.Combine(server.Photos, "Trip", "b.png");
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            server.App.Services.GetRequiredService<ThumbnailWarmupQueue>().Queue(new ThumbnailWarmupItem(path));
+            await Task.Delay(500);
+        }
+
         for (var attempt = 0; attempt < 100 && CacheFileCount == 0; attempt++)
         {
             await Task.Delay(100);
