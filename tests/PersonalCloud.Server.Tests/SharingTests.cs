@@ -167,6 +167,7 @@ public sealed class SharingTests : IClassFixture<ServerFactory>
         var browser = _factory.CreateClient();
         Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync($"/s/{token}/file")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync($"/s/{token}?download=1")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await browser.PostAsync($"/s/{token}", new FormUrlEncodedContent([new("password", "x")]))).StatusCode);
     }
 
     [Fact]

@@ -82,7 +82,7 @@ public static class PublicShareEndpoints
                             ? 200
                             : 401);
                 }
-                catch (KeyNotFoundException)
+                catch (Exception ex) when (ex is KeyNotFoundException or FileNotFoundException)
                 {
                     return Results.Content(
                         NotFound(), "text/html; charset=utf-8", null, 404);
