@@ -86,11 +86,12 @@ builder.Services.AddRateLimiter(options =>
     options.AddPolicy("api-write", context =>
     {
         // Options are read per request through the monitor, so turning EnableRateLimiting on or
-        // off takes effect without a restart. Partitions are keyed by remote IP.
+        // off takes effect without a restart. Partitions are keyed by remote IP, the unlimited ones
+        // apart, since a partition keeps the limiter it was first given.
         var cloudOptions = context.RequestServices.GetRequiredService<IOptionsMonitor<PersonalCloudOptions>>().CurrentValue;
         if (!cloudOptions.EnableRateLimiting)
         {
-            return RateLimitPartition.GetNoLimiter(LocalPartitionKey(context));
+            return RateLimitPartition.GetNoLimiter("unlimited:" + LocalPartitionKey(context));
         }
 
         // Configured values below 30 are raised to 30. A setting of 10 still allows a burst of 30
@@ -111,7 +112,7 @@ builder.Services.AddRateLimiter(options =>
         var cloudOptions = context.RequestServices.GetRequiredService<IOptionsMonitor<PersonalCloudOptions>>().CurrentValue;
         if (!cloudOptions.EnableRateLimiting)
         {
-            return RateLimitPartition.GetNoLimiter(LocalPartitionKey(context));
+            return RateLimitPartition.GetNoLimiter("unlimited:" + LocalPartitionKey(context));
         }
 
         // Same shape as api-write but with a floor of 60 per minute and a shorter queue of 4.

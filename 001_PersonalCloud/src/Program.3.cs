@@ -743,7 +743,7 @@ public partial class Program
                 deviceName = personalCloudOptions.DeviceName,
                 baseUrl,
                 pairingPage = "/pair",
-                relayManagePage = "/pair/relay",
+                relayManagePage = "/api/pairing/relay/manage",
                 serverHome = "/",
                 paired = pairingState.GetCurrent(personalCloudOptions) is not null,
                 device = pairingState.GetCurrent(personalCloudOptions),

@@ -346,7 +346,7 @@ app.MapGet("/relay/pairing-offer", async (
         settings.ServerId ?? "personal-cloud",
         pairing.Token,
         DateTimeOffset.UtcNow,
-        $"https://{relayOptions.CurrentValue.CustomDomain}:8443");
+        string.IsNullOrWhiteSpace(options.CustomDomain) ? string.Empty : $"https://{options.CustomDomain}:8443");
 
     var payload = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(offer));
     var encrypted = RelayViewerCodec.EncryptRelayResponse(options.AgentToken, payload);
@@ -386,7 +386,7 @@ app.MapPost("/relay/ws", (IOptionsMonitor<RemoteRelayOptions> relayOptions) =>
     var controlUrl = relayOptions.CurrentValue.VersionedControlUrl;
     return string.IsNullOrWhiteSpace(controlUrl)
         ? Results.BadRequest(new { error = "Relay control URL is not configured" })
-        : Results.Redirect(controlUrl, permanent: false);
+        : Results.Redirect(controlUrl, permanent: false, preserveMethod: true);
 })
 .AllowAnonymous()
 .RequireRateLimiting("StreamHigh");
@@ -521,6 +521,7 @@ app.MapPost("/api/relay/pairing-request", async (
     IConfiguration config,
     IOptionsMonitor<RemoteRelayOptions> relayOptions,
     IHttpClientFactory httpClientFactory,
+    PersonalCloud.Server.Services.PairingTokenService tokenService,
     CancellationToken cancellationToken) =>
 {
     var options = relayOptions.CurrentValue;
@@ -564,7 +565,7 @@ app.MapPost("/api/relay/pairing-request", async (
         deviceId: signedPayload.DeviceId,
         deviceName: signedPayload.DeviceName);
 
-    const string bearerToken = "relay-server-authenticated";
+    var bearerToken = tokenService.CreateToken(signedPayload.DeviceId, TimeSpan.FromMinutes(30));
 
     try
     {
@@ -577,7 +578,11 @@ app.MapPost("/api/relay/pairing-request", async (
             DateTimeOffset.UtcNow.AddMinutes(30));
         PersonalCloud.Server.Services.RemoteOutboxService.Enqueue(basePath, "pairing-response", bearerToken, request.ProofToken);
     }
-    catch { }
+    catch (Exception ex)
+    {
+        logger2?.LogWarning(ex, "[relay] Pairing completion for {DeviceId} could not be queued", signedPayload.DeviceId);
+        return Results.Json(new { success = false, error = "pairing_completion_failed" }, statusCode: StatusCodes.Status500InternalServerError);
+    }
 
     await SendPairingResponseAsync(
         options.PairingCallbackUrl,

@@ -259,7 +259,7 @@ internal static class SetupPageBuilder
         <h2>Relay hazirligini dogrula</h2>
         <p id="relay-copy">Uzak erisim icin relay ayarlari ve aktif tunnel birlikte hazir olmali.</p>
         <div class="actions">
-          <a class="button" href="/pair/relay">Relay QR ac</a>
+          <a class="button" href="/api/pairing/relay/manage">Relay QR ac</a>
         </div>
       </article>
 
@@ -291,7 +291,7 @@ internal static class SetupPageBuilder
         <p id="ready-copy">Eslesme tamamlandiginda ana ekrana gecebilir ve fotograf veya belge aktarimini baslatabilirsin.</p>
         <div class="actions">
           <a class="button" href="/">Ana ekrani ac</a>
-          <a class="button secondary" href="/pair/relay">Uzak erisim QR</a>
+          <a class="button secondary" href="/api/pairing/relay/manage">Uzak erisim QR</a>
         </div>
       </article>
 

@@ -253,7 +253,10 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         // The server posted its response to the relay's pairing callback.
         var callback = await _relay.Relay.GetFromJsonAsync<JsonElement>("api/pairing/callback/viewer-1");
         Assert.True(callback.GetProperty("accepted").GetBoolean());
-        Assert.Equal("relay-server-authenticated", callback.GetProperty("bearerToken").GetString());
+        // Its bearer token is the viewer's own and opens the API as that device.
+        using var asViewer = new HttpRequestMessage(HttpMethod.Get, "/api/libraries");
+        asViewer.Headers.Authorization = new("Bearer", callback.GetProperty("bearerToken").GetString());
+        Assert.Equal(HttpStatusCode.OK, (await client.SendAsync(asViewer)).StatusCode);
     }
 
     [Fact]
@@ -264,8 +267,9 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         var offer = Decrypt(await client.GetFromJsonAsync<JsonElement>("/relay/pairing-offer"));
         var target = Decrypt(await client.GetFromJsonAsync<JsonElement>("/api/system/relay-gateway-target"));
         var batch = await client.PostAsJsonAsync("/api/relay/batch-offers", Sign(RelayFixture.ChannelId, "viewer-2"));
-        var events = await new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = client.BaseAddress }
-            .GetAsync("/relay/events");
+        var noRedirects = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = client.BaseAddress };
+        var events = await noRedirects.GetAsync("/relay/events");
+        var webSocket = await noRedirects.PostAsync("/relay/ws", null);
 
         Assert.Equal(RelayFixture.ChannelId, offer.GetProperty("ChannelId").GetString());
         Assert.False(string.IsNullOrEmpty(offer.GetProperty("PairingToken").GetString()));
@@ -275,6 +279,7 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         Assert.Equal(_relay.RelayUrl, offers.GetProperty("gateway").GetProperty("baseUrl").GetString());
         Assert.Equal(HttpStatusCode.Redirect, events.StatusCode);
         Assert.Equal(_relay.RelayUrl + "/v2/control", events.Headers.Location!.ToString());
+        Assert.Equal(HttpStatusCode.TemporaryRedirect, webSocket.StatusCode);
     }
 
     [Fact]
