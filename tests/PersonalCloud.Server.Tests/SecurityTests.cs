@@ -131,6 +131,7 @@ public sealed class SecurityTests : IClassFixture<ServerFactory>
         var client = publicSender.CreateClient();
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/pair")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/pairing/qr?ticket=x")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/pairing/relay/manage")).StatusCode);
         client.DefaultRequestHeaders.Add("X-Api-Key", ServerFactory.ApiKey);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsync("/api/pairing/devices/revoke-all", null)).StatusCode);
 
