@@ -276,7 +276,10 @@ app.MapGet("/api/etjtm", (
     try
     {
         var (photo, filePath) = FindPhotoAssetById(options, storagePathService, id);
-        if (photo is null || !thumbnails.TryCreateThumbnail(options, photo, filePath, maxWidth, maxHeight, quality, out var metadata, out var bytes))
+        if (photo is null
+            || VaultPathGuard.IsVaultRelativePath(photo.RelativeStoragePath)
+            || VaultService.IsInternalStoragePath(photo.RelativeStoragePath)
+            || !thumbnails.TryCreateThumbnail(options, photo, filePath, maxWidth, maxHeight, quality, out var metadata, out var bytes))
         {
             return Results.NotFound();
         }
@@ -997,8 +1000,9 @@ static StorageCleanupResult ClearThumbnailCache(string cacheRoot)
         var token = FilesystemOperationGuard.EnterOperation(file);
         try
         {
-            freedBytes += file.Length;
+            var length = file.Length;
             file.Delete();
+            freedBytes += length;
             deleted++;
         }
         catch (IOException)

@@ -138,6 +138,10 @@ public sealed class ThumbnailTests(ThumbnailServer server) : IClassFixture<Thumb
         var vaultConfig = BackupMetadataService.CreateFileId(Path.Combine(server.Inner.StorageRoot, ".vault", "config.json"));
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/api/tasji/{photo}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/tasji/{vaultConfig}")).StatusCode);
+
+        ThumbnailServer.SaveImage(Path.Combine(server.Inner.StorageRoot, ".vault", "kept.png"), 40, 30);
+        var vaultImage = BackupMetadataService.CreateFileId(Path.Combine(server.Inner.StorageRoot, ".vault", "kept.png"));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/etjtm?id={vaultImage}&maxWidth=100&maxHeight=100&quality=80")).StatusCode);
     }
 
     [Fact]

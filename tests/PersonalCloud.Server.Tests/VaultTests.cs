@@ -116,6 +116,21 @@ public sealed class VaultTests
         var changed = await client.SendAsync(WithSession(HttpMethod.Put, "/api/asxvc/vault/password", token, JsonContent.Create(new { newPassword = "another long password" })));
         Assert.Equal(HttpStatusCode.NoContent, changed.StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/asxvc/vault/unlock", new { password = "another long password" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/asxvc/vault/unlock", new { password = Password })).StatusCode);
+    }
+
+    [Fact]
+    public async Task Download_started_before_a_lock_reads_to_the_end()
+    {
+        using var factory = new ServerFactory();
+        var client = factory.CreateApiClient();
+        var token = await SetUpAsync(client);
+        var bytes = Enumerable.Range(0, 3_500_000).Select(i => (byte)(i * 13)).ToArray();
+        var id = await UploadAsync(client, token, "video.bin", bytes);
+
+        var response = await client.SendAsync(WithSession(HttpMethod.Get, $"/api/asxvc/vault/items/{id}/content", token), HttpCompletionOption.ResponseHeadersRead);
+        await client.SendAsync(WithSession(HttpMethod.Delete, "/api/asxvc/vault/session", token));
+        Assert.Equal(bytes, await response.Content.ReadAsByteArrayAsync());
     }
 
     [Fact]

@@ -109,15 +109,6 @@ public sealed class VaultService
         try
         {
             var master = TryUnwrap(config.CurrentWrapper, key, "password-current");
-            if (master == null)
-            {
-                foreach (var old in config.OldWrappers)
-                {
-                    var oldKey = DeriveKey(password, Convert.FromBase64String(old.Salt));
-                    try { master = TryUnwrap(old.Wrapper, oldKey, "password-current"); if (master != null) break; }
-                    finally { CryptographicOperations.ZeroMemory(oldKey); }
-                }
-            }
             if (master == null) return null;
             try { return CreateSession(master); }
             finally { CryptographicOperations.ZeroMemory(master); }
@@ -219,8 +210,7 @@ public sealed class VaultService
         try
         {
             var config = await LoadConfigAsync(cancellationToken) ?? throw new InvalidOperationException("Vault is not configured.");
-            config.OldWrappers.Insert(0, new VaultPasswordWrapper(config.Salt, config.CurrentWrapper));
-            if (config.OldWrappers.Count > 3) config.OldWrappers.RemoveRange(3, config.OldWrappers.Count - 3);
+            config.OldWrappers.Clear();
             var salt = RandomNumberGenerator.GetBytes(TagSize);
             var key = DeriveKey(newPassword, salt);
             try
@@ -247,7 +237,7 @@ public sealed class VaultService
         RemoveExpiredSessions();
         if (string.IsNullOrWhiteSpace(token) || !_sessions.TryGetValue(token, out var session)) throw new UnauthorizedAccessException("Vault is locked.");
         session.ExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(15);
-        return session.MasterKey;
+        return session.MasterKey.ToArray();
     }
 
     private void RemoveExpiredSessions()
