@@ -109,6 +109,29 @@ public sealed class SharingTests : IClassFixture<ServerFactory>
     }
 
     [Fact]
+    public async Task RefusedMemberUpdateChangesNothing()
+    {
+        var pc = Computer();
+        var id = (await PostAsync(pc, "/api/family", new { name = "Dayi", role = "adult" })).GetProperty("id").GetString();
+        var owner = await pc.PatchAsJsonAsync($"/api/family/{id}", new { name = "Dayim", role = "owner", canUpload = true, canDelete = true, active = true });
+        Assert.Equal(HttpStatusCode.BadRequest, owner.StatusCode);
+        var members = await pc.GetFromJsonAsync<JsonElement>("/api/family");
+        var member = members.EnumerateArray().Single(m => m.GetProperty("id").GetString() == id);
+        Assert.Equal(("Dayi", "adult"), (member.GetProperty("name").GetString(), member.GetProperty("role").GetString()));
+    }
+
+    [Fact]
+    public async Task MalformedIndexIsKept()
+    {
+        using var server = new ServerFactory();
+        var index = Path.Combine(server.StorageRoot, ".phonetopc", "sharing", "index.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(index)!);
+        await File.WriteAllTextAsync(index, "{\"members\": [");
+        Assert.Equal(HttpStatusCode.InternalServerError, (await server.CreateApiClient().GetAsync("/api/family")).StatusCode);
+        Assert.Equal("{\"members\": [", await File.ReadAllTextAsync(index));
+    }
+
+    [Fact]
     public async Task PasswordAlbumShareUnlocksPageItemsAndDownload()
     {
         var albumId = await AlbumAsync();

@@ -96,12 +96,16 @@ public sealed class SharingService(StoragePathService storagePaths)
                 throw new InvalidOperationException("Sahip profilinin rolu veya yetkileri degistirilemez.");
             }
 
-            member.Name = CleanText(request.Name, 80, "Aile uyesi adi");
-            member.Role = NormalizeRole(request.Role);
-            if (member.Role == "owner")
+            // Name and role are checked before any field changes, so a refused update leaves the
+            // member as it was.
+            var name = CleanText(request.Name, 80, "Aile uyesi adi");
+            var role = NormalizeRole(request.Role);
+            if (role == "owner")
             {
                 throw new InvalidOperationException("Ek bir sahip profili olusturulamaz.");
             }
+            member.Name = name;
+            member.Role = role;
             member.CanUpload = request.CanUpload;
             member.CanDelete = request.CanDelete;
             member.Active = request.Active;
@@ -471,9 +475,11 @@ public sealed class SharingService(StoragePathService storagePaths)
                 await using var input = File.OpenRead(path);
                 _document = await JsonSerializer.DeserializeAsync<SharingDocument>(input, JsonOptions, cancellationToken) ?? new SharingDocument();
             }
-            catch (JsonException)
+            catch (JsonException error)
             {
-                _document = new SharingDocument();
+                // A malformed index is not replaced by an empty one: the load fails and the file
+                // stays as it is, so its members, albums and shares can still be recovered.
+                throw new InvalidDataException("Paylasim dizini okunamadi.", error);
             }
         }
         // Every document ends up with an owner profile. It is inserted first with the fixed id
