@@ -189,6 +189,56 @@ public sealed class SmartMediaStartupTests
     }
 
     [Fact]
+    public async Task PhotoNearACellEdgeGetsTheNearestCityFromTheNextCell()
+    {
+        using var server = new ServerFactory();
+        // Kadikoy: Bursa shares its one-degree cell, Istanbul across the edge is much nearer.
+        SmartMediaFiles.WriteGpsJpeg(Path.Combine(server.StorageRoot, "Photos", "ferry.jpg"), "2024:05:01 10:00:00", [40, 59, 0], [29, 1, 0]);
+        using var factory = SmartMediaFiles.WithPhotosLibrary(server, ("PersonalCloud:EnableOcr", "false"));
+
+        var snapshot = await SmartMediaFiles.WaitForIdleAsync(SmartMediaFiles.CreateApiClient(factory));
+
+        Assert.Equal("Istanbul", snapshot.GetProperty("items")[0].GetProperty("city").GetString());
+    }
+
+    [Fact]
+    public async Task PlaceLabelSurvivesAForcedScan()
+    {
+        using var server = new ServerFactory();
+        SmartMediaFiles.WriteGpsJpeg(Path.Combine(server.StorageRoot, "Photos", "trip.jpg"), "2024:05:01 10:00:00", [41, 0, 50], [28, 57, 0]);
+        using var factory = SmartMediaFiles.WithPhotosLibrary(server, ("PersonalCloud:EnableOcr", "false"));
+        var client = SmartMediaFiles.CreateApiClient(factory);
+        var started = await SmartMediaFiles.WaitForIdleAsync(client);
+
+        (await client.PutAsJsonAsync("/api/smart-media/place-label", new { libraryId = "photos", path = "trip.jpg", label = "Galata" })).EnsureSuccessStatusCode();
+        await client.PostAsync("/api/smart-media/scan?force=true", null);
+        var rescanned = await SmartMediaFiles.WaitForAsync(client, body =>
+            body.GetProperty("lastScanAt").GetString() != started.GetProperty("lastScanAt").GetString());
+
+        Assert.Equal("Galata", rescanned.GetProperty("items")[0].GetProperty("placeLabel").GetString());
+    }
+
+    [Fact]
+    public async Task FilesDifferingOnlyInCaseDoNotBreakTheNextScan()
+    {
+        using var server = new ServerFactory();
+        var photos = Path.Combine(server.StorageRoot, "Photos");
+        SmartMediaFiles.WriteGpsJpeg(Path.Combine(photos, "trip.jpg"), "2024:05:01 10:00:00", [41, 0, 50], [28, 57, 0]);
+        SmartMediaFiles.WriteGpsJpeg(Path.Combine(photos, "Trip.jpg"), "2023:08:15 18:30:00", [39, 55, 12], [32, 51, 15]);
+        using var factory = SmartMediaFiles.WithPhotosLibrary(server, ("PersonalCloud:EnableOcr", "false"));
+        var client = SmartMediaFiles.CreateApiClient(factory);
+        var started = await SmartMediaFiles.WaitForIdleAsync(client);
+
+        await client.PostAsync("/api/smart-media/scan", null);
+        var rescanned = await SmartMediaFiles.WaitForAsync(client, body =>
+            body.GetProperty("status").GetProperty("state").GetString() == "failed" ||
+            body.GetProperty("lastScanAt").GetString() != started.GetProperty("lastScanAt").GetString());
+
+        Assert.Equal("idle", rescanned.GetProperty("status").GetProperty("state").GetString());
+        Assert.Equal(2, rescanned.GetProperty("itemCount").GetInt32());
+    }
+
+    [Fact]
     public async Task NothingIsIndexedWhileTheIndexIsOff()
     {
         using var server = new ServerFactory();

@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using PersonalCloud.Server.Options;
@@ -202,10 +203,9 @@ public sealed class LocalImageClassifier(ILogger<LocalImageClassifier> logger) :
         var normalized = label.ToLowerInvariant();
         foreach (var mapping in CategoryAliases)
         {
-            // Tokens match as substrings of the lower-cased label. A label containing "hotdog"
-            // therefore matches both the "dog" token and the "hotdog" token, and gains the pet
-            // aliases as well as the food aliases.
-            if (mapping.Tokens.Any(normalized.Contains))
+            // Tokens match whole words of the lower-cased label, so "hotdog" matches the "hotdog"
+            // token but not the "dog" token, and "cardigan" does not match "car".
+            if (mapping.Tokens.Any(token => Regex.IsMatch(normalized, $@"\b{Regex.Escape(token)}\b")))
             {
                 foreach (var alias in mapping.Labels)
                 {

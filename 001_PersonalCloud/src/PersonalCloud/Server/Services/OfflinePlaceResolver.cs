@@ -20,10 +20,11 @@ public sealed class OfflinePlaceResolver(ILogger<OfflinePlaceResolver> logger) {
             double namedDistance = double.MaxValue;
             int baseLatitude = (int)Math.Floor(latitude);
             int baseLongitude = (int)Math.Floor(longitude);
-            // Rings stop growing once any city is found, so a match in a near cell ends the
-            // search, and nothing beyond five cells out is ever read. Each ring rescans the inner
-            // cells, which does not change the result.
-            for (int radius = 0; radius <= 5 && nearest is null; radius++) {
+            // Rings grow while the next one may hold a city nearer than the named match so far: a
+            // city in ring r lies at least r - 1 degrees away in latitude or longitude, so no nearer
+            // than the meridian r - 1 degrees off. Nothing beyond five cells out is ever read. Each
+            // ring rescans the inner cells, which does not change the result.
+            for (int radius = 0; radius <= 5 && 6371.0088 * Math.Asin(Math.Cos(DegreesToRadians(latitude)) * Math.Sin(DegreesToRadians(radius - 1))) < namedDistance; radius++) {
                 for (int latOffset = baseLatitude - radius; latOffset <= baseLatitude + radius; latOffset++) {
                     for (int lonOffset = baseLongitude - radius; lonOffset <= baseLongitude + radius; lonOffset++) {
                         if (!(_grid!.TryGetValue((latOffset, NormalizeLongitudeCell(lonOffset)), out var candidates))) continue;

@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Options;
 using PersonalCloud.Server.Options;
@@ -103,10 +105,11 @@ public sealed class SmartMediaIndexService(
         await _indexGate.WaitAsync(cancellationToken);
         try
         {
-            // Matching ignores case, like the scan's item keys.
+            // The library id matches ignoring case; the path matches exactly, like the scan's item
+            // keys, since two files may differ only in case.
             var item = _document.Items.FirstOrDefault(entry =>
                 entry.LibraryId.Equals(libraryId, StringComparison.OrdinalIgnoreCase) &&
-                entry.RelativePath.Equals(relativePath, StringComparison.OrdinalIgnoreCase))
+                entry.RelativePath.Equals(relativePath, StringComparison.Ordinal))
                 ?? throw new KeyNotFoundException("Medya bulunamadi.");
             item.PlaceLabel = cleanedLabel;
             await SaveCoreAsync(options, cancellationToken);
@@ -128,7 +131,7 @@ public sealed class SmartMediaIndexService(
             await EnsureLoadedAsync(options, cancellationToken);
             var files = EnumerateImages(options).ToArray();
             _status = new SmartMediaScanStatus("scanning", 0, files.Length, null, _status.LastCompletedAt, null);
-            var existing = _document.Items.ToDictionary(ItemKey, StringComparer.OrdinalIgnoreCase);
+            var existing = _document.Items.ToDictionary(ItemKey, StringComparer.Ordinal);
             var next = new List<SmartMediaIndexItem>(files.Length);
             var processed = 0;
             foreach (var candidate in files)
@@ -145,6 +148,8 @@ public sealed class SmartMediaIndexService(
                 }
                 else
                 {
+                    // The user's place label outlives a new analysis.
+                    if (existing.TryGetValue(key, out var previous)) candidate.PlaceLabel = previous.PlaceLabel;
                     try { next.Add(await AnalyzeAsync(options, candidate, cancellationToken)); }
                     catch (Exception error) when (error is not OperationCanceledException)
                     {
@@ -189,12 +194,15 @@ public sealed class SmartMediaIndexService(
     private async Task<SmartMediaIndexItem> AnalyzeAsync(
         PersonalCloudOptions options, SmartMediaIndexItem candidate, CancellationToken cancellationToken)
     {
-        using var image = await Image.LoadAsync<Rgb24>(candidate.FullPath, cancellationToken);
+        // The size is read from the header before decoding, so an oversized image is never
+        // decoded; a file no decoder knows fails in the load below.
+        var info = await Image.IdentifyAsync(candidate.FullPath, cancellationToken);
         // The long cast stops width times height overflowing int. Example: 8000×6000 is 48 MP. The
         // limit is held between 5 and 200 whatever the setting says.
-        var megapixels = (long)image.Width * image.Height / 1_000_000.0;
+        var megapixels = info is null ? 0 : (long)info.Width * info.Height / 1_000_000.0;
         if (megapixels > Math.Clamp(options.SmartMediaMaxImageMegapixels, 5, 200))
             throw new InvalidDataException($"Gorsel guvenli analiz sinirini asiyor: {megapixels:F1} MP");
+        using var image = await Image.LoadAsync<Rgb24>(candidate.FullPath, cancellationToken);
 
         var exif = image.Metadata.ExifProfile;
         var captured = ReadExifDate(exif) ?? candidate.ModifiedAt;
@@ -544,7 +552,7 @@ public sealed class SmartMediaIndexService(
                 item.City.Length > 0 ? item.City :
                 FormattableString.Invariant($"{Math.Round(item.Latitude!.Value, 1):F1}, {Math.Round(item.Longitude!.Value, 1):F1}"))
             .OrderByDescending(group => group.Count()).Take(30)
-            .Select(group => new SmartAutoAlbum($"place-{group.Key.GetHashCode():x}", group.Key, "place", group.Count())));
+            .Select(group => new SmartAutoAlbum($"place-{Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(group.Key)).AsSpan(0, 8))}", group.Key, "place", group.Count())));
         // Empty albums are dropped, including empty recent and screenshot albums.
         return albums.Where(album => album.ItemCount > 0).ToArray();
     }
