@@ -525,6 +525,7 @@ public partial class Program
         });
 
         app.MapPost("/api/mobile-bridge/devices/{deviceId}/pull", async (
+            string deviceId,
             MobilePullRequest request,
             IConfiguration configuration,
             MobileBridgeService bridge,
@@ -533,7 +534,7 @@ public partial class Program
             var options = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
             try
             {
-                var command = await bridge.QueuePullAsync(options, request.DeviceId, request.ItemId, cancellationToken);
+                var command = await bridge.QueuePullAsync(options, deviceId, request.ItemId, cancellationToken);
                 return Results.Ok(command);
             }
             catch (KeyNotFoundException ex)

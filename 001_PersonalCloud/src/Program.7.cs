@@ -250,7 +250,7 @@ static async Task<IResult> HandleMultipartUpload(
                 {
                     fileName = safeFileName,
                     savedFileName = safeFileName,
-                    overwrote = true,
+                    overwrote = false,
                     reason = "same_content_existing",
                     comparison = "sha256",
                     size = file.Length,
@@ -278,10 +278,13 @@ static async Task<IResult> HandleMultipartUpload(
                     cancellationToken);
             }
 
-            // Each file's streams are disposed at the end of its loop iteration.
-            await using var output = File.Create(destinationPath);
-            await using var input = file.OpenReadStream();
-            await input.CopyToAsync(output, cancellationToken);
+            // Each file's streams are closed before its thumbnail is queued, so the warm-up reads
+            // the whole file.
+            await using (var output = File.Create(destinationPath))
+            await using (var input = file.OpenReadStream())
+            {
+                await input.CopyToAsync(output, cancellationToken);
+            }
             // Only files with image-like names are queued for thumbnails. The queue receives just
             // the path, and warming happens outside this request.
             if (UploadFileHelper.IsLikelyImageFile(safeFileName))

@@ -128,6 +128,20 @@ public sealed class BridgeTests : IClassFixture<ServerFactory>
     }
 
     [Fact]
+    public async Task ReplyGoesToTheNamedDeviceWhenTwoShareANotificationId()
+    {
+        var phone = await PhoneAsync("phone-r1");
+        foreach (var deviceId in new[] { "phone-r2", "phone-r1" })
+        {
+            var batch = new { deviceId, notifications = new[] { new { id = "shared", packageName = "com.chat", appName = "Chat", title = "Ali", text = "Selam", postedAtUtc = DateTimeOffset.UtcNow, canReply = true } } };
+            (await phone.PostAsJsonAsync("/api/companion/events", batch)).EnsureSuccessStatusCode();
+        }
+
+        var reply = await phone.PostAsJsonAsync("/api/device/notifications/shared/reply?deviceId=phone-r2", new { text = "Merhaba" });
+        Assert.Equal("phone-r2", (await reply.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("deviceId").GetString());
+    }
+
+    [Fact]
     public async Task DeviceRoutesNeedAPairedDevice()
     {
         var keyOnly = _factory.CreateClient();
@@ -203,5 +217,17 @@ public sealed class BridgeTests : IClassFixture<ServerFactory>
         var canceled = await (await client.PostAsync($"/api/transfers/{id}/cancel", null)).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal("canceled", canceled.GetProperty("status").GetString());
         Assert.False(File.Exists(Path.Combine(LibraryRoot, "in", "rej.txt")));
+    }
+
+    [Fact]
+    public async Task TransferResumedAfterCancelRejectsTheNextChunk()
+    {
+        var bytes = RandomNumberGenerator.GetBytes(2000);
+        var (client, id) = await CreateTransferAsync("resumed.txt", bytes);
+        (await ChunkAsync(client, id, 0, bytes[..1000])).EnsureSuccessStatusCode();
+        (await client.PostAsync($"/api/transfers/{id}/cancel", null)).EnsureSuccessStatusCode();
+        (await client.PostAsync($"/api/transfers/{id}/resume", null)).EnsureSuccessStatusCode();
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await ChunkAsync(client, id, 1000, bytes[1000..])).StatusCode);
     }
 }

@@ -210,7 +210,7 @@ public static class CommandEndpoints
             .WithName("QueueDeviceClipboard");
 
         api.MapPost("/device/notifications/{notificationId}/reply",
-                async (string notificationId, CompanionReplyRequest request,
+                async (string notificationId, string? deviceId, CompanionReplyRequest request,
                     IConfiguration configuration, DeviceCompanionService companion,
                     CancellationToken cancellationToken) =>
                 {
@@ -219,7 +219,7 @@ public static class CommandEndpoints
                     try
                     {
                         return Results.Ok(await companion.QueueReplyAsync(
-                            options, notificationId, request, cancellationToken));
+                            options, notificationId, deviceId, request, cancellationToken));
                     }
                     catch (KeyNotFoundException ex)
                     {

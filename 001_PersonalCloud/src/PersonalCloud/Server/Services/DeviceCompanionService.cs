@@ -50,7 +50,8 @@ public sealed class DeviceCompanionService
         {
             await EnsureLoadedAsync(options, cancellationToken);
             // Only the first 100 notifications of a batch are read. Any invalid required field
-            // throws and aborts the whole batch before saving.
+            // throws and aborts the whole batch before saving; the catch below drops what it
+            // stored so far.
             foreach (var item in request.Notifications.Take(100))
             {
                 var notification = new CompanionNotification(
@@ -83,6 +84,13 @@ public sealed class DeviceCompanionService
             // Trim runs before saving so the file never grows past the caps.
             Trim();
             await SaveAsync(options, cancellationToken);
+        }
+        catch
+        {
+            // A rejected batch keeps none of its items: the next call reloads what was saved.
+            document = new DeviceCompanionDocument();
+            loaded = false;
+            throw;
         }
         finally
         {
@@ -168,6 +176,7 @@ public sealed class DeviceCompanionService
     public async Task<CompanionCommand> QueueReplyAsync(
         PersonalCloudOptions options,
         string notificationId,
+        string? deviceId,
         CompanionReplyRequest request,
         CancellationToken cancellationToken)
     {
@@ -176,9 +185,10 @@ public sealed class DeviceCompanionService
         try
         {
             await EnsureLoadedAsync(options, cancellationToken);
-            // Looked up by ID alone across all devices. The command goes to the device that posted
-            // the notification.
-            var notification = document.Notifications.FirstOrDefault(item => item.Id == notificationId)
+            // Looked up by ID on the given device, or across all devices when none is given, since
+            // two devices may post the same ID. The command goes to the device that posted it.
+            var notification = document.Notifications.FirstOrDefault(item => item.Id == notificationId &&
+                                   (string.IsNullOrWhiteSpace(deviceId) || item.DeviceId == deviceId))
                 ?? throw new KeyNotFoundException("Bildirim bulunamadi.");
             if (!notification.CanReply)
             {

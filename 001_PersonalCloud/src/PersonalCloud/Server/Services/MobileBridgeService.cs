@@ -348,12 +348,14 @@ public sealed partial class MobileBridgeService
                 return ToSummary(command);
             }
 
+            // The error text is checked before anything changes, so a rejected report leaves the
+            // command as it was.
+            command.Error = request.Success ? null : CleanText(request.Error, 500, "Hata");
             command.Status = request.Success ? "completed" : "failed";
             if (request.Success && command.Type == "push-to-phone")
             {
                 command.TransferredBytes = command.Size;
             }
-            command.Error = request.Success ? null : CleanText(request.Error, 500, "Hata");
             command.CompletedAtUtc = DateTimeOffset.UtcNow;
             // The outbox copy of a push is deleted whatever the outcome, so a failed push cannot
             // be downloaded again. It must be queued anew.

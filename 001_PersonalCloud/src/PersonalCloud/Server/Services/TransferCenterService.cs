@@ -157,6 +157,14 @@ public sealed class TransferCenterService
             var partPath = PartPath(options, session.Id);
             Directory.CreateDirectory(Path.GetDirectoryName(partPath)!);
             var previousLength = session.ReceivedBytes;
+            // A part file shorter than the recorded byte count (deleted by a cancel, or missing)
+            // has lost data that no later chunk brings back.
+            if (previousLength > 0 &&
+                (!File.Exists(partPath) || new FileInfo(partPath).Length < previousLength))
+            {
+                throw new InvalidOperationException(
+                    "Aktarımın geçici dosyası eksik veya bozuk.");
+            }
             long written = 0;
             var normalizedChunkHash = NormalizeSha256(expectedChunkSha256);
             using var chunkHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
@@ -534,7 +542,7 @@ public sealed class TransferCenterService
         // has no part file yet and stays as it is. The changes are kept in memory and are saved
         // with the next write.
         foreach (var session in _sessions.Where(item =>
-            item.Status is not ("completed" or "canceled") &&
+            item.Status is not ("completed" or "canceled" or "failed") &&
             item.ReceivedBytes > 0 &&
             !File.Exists(PartPath(options, item.Id))))
         {
