@@ -1,24 +1,11 @@
 using System;
-using System.Buffers.Binary;
-using System.IO.Pipelines;
 using System.Linq;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
-using Media = System.Windows.Media;
-using Microsoft.Web.WebView2.Wpf;
 
 namespace PhoneToPC.Host;
 
