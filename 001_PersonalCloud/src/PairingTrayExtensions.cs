@@ -1,6 +1,6 @@
 /// <summary>
 /// Process run of the server. The pairing tray icon belongs to the desktop host
-/// (002_PhoneToPCHost), which starts this server as its own process, so here the server runs
+/// (PhoneToPC.Host), which starts this server as its own process, so here the server runs
 /// headless and returns its exit code.
 /// </summary>
 public static class PairingTrayExtensions
