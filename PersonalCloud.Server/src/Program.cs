@@ -29,13 +29,13 @@ using QRCoder;
 using System.Security.Authentication;
 
 var builder = WebApplication.CreateBuilder(args);
-if (await ConfigureProgram4(builder, args) is int configureExitCode)
+if (await ConfigureServer(builder, args) is int configureExitCode)
 {
     return configureExitCode;
 }
-ConfigureProgram2(builder);
-ConfigureProgram3(builder);
-ConfigureProgram8(builder);
+ConfigureSecurity(builder);
+ConfigureSetup(builder);
+ConfigureMedia(builder);
 builder.Configuration.AddJsonFile("user-settings.json", true, true);
 builder.Services.AddOptions<SyncLibraryOptions>()
     .Bind(builder.Configuration.GetSection(SyncLibraryOptions.SectionName))
@@ -177,31 +177,31 @@ builder.Services.AddHostedService<PersonalCloud.Server.Services.CompanionEventPu
 
 var app = builder.Build();
 app.UseRateLimiter();
-MapProgram2(app);
-// After Program.2's API-key middleware, so every wrong key is counted and logged before roles apply.
+MapSecurity(app);
+// After Program.Security's API-key middleware, so every wrong key is counted and logged before roles apply.
 app.UseAuthentication();
 app.UseAuthorization();
-MapProgram4(app);
-MapProgram3(app);
-MapProgram8(app);
+MapServer(app);
+MapSetup(app);
+MapMedia(app);
 MapFiles(app);
 app.MapGroup("/api").MapCommandEndpoints();
 app.MapPublicShareEndpoints();
-// Library handlers (Program.6, Program.7)
-// Multipart upload parts go where Program.2's body cap lets them through: PUT /api/uploads/.../parts/...
+// Library handlers (Program.SmartMediaAndTransfers, Program.FileOperations)
+// Multipart upload parts go where Program.Security's body cap lets them through: PUT /api/uploads/.../parts/...
 app.MapPut("/api/uploads/{libraryId}/parts/{partNumber}", HandleMultipartUpload);
 app.MapPost("/api/server/{libraryId}/move", HandleMoveFiles);
 app.MapPost("/api/server/{libraryId}/delete", HandleDeleteFiles);
 app.MapGet("/api/eulk/trash", HandleTrashList);
 app.MapGet("/api/libraries/{libraryId}/files/versions", ListFileVersionsAsync);
 app.MapPost("/api/file-versions/{versionId}/restore", RestoreFileVersionAsync);
-// Smart media handlers (Program.6)
+// Smart media handlers (Program.SmartMediaAndTransfers)
 app.MapGet("/api/smart-media", GetSmartMediaSnapshotAsync);
 app.MapGet("/api/smart-media/search", SearchSmartMediaAsync);
 app.MapPost("/api/smart-media/scan", StartSmartMediaScan);
 app.MapPut("/api/smart-media/people/{personId}/name", RenameSmartPersonAsync);
 app.MapPut("/api/smart-media/place-label", SetSmartPlaceLabelAsync);
-// Transfer handlers (Program.6)
+// Transfer handlers (Program.SmartMediaAndTransfers)
 app.MapGet("/api/transfers", ListTransfersAsync);
 app.MapPost("/api/transfers", CreateTransferAsync);
 app.MapPost("/api/transfers/{transferId}/chunks", AppendTransferChunkAsync);
@@ -209,7 +209,7 @@ app.MapPost("/api/transfers/{transferId}/complete", CompleteTransferAsync);
 app.MapPost("/api/transfers/{transferId}/pause", PauseTransferAsync);
 app.MapPost("/api/transfers/{transferId}/resume", ResumeTransferAsync);
 app.MapPost("/api/transfers/{transferId}/cancel", CancelTransferAsync);
-// Shared item handler (Program.6)
+// Shared item handler (Program.SmartMediaAndTransfers)
 app.MapMethods("/s/{token}/{**itemId}", [HttpMethods.Get, HttpMethods.Post], OpenSharedItemAsync);
 app.MapGet("/api/android/app/latest.apk", async (
     AndroidAppArtifactService artifacts,

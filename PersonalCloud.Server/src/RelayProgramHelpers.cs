@@ -4,11 +4,11 @@ using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 
 /// <summary>
-/// Helpers of the relay routes in Program.cs and Program.3.
+/// Helpers of the relay routes in Program.cs and Program.Setup.
 /// </summary>
 public partial class Program
 {
-    /// <summary>Logger of the relay routes; set when the app is built (MapProgram4).</summary>
+    /// <summary>Logger of the relay routes; set when the app is built (MapServer).</summary>
     public static ILogger? RelayLogger { get; set; }
 
     static string CreateNonce() => Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();

@@ -4,7 +4,7 @@ using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 
 /// <summary>
-/// Start-up and settings helpers that Program.4 calls.
+/// Start-up and settings helpers that Program.Server calls.
 /// </summary>
 public partial class Program
 {

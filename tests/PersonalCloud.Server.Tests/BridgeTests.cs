@@ -8,7 +8,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace PersonalCloud.Server.Tests;
 
-// Phone bridge (Program.5), command/companion endpoints and resumable transfers (Program.6).
+// Phone bridge (Program.Files), command/companion endpoints and resumable transfers (Program.SmartMediaAndTransfers).
 public sealed class BridgeTests : IClassFixture<ServerFactory>
 {
     private readonly WebApplicationFactory<Program> _factory;

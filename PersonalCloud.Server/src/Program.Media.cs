@@ -26,7 +26,7 @@ using SixLabors.ImageSharp.Processing;
 
 public partial class Program
 {
-static void ConfigureProgram8(WebApplicationBuilder builder)
+static void ConfigureMedia(WebApplicationBuilder builder)
 {
 PersonalCloudPaths.ConfigureRelativeTo(builder.Configuration, AppContext.BaseDirectory);
 var maxUploadRequestBytes = MaxUploadRequestBytes(builder.Configuration);
@@ -81,7 +81,7 @@ builder.Services.AddCors(options => options.AddDefaultPolicy(policy => policy
 
 }
 
-static void MapProgram8(WebApplication app)
+static void MapMedia(WebApplication app)
 {
 var contentTypeProvider = new FileExtensionContentTypeProvider();
 

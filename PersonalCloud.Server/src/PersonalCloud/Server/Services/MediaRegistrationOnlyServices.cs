@@ -1,4 +1,4 @@
-// Types that Program.8 only registers; no member of them is called anywhere, so each is declared
+// Types that Program.Media only registers; no member of them is called anywhere, so each is declared
 // with only what its registration needs.
 namespace PersonalCloud.Server.Services;
 

@@ -9,7 +9,7 @@ using PersonalCloud.Server.Services;
 
 public partial class Program
 {
-    static void ConfigureProgram3(WebApplicationBuilder builder)
+    static void ConfigureSetup(WebApplicationBuilder builder)
     {
         BootstrapLaunch.TryWriteBrowserLaunchFile();
 
@@ -48,7 +48,7 @@ public partial class Program
 
     }
 
-    static void MapProgram3(WebApplication app)
+    static void MapSetup(WebApplication app)
     {
 
         app.MapGet("/pair", (HttpContext context, IConfiguration configuration, PairingTokenService pairingTokens) =>

@@ -14,7 +14,7 @@ using System.Threading.RateLimiting;
 
 public partial class Program
 {
-static void ConfigureProgram2(WebApplicationBuilder builder)
+static void ConfigureSecurity(WebApplicationBuilder builder)
 {
 // Read once at startup, so the storage root created here and the multipart upload limit below
 // ignore later configuration changes until restart.
@@ -58,7 +58,7 @@ builder.Services.AddSingleton<P2pRouteSessionService>();
 builder.Services.AddSingleton<p2PBrowserFileRequestTransportSecurityService>();
 builder.Services.AddSingleton<PairingStateService>();
 builder.Services.AddSingleton<PairingTokenService>();
-// Pairs phones through POST /api/srtgf (Program.8).
+// Pairs phones through POST /api/srtgf (Program.Media).
 builder.Services.AddSingleton<PairingService>();
 builder.Services.AddSingleton<SecurityEventLogService>();
 builder.Services.AddSingleton<VirtualFolderMappingService>();
@@ -130,7 +130,7 @@ builder.Services.AddRateLimiter(options =>
 
 }
 
-static void MapProgram2(WebApplication app)
+static void MapSecurity(WebApplication app)
 {
 var apiAuthFailures = app.Services.GetRequiredService<ApiAuthFailureTracker>();
 var offlineDownloadLinks = app.Services.GetRequiredService<OfflineDownloadLinkService>();

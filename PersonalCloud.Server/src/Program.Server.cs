@@ -14,7 +14,7 @@ using PersonalCloud.Server.Services;
 
 public partial class Program
 {
-static async Task<int?> ConfigureProgram4(WebApplicationBuilder builder, string[] args)
+static async Task<int?> ConfigureServer(WebApplicationBuilder builder, string[] args)
 {
 
 builder.Host.UseWindowsService(options =>
@@ -159,7 +159,7 @@ builder.WebHost.UseUrls("http://0.0.0.0:9090", "https://0.0.0.0:9091", "http://0
 return null;
 }
 
-static void MapProgram4(WebApplication app)
+static void MapServer(WebApplication app)
 {
 
 var optionsMonitor = app.Services.GetRequiredService<IOptionsMonitor<PersonalCloudOptions>>();
@@ -174,7 +174,7 @@ foreach (var library in startupOptions.Libraries)
 }
 
 // Middleware order matters here. Rate limiting (Program.cs) and the response headers and API key
-// check (Program.2, mapped first) run before static files, so static content is served only past
+// check (Program.Security, mapped first) run before static files, so static content is served only past
 // that check.
 app.UseResponseCompression();
 app.UseStaticFiles(new StaticFileOptions
