@@ -1,7 +1,5 @@
 namespace PersonalCloud.Server.Services;
 
-// ==================== DTOs ====================
-
 public sealed record FamilyAlbumSummary(
     string Id,
     string Name,
