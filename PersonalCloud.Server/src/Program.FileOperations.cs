@@ -78,8 +78,8 @@ static async Task<IResult> HandleMultipartUpload(
         var relativePath = form["path"].ToString();
         // The flag is taken from either the form field or the query string; either one is enough
         // to turn it on.
-        var overwrite = IsSameFormValue(form["overwrite"].ToString()) || IsSameFormValue(request.Query["overwrite"].ToString());
-        var skipIfSameSize = IsSameFormValue(form["skipIfSameSize"].ToString()) || IsSameFormValue(request.Query["skipIfSameSize"].ToString());
+        var overwrite = IsTrueFormValue(form["overwrite"].ToString()) || IsTrueFormValue(request.Query["overwrite"].ToString());
+        var skipIfSameSize = IsTrueFormValue(form["skipIfSameSize"].ToString()) || IsTrueFormValue(request.Query["skipIfSameSize"].ToString());
         // The destination is resolved before any file is checked, so an invalid path throws
         // InvalidOperationException and ends in the 400 handler.
         var destinationDirectory = storagePathService.ResolveLibraryDirectory(options, library, relativePath);
@@ -235,16 +235,16 @@ static async Task<IResult> HandleMultipartUpload(
             }
 
             var safeFileName = Path.GetFileName(file.FileName);
-            var uniqueDestinationPath = storagePathService.ResolveChildPath(destinationDirectory, safeFileName);
+            var sameNamePath = storagePathService.ResolveChildPath(destinationDirectory, safeFileName);
             // A file counts as a duplicate only when overwrite is off, skipIfSameSize is on, a
             // file of that name already exists, its length matches and the contents compare equal.
             // The cheap length check runs before the full content comparison, so the existing file
             // is read only when the sizes already agree.
             if (!overwrite &&
                 skipIfSameSize &&
-                File.Exists(uniqueDestinationPath) &&
-                new FileInfo(uniqueDestinationPath).Length == file.Length &&
-                AreFilesBitwiseEqual(uniqueDestinationPath, file))
+                File.Exists(sameNamePath) &&
+                new FileInfo(sameNamePath).Length == file.Length &&
+                AreFilesBitwiseEqual(sameNamePath, file))
             {
                 skippedFiles.Add(new
                 {
@@ -604,7 +604,7 @@ static IResult HandleTrashList(
     return Results.Ok(entries);
 }
 
-static bool IsSameFormValue(string value) => value.Trim().ToLowerInvariant() is "1" or "true" or "on";
+static bool IsTrueFormValue(string value) => value.Trim().ToLowerInvariant() is "1" or "true" or "on";
 
 static bool AreFilesBitwiseEqual(string existingPath, IFormFile file)
 {

@@ -30,7 +30,6 @@ static void ConfigureMedia(WebApplicationBuilder builder)
 {
 PersonalCloudPaths.ConfigureRelativeTo(builder.Configuration, AppContext.BaseDirectory);
 var maxUploadRequestBytes = MaxUploadRequestBytes(builder.Configuration);
-var contentTypeProvider = new FileExtensionContentTypeProvider();
 
 builder.WebHost.ConfigureKestrel(options =>
 {

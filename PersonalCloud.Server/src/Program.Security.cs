@@ -49,13 +49,13 @@ builder.Services.AddSingleton<ApiAuthFailureTracker>();
 builder.Services.AddSingleton<MobileBridgeService>();
 builder.Services.AddSingleton<NetworkSecurityInfoService>();
 builder.Services.AddSingleton<OfflineDownloadLinkService>();
-builder.Services.AddSingleton<p2pTunnelRelayService>();
+builder.Services.AddSingleton<P2pTunnelRelayService>();
 builder.Services.AddSingleton<P2pDeviceIdentityService>();
 builder.Services.AddSingleton<P2pPairingTokenService>();
 builder.Services.AddSingleton<P2pKeyExchangeService>();
 builder.Services.AddSingleton<P2pRouteSealService>();
 builder.Services.AddSingleton<P2pRouteSessionService>();
-builder.Services.AddSingleton<p2PBrowserFileRequestTransportSecurityService>();
+builder.Services.AddSingleton<P2pBrowserFileRequestTransportSecurityService>();
 builder.Services.AddSingleton<PairingStateService>();
 builder.Services.AddSingleton<PairingTokenService>();
 // Pairs phones through POST /api/srtgf (Program.Media).
@@ -72,7 +72,7 @@ builder.Services.AddSingleton<SmartMediaIndexService>();
 builder.Services.AddSingleton<SmartMediaIndexService>();
 builder.Services.AddSingleton<IMediaProcessingService, MediaProcessingService>();
 builder.Services.AddSingleton<SmartMediaIndexService>();
-builder.Services.AddSingleton<p2PBrowserFileRequestCoordinatorService>();
+builder.Services.AddSingleton<P2pBrowserFileRequestCoordinatorService>();
 builder.Services.AddHostedService<FileMetadataBackfillService>();
 builder.Services.AddRateLimiter(options =>
 {
@@ -644,7 +644,7 @@ app.MapPost("/api/security-events/client", (
 {
     var currentOptions = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>() ?? new PersonalCloudOptions();
     var eventType = request.EventType?.Trim().ToLowerInvariant();
-    var entry = eventType switch
+    (string? Severity, string? Title, string? Message) entry = eventType switch
     {
         "web.lock.manual" => ("info", "Web paneli kilitlendi", "Panel kullanici tarafindan kilitlendi."),
         "web.lock.idle" => ("info", "Web paneli otomatik kilitlendi", "Panel hareketsizlik nedeniyle kilitlendi."),
@@ -653,12 +653,12 @@ app.MapPost("/api/security-events/client", (
     };
 
     // Only the three known event types are accepted. Any other type yields nulls and is rejected.
-    if (entry.Item1 is null || entry.Item2 is null || entry.Item3 is null)
+    if (entry.Severity is null || entry.Title is null || entry.Message is null)
     {
         return Results.BadRequest(new { error = "Unsupported client security event." });
     }
 
-    var detail = string.IsNullOrWhiteSpace(request.Detail) ? entry.Item3 : request.Detail.Trim();
+    var detail = string.IsNullOrWhiteSpace(request.Detail) ? entry.Message : request.Detail.Trim();
     // Long details are cut to 180 characters plus "...", so at most 183 characters are stored.
     if (detail.Length > 180)
     {
@@ -667,9 +667,9 @@ app.MapPost("/api/security-events/client", (
 
     securityEvents.Append(
         currentOptions,
-        entry.Item1,
+        entry.Severity,
         eventType!,
-        entry.Item2,
+        entry.Title,
         detail,
         null,
         context.Connection.RemoteIpAddress?.ToString());

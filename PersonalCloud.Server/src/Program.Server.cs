@@ -285,7 +285,7 @@ app.MapGet("/api/settings", (
     var optionsValue = configuration.GetSection("PersonalCloud").Get<PersonalCloudOptions>()
         ?? new PersonalCloudOptions();
     var relay = relayOptionsMonitor.CurrentValue;
-    var relayState2 = relayState.GetSnapshot();
+    var relaySnapshot = relayState.GetSnapshot();
     var libraryStorage = optionsValue.Libraries
         .Select(library => BuildLibraryStorageSummary(
             library,
@@ -309,23 +309,23 @@ app.MapGet("/api/settings", (
     // A key counts as weak when it is missing, whitespace-only or shorter than 16 characters. A
     // 15-character key is weak; a 16-character key is not.
     bool weakAuthKey = string.IsNullOrWhiteSpace(optionsValue.ApiKey) || apiKeyLength < 16;
-    var diagnosticWarnings = PersonalCloud.Server.Program.BuildSupportBundleRecommendations(
+    var recommendations = PersonalCloud.Server.Program.BuildSupportBundleRecommendations(
         weakAuthKey,
         optionsValue.AllowApiKeyInQuery,
         relay,
-        relayState2,
+        relaySnapshot,
         trashSummary,
         thumbnailUsage);
-    var suggestions = PersonalCloud.Server.Program.ClassifySupportBundleStatus(
+    var overallStatus = PersonalCloud.Server.Program.ClassifySupportBundleStatus(
         weakAuthKey,
         optionsValue.AllowApiKeyInQuery,
         relay,
-        relayState2,
+        relaySnapshot,
         recentSecurityEvents);
 
     return Results.Ok(new DiagnosticsReport(
         DateTimeOffset.UtcNow,
-        suggestions,
+        overallStatus,
         new ServerDiagnostics(
             PersonalCloud.Server.Program.MaskSecret(optionsValue.DeviceName),
             ".NET " + Environment.Version,
@@ -345,15 +345,15 @@ app.MapGet("/api/settings", (
             PersonalCloud.Server.Program.ExtractHost(relay.RelayUrl),
             PersonalCloud.Server.Program.MaskSecret(relay.DeviceId),
             relay.HeartbeatSeconds,
-            relayState2.Status,
-            relayState2.Heartbeat.Status,
-            relayState2.Tunnel.Status,
-            relayState2.Heartbeat.LastSuccessUtc,
-            relayState2.Tunnel.LastConnectedUtc,
-            relayState2.Tunnel.LastDisconnectedUtc,
-            relayState2.LastError != null
-                || relayState2.Heartbeat.LastError != null
-                || relayState2.Tunnel.LastError != null),
+            relaySnapshot.Status,
+            relaySnapshot.Heartbeat.Status,
+            relaySnapshot.Tunnel.Status,
+            relaySnapshot.Heartbeat.LastSuccessUtc,
+            relaySnapshot.Tunnel.LastConnectedUtc,
+            relaySnapshot.Tunnel.LastDisconnectedUtc,
+            relaySnapshot.LastError != null
+                || relaySnapshot.Heartbeat.LastError != null
+                || relaySnapshot.Tunnel.LastError != null),
         new StorageDiagnostics(
             libraryStorage.Sum(item => item.Bytes) + trashSummary.Bytes + thumbnailUsage.Bytes,
             libraryStorage,
@@ -369,7 +369,7 @@ app.MapGet("/api/settings", (
             thumbnailUsage.Bytes,
             thumbnailUsage.FileCount),
         recentSecurityEvents,
-        diagnosticWarnings));
+        recommendations));
 });
 
 app.MapGet("/api/admin/remote-relay", async (

@@ -22,7 +22,7 @@ public partial class Program
         // forged cross-site POST is refused with 403 before any form body is read.
         if (HttpMethods.IsPost(request.Method) && TrustedDeviceWriteGuard.ShouldRejectWrite(request, out _))
         {
-            return Results.StatusCode(403);
+            return Results.StatusCode(StatusCodes.Status403Forbidden);
         }
 
         // Options are re-bound from configuration on every request, so edits to the PersonalCloud
@@ -55,7 +55,7 @@ public partial class Program
         }
         catch (InvalidOperationException error)
         {
-            return Results.Json(new { error = error.Message }, statusCode: 410);
+            return Results.Json(new { error = error.Message }, statusCode: StatusCodes.Status410Gone);
         }
     }
 
@@ -187,9 +187,9 @@ public partial class Program
         // Rejects chunks over 16 MiB (16 * 1024 * 1024 = 16,777,216 bytes) by declared length
         // only; a request without Content-Length passes this check and is bounded, if at all,
         // inside AppendChunkAsync.
-        if (request.ContentLength is > 16 * 1024 * 1024)
+        if (request.ContentLength is > TransferCenterService.MaximumChunkSize)
         {
-            return Results.Json(new { error = "Aktarım parçası çok büyük.", maxBytes = 16 * 1024 * 1024 }, statusCode: 413);
+            return Results.Json(new { error = "Aktarım parçası çok büyük.", maxBytes = TransferCenterService.MaximumChunkSize }, statusCode: StatusCodes.Status413PayloadTooLarge);
         }
 
         try
@@ -201,7 +201,7 @@ public partial class Program
         }
         catch (TransferOffsetException error)
         {
-            return Results.Json(new { error = error.Message, expectedOffset = error.ExpectedOffset }, statusCode: 409);
+            return Results.Json(new { error = error.Message, expectedOffset = error.ExpectedOffset }, statusCode: StatusCodes.Status409Conflict);
         }
         catch (KeyNotFoundException error)
         {
@@ -209,7 +209,7 @@ public partial class Program
         }
         catch (InvalidDataException error)
         {
-            return Results.Json(new { error = error.Message }, statusCode: 422);
+            return Results.Json(new { error = error.Message }, statusCode: StatusCodes.Status422UnprocessableEntity);
         }
         catch (InvalidOperationException error)
         {
@@ -235,7 +235,7 @@ public partial class Program
         }
         catch (InvalidDataException error)
         {
-            return Results.Json(new { error = error.Message }, statusCode: 422);
+            return Results.Json(new { error = error.Message }, statusCode: StatusCodes.Status422UnprocessableEntity);
         }
         catch (InvalidOperationException error)
         {

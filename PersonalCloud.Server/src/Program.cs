@@ -54,7 +54,7 @@ builder.Services.AddOptions<RemoteRelayOptions>()
             var maxCommandLifetimeSeconds = Math.Max(5, Math.Min(120, opts.ViewerSessionIdleTimeoutSeconds - 10));
             return opts.PollTimeoutSeconds < maxCommandLifetimeSeconds;
         },
-        $"PollTimeoutSeconds must be at least 5 seconds below the allowed relay command lifetime: min(120s, ViewerSessionIdleTimeoutSeconds - 10s).")
+        "PollTimeoutSeconds must be at least 5 seconds below the allowed relay command lifetime: min(120s, ViewerSessionIdleTimeoutSeconds - 10s).")
     .Validate(
         opts => opts.ViewerSessionIdleTimeoutSeconds - 10 >= 5,
         "ViewerSessionIdleTimeoutSeconds must be at least 15 seconds. Relay viewer presence stays alive through the browser minute heartbeat.")
@@ -127,7 +127,7 @@ builder.Services.AddRateLimiter(limiter =>
     limiter.OnRejected = async (context, _) =>
     {
         context.HttpContext.Response.ContentType = "application/json";
-        await context.HttpContext.Response.WriteAsync("{\"error\":\"Too many requests. Please retry later.\"}", context.Lease.TryGetMetadata(MetadataName.RetryAfter, out var retryAfter) ? CancellationToken.None : CancellationToken.None);
+        await context.HttpContext.Response.WriteAsync("{\"error\":\"Too many requests. Please retry later.\"}", CancellationToken.None);
     };
 
     limiter.AddPolicy("AuthSensitive", httpContext =>
@@ -545,10 +545,10 @@ app.MapPost("/api/relay/pairing-request", async (
         );
     }
 
-    var logger2 = Program.RelayLogger;
-    if (logger2 is not null)
+    var relayLogger = Program.RelayLogger;
+    if (relayLogger is not null)
     {
-        logger2.LogInformation("[relay] Received pairing registration from viewer device {DeviceId} ({DeviceName})", signedPayload.DeviceId, signedPayload.DeviceName);
+        relayLogger.LogInformation("[relay] Received pairing registration from viewer device {DeviceId} ({DeviceName})", signedPayload.DeviceId, signedPayload.DeviceName);
     }
     SecurityEventLogService.RecordServer(
         "pairing_registration_received",
@@ -580,7 +580,7 @@ app.MapPost("/api/relay/pairing-request", async (
     }
     catch (Exception ex)
     {
-        logger2?.LogWarning(ex, "[relay] Pairing completion for {DeviceId} could not be queued", signedPayload.DeviceId);
+        relayLogger?.LogWarning(ex, "[relay] Pairing completion for {DeviceId} could not be queued", signedPayload.DeviceId);
         return Results.Json(new { success = false, error = "pairing_completion_failed" }, statusCode: StatusCodes.Status500InternalServerError);
     }
 
@@ -651,10 +651,10 @@ app.MapPost("/api/relay/batch-offers", async (
             statusCode: StatusCodes.Status401Unauthorized
         );
     }
-    var logger2 = Program.RelayLogger;
-    if (logger2 is not null)
+    var relayLogger = Program.RelayLogger;
+    if (relayLogger is not null)
     {
-        logger2.LogInformation("[relay] Received pairing registration from viewer device {DeviceId} ({DeviceName})", signedPayload.DeviceId, signedPayload.DeviceName);
+        relayLogger.LogInformation("[relay] Received pairing registration from viewer device {DeviceId} ({DeviceName})", signedPayload.DeviceId, signedPayload.DeviceName);
     }
     SecurityEventLogService.RecordServer(
         "batch_offers_received_from_relay",

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Http.HttpResults;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
-using PairingStore = PersonalCloud.Server.Security.PairingStateService;
 
 namespace PersonalCloud.Server.Endpoints;
 
@@ -79,7 +78,7 @@ public static class CommandEndpoints
             .AddEndpointFilter<RequestValidationFilter<long?, long?, string?>>()
             .Accepts<Stream>("application/octet-stream")
             .DisableRequestTimeout()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("MobileUploadPulledFileChunk");
 
         api.MapPost("/commands/{commandId}/complete",
@@ -104,7 +103,7 @@ public static class CommandEndpoints
                     }
                 })
             .AddEndpointFilter<RequestValidationFilter<MobileCommandCompletion>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("MobileCompleteCommand");
 
         api.MapGet("/commands/{commandId}/content",
@@ -135,7 +134,7 @@ public static class CommandEndpoints
                         return Results.BadRequest(new { error = ex.Message });
                     }
                 })
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("MobileCommandContent");
 
         api.MapPost("/commands/{commandId}/cancel",
@@ -156,7 +155,7 @@ public static class CommandEndpoints
                     }
                 })
             .AddEndpointFilter<RequestValidationFilter<string>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("MobileCancelCommand");
 
         api.MapGet("/device/{deviceId}/notifications",
@@ -171,7 +170,7 @@ public static class CommandEndpoints
                     return TypedResults.Ok(rows);
                 })
             .AddEndpointFilter<RequestValidationFilter<string>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("ListDeviceNotifications");
 
         api.MapGet("/device/clipboard/latest",
@@ -185,7 +184,7 @@ public static class CommandEndpoints
                         options, limit ?? 50, cancellationToken);
                     return TypedResults.Ok(entries);
                 })
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("ListMobileClipboardHistory");
 
         api.MapPost("/device/{deviceId}/clipboard",
@@ -206,7 +205,7 @@ public static class CommandEndpoints
                     }
                 })
             .AddEndpointFilter<RequestValidationFilter<string, CompanionClipboardRequest>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("QueueDeviceClipboard");
 
         api.MapPost("/device/notifications/{notificationId}/reply",
@@ -231,7 +230,7 @@ public static class CommandEndpoints
                     }
                 })
             .AddEndpointFilter<RequestValidationFilter<string, CompanionReplyRequest>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("ReplyDeviceNotification");
 
         api.MapPost("/companion/events",
@@ -251,7 +250,7 @@ public static class CommandEndpoints
                     }
                 })
             .AddEndpointFilter<RequestValidationFilter<CompanionEventBatch>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("IngestCompanionEvents");
 
         api.MapPost("/companion/commands/claim",
@@ -272,7 +271,7 @@ public static class CommandEndpoints
                     }
                 })
             .AddEndpointFilter<RequestValidationFilter<CompanionClaimRequest>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("ClaimCompanionCommands");
 
         api.MapPost("/companion/commands/{commandId}/complete",
@@ -293,7 +292,7 @@ public static class CommandEndpoints
                     }
                 })
             .AddEndpointFilter<RequestValidationFilter<string, CompanionCompleteRequest>>()
-            .RequireAuthorization(policy => policy.RequireRole(PairingStore.DeviceRole))
+            .RequireAuthorization(policy => policy.RequireRole(PairingStateService.DeviceRole))
             .WithName("CompleteCompanionCommand");
         api.MapGet("/family",
                 async (IConfiguration configuration, SharingService sharing,
@@ -306,7 +305,7 @@ public static class CommandEndpoints
                     return TypedResults.Ok(members);
                 })
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("ListFamilyMembers");
 
         api.MapPost("/family",
@@ -328,7 +327,7 @@ public static class CommandEndpoints
                 })
             .AddEndpointFilter<RequestValidationFilter<CreateFamilyMemberRequest>>()
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("CreateFamilyMember");
 
         api.MapPatch("/family/{memberId}",
@@ -355,7 +354,7 @@ public static class CommandEndpoints
             .AddEndpointFilter<RequestValidationFilter
                 <string, UpdateFamilyMemberRequest>>()
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("UpdateFamilyMember");
 
         api.MapGet("/albums",
@@ -369,7 +368,7 @@ public static class CommandEndpoints
                     return TypedResults.Ok(albums);
                 })
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("ListFamilyAlbums");
 
         api.MapPost("/albums",
@@ -393,7 +392,7 @@ public static class CommandEndpoints
                 })
             .AddEndpointFilter<RequestValidationFilter<CreateFamilyAlbumRequest>>()
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("CreateFamilyAlbum");
 
         api.MapPost("/albums/{albumId}/items",
@@ -420,7 +419,7 @@ public static class CommandEndpoints
                 })
             .AddEndpointFilter<RequestValidationFilter<string, AddFamilyAlbumItemRequest>>()
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("AddFamilyAlbumItem");
 
         api.MapPatch("/albums/{albumId}/access",
@@ -446,7 +445,7 @@ public static class CommandEndpoints
                 })
             .AddEndpointFilter<RequestValidationFilter<string, SetFamilyAlbumAccessRequest>>()
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("SetFamilyAlbumAccess");
 
         api.MapGet("/shares",
@@ -460,7 +459,7 @@ public static class CommandEndpoints
                     return TypedResults.Ok(shares);
                 })
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("ListShareLinks");
 
         api.MapPost("/shares",
@@ -499,7 +498,7 @@ public static class CommandEndpoints
                 })
             .AddEndpointFilter<RequestValidationFilter<CreateShareLinkRequest>>()
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("CreateShareLink");
 
         api.MapDelete("/shares/{shareId}",
@@ -519,7 +518,7 @@ public static class CommandEndpoints
                     }
                 })
             .RequireAuthorization(policy =>
-                policy.RequireRole(PairingStore.ComputerRole))
+                policy.RequireRole(PairingStateService.ComputerRole))
             .WithName("RevokeShareLink");
 
         return api;

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using Microsoft.AspNetCore.Http.HttpResults;
 using PersonalCloud.Server.Options;
@@ -35,7 +36,7 @@ public static class PublicShareEndpoints
                 catch (Exception ex) when (ex is KeyNotFoundException or FileNotFoundException)
                 {
                     return Results.Content(
-                        NotFound(), "text/html; charset=utf-8", null, 404);
+                        NotFound(), "text/html; charset=utf-8", null, StatusCodes.Status404NotFound);
                 }
             })
             .WithName("OpenPublicShareRoot");
@@ -48,7 +49,7 @@ public static class PublicShareEndpoints
                 CancellationToken cancellationToken) =>
             {
                 if (TrustedDeviceWriteGuard.ShouldRejectWrite(request, out _))
-                    return Results.StatusCode(403);
+                    return Results.StatusCode(StatusCodes.Status403Forbidden);
                 var options = configuration.GetSection("PersonalCloud")
                                   .Get<PersonalCloudOptions>() ?? new();
                 try
@@ -79,13 +80,13 @@ public static class PublicShareEndpoints
                                 : "Parola dogru degil."),
                         "text/html; charset=utf-8", null,
                         valid
-                            ? 200
-                            : 401);
+                            ? StatusCodes.Status200OK
+                            : StatusCodes.Status401Unauthorized);
                 }
                 catch (Exception ex) when (ex is KeyNotFoundException or FileNotFoundException)
                 {
                     return Results.Content(
-                        NotFound(), "text/html; charset=utf-8", null, 404);
+                        NotFound(), "text/html; charset=utf-8", null, StatusCodes.Status404NotFound);
                 }
             })
             .WithName("OpenPasswordProtectedPublicShare");
@@ -126,7 +127,7 @@ public static class PublicShareEndpoints
             return await global::Program.OpenSharedItemAsync(
                 token, view.Items[0].Id, request, configuration, sharing, cancellationToken);
         if (view.MaxDownloads is { } maxDownloads && view.DownloadCount + view.Items.Length > maxDownloads)
-            return Results.Json(new { error = "Paylasim indirme limitine ulasti." }, statusCode: 410);
+            return Results.Json(new { error = "Paylasim indirme limitine ulasti." }, statusCode: StatusCodes.Status410Gone);
 
         var options = configuration.GetSection("PersonalCloud")
                           .Get<PersonalCloudOptions>() ?? new();
@@ -145,11 +146,10 @@ public static class PublicShareEndpoints
         // Built in a temporary file that is removed when the response closes it.
         var zipFile = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite,
             FileShare.None, 81920, FileOptions.DeleteOnClose);
-        using (var zip = new System.IO.Compression.ZipArchive(
-                   zipFile, System.IO.Compression.ZipArchiveMode.Create, leaveOpen: true))
+        using (var zip = new ZipArchive(zipFile, ZipArchiveMode.Create, leaveOpen: true))
         {
             foreach (var content in contents)
-                System.IO.Compression.ZipFileExtensions.CreateEntryFromFile(zip, content.Path, content.FileName);
+                zip.CreateEntryFromFile(content.Path, content.FileName);
         }
 
         zipFile.Position = 0;
