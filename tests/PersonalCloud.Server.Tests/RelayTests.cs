@@ -197,12 +197,12 @@ public sealed class RelayTests : IClassFixture<RelayFixture>, IClassFixture<Serv
         await client.PostAsJsonAsync("/api/pairing/relay/provision",
             new { autoGenerate = false, username = RelayFixture.Owner, password = RelayFixture.OwnerPassword });
         // A second, old device of the same agent claimed by the same user.
-        using var heartbeat = new HttpRequestMessage(HttpMethod.Post, "api/auth/provision")
+        using var provision = new HttpRequestMessage(HttpMethod.Post, "api/auth/provision")
         {
             Content = JsonContent.Create(new { username = RelayFixture.Owner, password = RelayFixture.OwnerPassword, deviceId = "old-pc" })
         };
-        heartbeat.Headers.Add("X-Agent-Key", RelayFixture.AgentKey);
-        Assert.Equal(HttpStatusCode.OK, (await _relay.Relay.SendAsync(heartbeat)).StatusCode);
+        provision.Headers.Add("X-Agent-Key", RelayFixture.AgentKey);
+        Assert.Equal(HttpStatusCode.OK, (await _relay.Relay.SendAsync(provision)).StatusCode);
 
         var dashboard = await client.GetFromJsonAsync<JsonElement>("/api/admin/remote-relay");
         var devices = dashboard.GetProperty("devices").EnumerateArray().ToArray();

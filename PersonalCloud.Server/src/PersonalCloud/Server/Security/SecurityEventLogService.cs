@@ -7,7 +7,7 @@ public sealed class SecurityEventLogService
 {
     private const int MaxEvents = 200;
     // The instance DI created, so the static RecordServer writes to the same log.
-    private static SecurityEventLogService? _server;
+    private static SecurityEventLogService? _instance;
     private readonly object _gate = new();
     private readonly IConfiguration _configuration;
     private List<SecurityEvent> _events = [];
@@ -16,7 +16,7 @@ public sealed class SecurityEventLogService
     public SecurityEventLogService(IConfiguration configuration)
     {
         _configuration = configuration;
-        _server = this;
+        _instance = this;
     }
 
     /// <summary>
@@ -31,7 +31,7 @@ public sealed class SecurityEventLogService
         string? userAgent = null,
         string? deviceName = null)
     {
-        var log = _server;
+        var log = _instance;
         if (log is null)
         {
             return;

@@ -137,8 +137,8 @@ public sealed class FileVersionService(StoragePathService storagePaths)
         }
 
         var id = Guid.NewGuid().ToString("N");
-        var storedRelativePath = id + Path.GetExtension(fullPath).ToLowerInvariant();
-        var storedPath = Path.Combine(VersionsRoot(options), "files", storedRelativePath);
+        var storedFileName = id + Path.GetExtension(fullPath).ToLowerInvariant();
+        var storedPath = Path.Combine(VersionsRoot(options), "files", storedFileName);
         Directory.CreateDirectory(Path.GetDirectoryName(storedPath)!);
         string sha256;
         await using (var input = File.OpenRead(fullPath))
@@ -165,7 +165,7 @@ public sealed class FileVersionService(StoragePathService storagePaths)
             sha256,
             DateTimeOffset.UtcNow,
             reason,
-            "files/" + storedRelativePath);
+            "files/" + storedFileName);
         entries.Add(entry);
         return entry;
     }

@@ -25,9 +25,9 @@ public sealed class OfflinePlaceResolver(ILogger<OfflinePlaceResolver> logger) {
             // than the meridian r - 1 degrees off. Nothing beyond five cells out is ever read. Each
             // ring rescans the inner cells, which does not change the result.
             for (int radius = 0; radius <= 5 && 6371.0088 * Math.Asin(Math.Cos(DegreesToRadians(latitude)) * Math.Sin(DegreesToRadians(radius - 1))) < namedDistance; radius++) {
-                for (int latOffset = baseLatitude - radius; latOffset <= baseLatitude + radius; latOffset++) {
-                    for (int lonOffset = baseLongitude - radius; lonOffset <= baseLongitude + radius; lonOffset++) {
-                        if (!(_grid!.TryGetValue((latOffset, NormalizeLongitudeCell(lonOffset)), out var candidates))) continue;
+                for (int cellLatitude = baseLatitude - radius; cellLatitude <= baseLatitude + radius; cellLatitude++) {
+                    for (int cellLongitude = baseLongitude - radius; cellLongitude <= baseLongitude + radius; cellLongitude++) {
+                        if (!(_grid!.TryGetValue((cellLatitude, NormalizeLongitudeCell(cellLongitude)), out var candidates))) continue;
                         foreach (var city in candidates) {
                             double distance = HaversineKm(latitude, longitude, city.Latitude, city.Longitude);
                             if (distance < nearestDistance) { nearest = city; nearestDistance = distance; }

@@ -33,7 +33,7 @@ public sealed class SmartMediaIndexService(
     private SmartMediaScanStatus _status = new("idle", 0, 0, null, null, null);
     private Engine? _ocrEngine;
     private IFaceDetectorWithLandmarks? _faceDetector;
-    private IFaceEmbeddingsGenerator? _faceEmbeddings;
+    private IFaceEmbeddingsGenerator? _faceEmbeddingsGenerator;
 
     public SmartMediaScanStatus Status => _status;
 
@@ -264,7 +264,7 @@ public sealed class SmartMediaIndexService(
         try
         {
             _faceDetector ??= FaceAiSharpBundleFactory.CreateFaceDetectorWithLandmarks();
-            _faceEmbeddings ??= FaceAiSharpBundleFactory.CreateFaceEmbeddingsGenerator();
+            _faceEmbeddingsGenerator ??= FaceAiSharpBundleFactory.CreateFaceEmbeddingsGenerator();
             using var resized = ResizeClone(source, Math.Clamp(options.SmartMediaFaceMaxDimension, 640, 2600));
             var embeddings = new List<float[]>();
             // At most 20 faces with confidence of at least 0.65 are kept per image. A face without
@@ -274,8 +274,8 @@ public sealed class SmartMediaIndexService(
                 if (face.Landmarks is null) continue;
                 // Alignment changes the image it is given, so each face works on its own clone.
                 using var aligned = resized.Clone();
-                _faceEmbeddings.AlignFaceUsingLandmarks(aligned, face.Landmarks);
-                embeddings.Add(_faceEmbeddings.GenerateEmbedding(aligned));
+                _faceEmbeddingsGenerator.AlignFaceUsingLandmarks(aligned, face.Landmarks);
+                embeddings.Add(_faceEmbeddingsGenerator.GenerateEmbedding(aligned));
             }
             return embeddings;
         }
@@ -299,20 +299,20 @@ public sealed class SmartMediaIndexService(
             {
                 // Greedy single pass: each face goes to the closest centroid so far, so the groups
                 // depend on item order.
-                var cluster = clusters
+                var match = clusters
                     .Select(cluster => (cluster, score: Dot(cluster.Centroid, embedding)))
                     .OrderByDescending(value => value.score)
                     .FirstOrDefault();
-                if (cluster.cluster is null || cluster.score < options.SmartMediaFaceSimilarityThreshold)
+                if (match.cluster is null || match.score < options.SmartMediaFaceSimilarityThreshold)
                 {
                     // A new cluster starts from a copy of the embedding with count 0, so the Add
                     // below sets the centroid to that embedding and the count to 1; the score 1
                     // only fills the tuple.
-                    cluster = (new PersonCluster(Guid.NewGuid().ToString("N"), embedding.ToArray(), 0, new HashSet<string>()), 1);
-                    clusters.Add(cluster.cluster);
+                    match = (new PersonCluster(Guid.NewGuid().ToString("N"), embedding.ToArray(), 0, new HashSet<string>()), 1);
+                    clusters.Add(match.cluster);
                 }
-                cluster.cluster.Add(embedding, ItemKey(item));
-                if (!item.PersonIds.Contains(cluster.cluster.Id)) item.PersonIds.Add(cluster.cluster.Id);
+                match.cluster.Add(embedding, ItemKey(item));
+                if (!item.PersonIds.Contains(match.cluster.Id)) item.PersonIds.Add(match.cluster.Id);
             }
         }
 
@@ -476,11 +476,11 @@ public sealed class SmartMediaIndexService(
         // The value still shows S/W on its own; a missing or other reference leaves it positive.
         if (latitude.Value is null || longitude.Value is null) return (null, null);
 
-        var value = DmsToDecimal(latitude.Value);
+        var latitudeValue = DmsToDecimal(latitude.Value);
         var longitudeValue = DmsToDecimal(longitude.Value);
         var latitudeReference = ReadExifText(profile, ExifTag.GPSLatitudeRef);
         var longitudeReference = ReadExifText(profile, ExifTag.GPSLongitudeRef);
-        return (latitudeReference.Equals("S", StringComparison.OrdinalIgnoreCase) ? -value : value,
+        return (latitudeReference.Equals("S", StringComparison.OrdinalIgnoreCase) ? -latitudeValue : latitudeValue,
             longitudeReference.Equals("W", StringComparison.OrdinalIgnoreCase) ? -longitudeValue : longitudeValue);
     }
 
@@ -573,7 +573,7 @@ public sealed class SmartMediaIndexService(
     {
         _ocrEngine?.Dispose();
         (_faceDetector as IDisposable)?.Dispose();
-        (_faceEmbeddings as IDisposable)?.Dispose();
+        (_faceEmbeddingsGenerator as IDisposable)?.Dispose();
         _scanGate.Dispose();
         _indexGate.Dispose();
     }
