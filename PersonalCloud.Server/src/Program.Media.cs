@@ -1,19 +1,9 @@
-using System.Collections;
 using System.Buffers;
 using System.Net.Http.Json;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
-using System.Security.Claims;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using System.Threading.RateLimiting;
-using Microsoft.AspNetCore.Authentication;
-using Microsoft.AspNetCore.Http.HttpResults;
-using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.RateLimiting;
-using Microsoft.Extensions.Options;
 using PersonalCloud.Server;
 using PersonalCloud.Server.Authentication;
 using PersonalCloud.Server.Models;
@@ -22,7 +12,6 @@ using PersonalCloud.Server.Services;
 using PersonalCloud.Server.Services.Faces;
 using QRCoder;
 using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Processing;
 
 public partial class Program
 {

@@ -1,12 +1,9 @@
 using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Options;
 using PersonalCloud.Server;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
-using QRCoder;
 using System.Net;
 using System.Text.Json;
 using System.Text.Json.Serialization;

@@ -3,7 +3,6 @@ using System.Text.Encodings.Web;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Options;
-using PersonalCloud.Server;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 

@@ -1,32 +1,18 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Threading.Channels;
 using System.Threading.RateLimiting;
-using FaceAiSharp;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Extensions.Options;
 using Microsoft.Net.Http.Headers;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
-using SixLabors.ImageSharp.Processing;
 using PersonalCloud.Server.Models;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 using PersonalCloud.Server.Endpoints;
-using QRCoder;
-using System.Security.Authentication;
 
 var builder = WebApplication.CreateBuilder(args);
 if (await ConfigureServer(builder, args) is int configureExitCode)

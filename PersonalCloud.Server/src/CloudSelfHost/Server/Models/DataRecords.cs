@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 using Microsoft.AspNetCore.Http;
 
 namespace CloudSelfHost.Server.Models

@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Http.HttpResults;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 

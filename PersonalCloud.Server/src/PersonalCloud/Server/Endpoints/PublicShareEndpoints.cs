@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using Microsoft.AspNetCore.Http.HttpResults;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;
 

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
 using PersonalCloud.Server.Options;
 using PersonalCloud.Server.Services;

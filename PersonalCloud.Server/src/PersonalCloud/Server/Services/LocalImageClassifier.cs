@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Microsoft.ML.OnnxRuntime;
-using Microsoft.ML.OnnxRuntime.Tensors;
 using PersonalCloud.Server.Options;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;

@@ -1,4 +1,3 @@
-using Microsoft.Extensions.Options;
 using PersonalCloud.Server.Options;
 
 namespace PersonalCloud.Server.Services;
