@@ -309,7 +309,7 @@ app.MapGet("/api/rhsbg", (
 
         foreach (var folder in Directory.EnumerateDirectories(libraryDirectory).OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
         {
-            var (absolutePath, sourceMetadata) = StoragePathService.FindFirstPreviewableImage(folder);
+            var (absolutePath, _) = StoragePathService.FindFirstPreviewableImage(folder);
             if (absolutePath is null || !thumbnails.TryCreateFolderPreview(options, library, absolutePath, maxWidth, maxHeight, quality, out _, out _, out var bytes))
             {
                 continue;
@@ -345,7 +345,7 @@ app.MapGet("/api/rhsbg/{**path}", (
             return Results.NotFound();
         }
 
-        var (absolutePath, sourceMetadata) = StoragePathService.FindFirstPreviewableImage(folderPath);
+        var (absolutePath, _) = StoragePathService.FindFirstPreviewableImage(folderPath);
         if (absolutePath is null || !thumbnails.TryCreateFolderPreview(
                 options,
                 preview.Library,
